@@ -1,0 +1,16 @@
+using LormeNix.Common.Localization;
+using System;
+
+namespace LormeNix.Common.Qvx
+{
+	/// <summary>
+	/// Wraps a failure that occurs while writing data, keeping the cause as the inner exception.
+	/// </summary>
+	public class DataWritingException : SystemException
+	{
+		public DataWritingException(string message, Exception innerException)
+			: base(message, innerException)
+		{
+		}
+	}
+}

@@ -1,0 +1,96 @@
+using System;
+using System.ComponentModel;
+using System.Windows.Threading;
+
+namespace LormeNix.Common.Windows.Models
+{
+	/// <summary>
+	/// Tracks nested background work with a counter, so IsWaiting stays true until every started
+	/// operation has finished.
+	/// </summary>
+	public class WaitingViewModelBase : ViewModelBase
+	{
+		protected Dispatcher CurrentViewDispatcher;
+		private int _isWaitingDeepth = 0;
+
+		public bool IsWaiting
+		{
+			get 
+			{ 
+				return _isWaitingDeepth > 0; 
+			}
+		}	  
+
+		protected void ExecuteInUIThread(Action action)
+		{
+			// With no dispatcher set, the action runs at once on the calling thread.
+			if (CurrentViewDispatcher != null && !CurrentViewDispatcher.CheckAccess())
+			{
+				CurrentViewDispatcher.BeginInvoke(action, DispatcherPriority.Normal);
+			}
+			else
+			{
+				action();
+			}
+		}
+
+
+		private void EnterIsWaiting()
+		{
+			_isWaitingDeepth++;
+			// Notifies only on 0 to 1 and 1 to 0, so overlapping operations do not make the busy
+			// flag flicker.
+			if (_isWaitingDeepth == 1)
+			{
+				OnPropertyChanged("IsWaiting");
+			}
+		}
+
+		private void ExitIsWaiting()
+		{
+			_isWaitingDeepth--;
+			if (_isWaitingDeepth == 0)
+			{
+				OnPropertyChanged("IsWaiting");
+			}
+		}
+
+		protected void RunLongOperation(Action mainAction, Action<Exception> exceptionAction = null)
+		{
+			EnterIsWaiting();
+			var bw = new BackgroundWorker();
+			bw.DoWork += (s, e) =>
+							{
+								// Locking on this lets only one mainAction run at a time for this
+								// instance; later ones wait on a pool thread.
+								lock (this)
+								{
+									mainAction();
+								}
+							};
+			bw.RunWorkerCompleted += (sender, args) =>
+										{
+											lock (this)
+											{
+												ExitIsWaiting();
+												if (args.Error != null)
+												{
+													if (exceptionAction != null)
+													{
+														try
+														{
+															exceptionAction(args.Error);
+														}
+														// ReSharper disable EmptyGeneralCatchClause
+														catch (Exception)
+														{
+														}
+														// ReSharper restore EmptyGeneralCatchClause
+													}
+												}  
+											}
+										};
+			bw.RunWorkerAsync();
+		}
+	}
+}
