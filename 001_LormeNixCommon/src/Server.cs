@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Diagnostics;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using GarvovexView.Qvx.QvxLibrary;
 

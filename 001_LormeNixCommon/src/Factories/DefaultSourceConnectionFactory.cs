@@ -1,6 +1,6 @@
 namespace LormeNix.Common.Factories
 {
-    using Microsoft.Practices.Unity;
+    using Unity;
     using LormeNix.Common.Metadata;
     using LormeNix.Common.Source;
 

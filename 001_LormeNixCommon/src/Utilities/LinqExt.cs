@@ -17,5 +17,16 @@ namespace LormeNix.Common.Utilities
                 yield return item;
             }
         }
+
+        /// <summary>
+        /// Runs the action on each item at once.
+        /// </summary>
+        public static void ForEach<TSource>(this IEnumerable<TSource> source, Action<TSource> action)
+        {
+            foreach (var item in source)
+            {
+                action(item);
+            }
+        }
     }
 }

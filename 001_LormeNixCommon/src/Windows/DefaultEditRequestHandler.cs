@@ -14,7 +14,7 @@ namespace LormeNix.Common.Windows
     using LormeNix.Common.Windows.Select;
     using GarvovexView.Qvx.QvxLibrary;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     using LormeNix.Common.Properties;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Metadata;

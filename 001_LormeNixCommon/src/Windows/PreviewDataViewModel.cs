@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;

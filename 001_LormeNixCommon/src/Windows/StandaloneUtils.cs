@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Microsoft.Practices.Unity;
+using Unity;
 using log4net;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Metadata;

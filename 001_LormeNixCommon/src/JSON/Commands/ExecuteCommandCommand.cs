@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
-using Microsoft.Practices.Unity;
+using Unity;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Metadata;

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
-using Microsoft.Practices.Unity;
+using Unity;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Services;

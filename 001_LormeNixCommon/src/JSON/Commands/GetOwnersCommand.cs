@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Microsoft.Practices.Unity;
+using Unity;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Services;
 

@@ -3,7 +3,7 @@ using LormeNix.Common.Factories;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Services;
 using LormeNix.Common.Source;
-using Microsoft.Practices.Unity;
+using Unity;
 using GarvovexView.Qvx.QvxLibrary;
 using System;
 using System.Collections.Generic;

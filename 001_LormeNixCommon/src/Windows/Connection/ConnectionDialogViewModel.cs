@@ -15,7 +15,7 @@ using LormeNix.Common.Windows.Factories;
 using LormeNix.Common.Logging;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Properties;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace LormeNix.Common.Windows.Connection
 {

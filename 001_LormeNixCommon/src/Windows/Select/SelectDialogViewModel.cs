@@ -14,7 +14,7 @@ using LormeNix.Common.DataContracts;
 using LormeNix.Common.Windows.Models;
 using Property = LormeNix.Common.DataContracts.Property;
 using LormeNix.Common.Properties;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace LormeNix.Common.Windows.Select
 {

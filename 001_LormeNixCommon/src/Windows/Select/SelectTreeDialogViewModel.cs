@@ -1,5 +1,4 @@
-using Microsoft.Practices.ObjectBuilder2;
-using Microsoft.Practices.Unity;
+using Unity;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Properties;

@@ -1,0 +1,1 @@
+namespace GarvovexView.Qvx.QvxLibrary { public class Placeholder {} }
