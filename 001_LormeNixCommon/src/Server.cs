@@ -6,6 +6,7 @@ using System.Linq;
 using System.Diagnostics;
 
 using Unity;
+using Unity.Lifetime;
 
 using GarvovexView.Qvx.QvxLibrary;
 
@@ -165,8 +166,11 @@ namespace LormeNix.Common
         private int RunHelp()
         {
             // The value -1 attaches to the parent process's console, so the help text reaches the
-            // shell that started this process.
-            AttachConsole(-1);
+            // shell that started this process. Kernel32 exists on Windows only; elsewhere the
+            // console is already the parent's.
+            var hasKernel32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            if (hasKernel32)
+                AttachConsole(-1);
 
             // write the help to the standard output, or system out in a HELP usage format
             Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_Usage, Environment.NewLine);
@@ -177,7 +181,8 @@ namespace LormeNix.Common
             Console.WriteLine(Environment.NewLine);
             Console.WriteLine(LocalizableResourcesUI.CommandLineHelp_PressEnter);
 
-            FreeConsole();
+            if (hasKernel32)
+                FreeConsole();
             return 0;
         }
 
@@ -198,18 +203,16 @@ namespace LormeNix.Common
                 var result = this.RunStandalone(string.Empty, connectString, filepath, selectString);
                 if (string.IsNullOrEmpty(result.ErrorMessage))
                 {
-                    Console.WriteLine(LocalizableResourcesUI.QvxFileCreationComplete, Environment.NewLine, filepath);
+                    Console.WriteLine(LocalizableResourcesUI.QvxFileCreationComplete + Environment.NewLine + filepath);
                 }
                 else
                 {
-                    Console.WriteLine(LocalizableResourcesUI.QvxFileCreationError);
-                    Console.WriteLine(result.ErrorMessage);
+                    Console.WriteLine(LocalizableResourcesUI.QvxFileCreationError, result.ErrorMessage);
                 }
             }
             catch (Exception ex)
             {
-                Console.WriteLine(LocalizableResourcesUI.QvxFileCreationException);
-                Console.WriteLine(ex.GetBaseException().Message);
+                Console.WriteLine(LocalizableResourcesUI.QvxFileCreationException, ex.GetBaseException().Message);
                 return 1;
             }
 

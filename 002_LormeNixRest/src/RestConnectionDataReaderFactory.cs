@@ -8,14 +8,14 @@ using LormeNix.Rest.Logging;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Properties;
 using LormeNix.Rest.Services;
-using LormeNix.SDK.Common.Commands;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Factories;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Source;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.JSON.Commands;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Factories;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Source;
+using LormeNix.Common.Utilities;
 
 namespace LormeNix.Rest
 {
@@ -27,15 +27,14 @@ namespace LormeNix.Rest
             _tableInfoCacheService = tableInfoCacheService;
         }
 
-		public IConnectorSourceDataReader Create(ISourceConnection sourceConnection, SourceQueryDescriptor sourceQueryDescriptor, IEnumerable<Property> selectProperties = null)
+		public IConnectorSourceDataReader Create(ISourceConnection sourceConnection, SourceQueryDescriptor sourceQueryDescriptor)
 		{
 			return new RestDataReader(sourceConnection, sourceQueryDescriptor);
 		}
 
-        public SourceQueryDescriptor GetDefaultQueryDescriptor(ICommandContext commandContext, TableInfo someTableInfo, SourceInfoMetadata sourceInfoMetadata, GetFieldMetadataParameters parameters)
+        public SourceQueryDescriptor GetDefaultQueryDescriptor(TableInfo someTableInfo, SourceInfoMetadata sourceInfoMetadata, GetFieldMetadataParameters parameters)
 		{
-            var sessionId = commandContext.SessionId;
-            var tableInfoCache = _tableInfoCacheService.GetCache(sessionId);
+            var tableInfoCache = _tableInfoCacheService.GetCache();
 		    
 		    HierarchicalTableInfo selectedTable = null;
 		    HierarchicalTableInfo rootTable = null;

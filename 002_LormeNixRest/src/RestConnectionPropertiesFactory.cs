@@ -6,12 +6,11 @@ using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Properties;
 using LormeNix.Rest.Services;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Factories;
-using LormeNix.SDK.Common.JSON;
-using LormeNix.SDK.Common.Security;
-using LormeNix.SDK.Common.Services;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Factories;
+using LormeNix.Common.JSON;
+using LormeNix.Common.Services;
 
 namespace LormeNix.Rest
 {

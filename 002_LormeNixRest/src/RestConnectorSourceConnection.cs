@@ -1,13 +1,13 @@
 using System;
 using LormeNix.Parse;
 using LormeNix.Rest.DataContracts;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Factories;
-using LormeNix.SDK.Common.JSON;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Source;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Factories;
+using LormeNix.Common.JSON;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Source;
+using LormeNix.Common.Utilities;
 using GarvovexView.Qvx.QvxLibrary;
 
 namespace LormeNix.Rest
@@ -81,7 +81,7 @@ namespace LormeNix.Rest
 			return result;
 		}
 
-		public void Connect(EngineCallContext engineCallContext)
+		public void Connect()
 		{
 			Connect(false);
 		}

@@ -2,7 +2,7 @@ using System;
 using LormeNix.Parse;
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Parser;
-using LormeNix.SDK.Common.Metadata;
+using LormeNix.Common.Metadata;
 
 namespace LormeNix.Rest
 {

@@ -51,7 +51,7 @@ namespace LormeNix.Parse
                 hTableMetadata = getMetadataOptions.OnMetadataLoaded(hTableMetadata);
             }
 
-            TableMatadataUtils.ForCsv(hTableMetadata);
+            TableMatadataUtils.ForCsv(hTableMetadata, null);
             return hTableMetadata;
         }
 
@@ -138,8 +138,8 @@ namespace LormeNix.Parse
                     {
                         // The index is zero-based, so a blank third header becomes @Col_2. The
                         // name is made unique against the existing names with the _u pattern.
-                        fieldMd.Name = ("@Col_" + i)
-                            .MakeUniqueName(fieldMetadataList, f => f.Name, "_u{}");
+                        fieldMd.Name = Unique
+                            .MakeUniqueName("@Col_" + i, fieldMetadataList, f => f.Name, "_u{}");
                     }
                 }
             }

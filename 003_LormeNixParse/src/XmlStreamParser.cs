@@ -16,20 +16,28 @@ namespace LormeNix.Parse
         /// <summary>
         /// A property, so every access builds a fresh settings object; GetMetadata changes
         /// ConformanceLevel on its copy without affecting the one GetDataRows uses, which therefore
-        /// always reads in Fragment mode.
+        /// always reads in Fragment mode, or in Auto mode when a DTD is allowed (Fragment mode
+        /// refuses any DTD; Auto accepts a DTD document as well as several root elements).
         /// </summary>
-        private static XmlReaderSettings XmlReaderSettings => new XmlReaderSettings
+        private XmlReaderSettings XmlReaderSettings => new XmlReaderSettings
         {
             IgnoreComments = true,
             IgnoreProcessingInstructions = true,
             IgnoreWhitespace = true,
-            ConformanceLevel = ConformanceLevel.Fragment,
+            ConformanceLevel = _dtdProcessing == DtdProcessing.Prohibit ? ConformanceLevel.Fragment : ConformanceLevel.Auto,
+            DtdProcessing = _dtdProcessing,
         };
 
-        public XmlStreamParser(IKeyCache keyCache, MetadataBuilderOptions metadataBuilderOptions = null)
+        private readonly DtdProcessing _dtdProcessing;
+
+        /// <summary>
+        /// dtdProcessing is a DtdProcessing value: 0 prohibits a DTD, 1 ignores it, 2 parses it.
+        /// </summary>
+        public XmlStreamParser(IKeyCache keyCache, int dtdProcessing = 0, MetadataBuilderOptions metadataBuilderOptions = null)
         {
             _keyCache = keyCache;
             _metadataBuilderOptions = metadataBuilderOptions ?? new MetadataBuilderOptions();
+            _dtdProcessing = (DtdProcessing)dtdProcessing;
         }
 
         public HierarchicalTableMetadata GetMetadata(StreamReader stream, bool supportFragmentedXml, int preloadSymbolsCount, GetMetadataOptions getMetadataOptions)
@@ -38,7 +46,7 @@ namespace LormeNix.Parse
             // symbols, so a sample can end mid-element and the XML reader then fails.
             LimitedStreamReader limitedReader = new LimitedStreamReader(stream, preloadSymbolsCount);
             XmlReaderSettings xmlReaderSettings = XmlReaderSettings;
-            xmlReaderSettings.ConformanceLevel = supportFragmentedXml ? ConformanceLevel.Fragment : ConformanceLevel.Document;
+            xmlReaderSettings.ConformanceLevel = supportFragmentedXml ? xmlReaderSettings.ConformanceLevel : ConformanceLevel.Document;
             XmlReader reader = XmlReader.Create(limitedReader, xmlReaderSettings);
 
             var result = new HierarchicalTableMetadata("");

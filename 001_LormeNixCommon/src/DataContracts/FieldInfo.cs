@@ -46,5 +46,11 @@ namespace LormeNix.Common.DataContracts
 
         [DataMember(Name = "isPrimaryKey")]
         public bool IsPrimaryKey { get; set; }
+
+        [DataMember(Name = "isGenerated")]
+        public bool IsGenerated { get; set; }
+
+        [DataMember(Name = "isKey")]
+        public bool IsKey { get; set; }
     }
 }

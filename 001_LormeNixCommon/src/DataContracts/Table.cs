@@ -164,7 +164,7 @@ namespace LormeNix.Common.DataContracts
         }
 
         [DataMember( Name = "key" )]
-        public string Key { get; protected set; }
+        public string Key { get; set; }
 
         [DataMember( Name = "name" )]
         public string TableName { get; private set; }

@@ -1,6 +1,7 @@
 namespace LormeNix.Common.Factories
 {
     using Unity;
+    using Unity.Resolution;
     using LormeNix.Common.Metadata;
     using LormeNix.Common.Source;
 

@@ -50,12 +50,12 @@ namespace LormeNix.Common.Metadata
             // TypeMappingSet gives an empty list, not a failure.
             connectorMetadata.InitializeDefaultTypeMappings(GetTypeMappingMetadata(defaultConfigurationNode));
 
-            InitializeSelectMetadata(connectorMetadata, metadataNode, defaultConfigurationNode);
-
             // Source configurations from the main document are stored before the external files
             // are read. An external entry with the same id replaces the one stored here, because
             // storing goes by id and the last write wins.
             LoadSourceConfigurations(connectorMetadata, metadataNode);
+
+            InitializeSelectMetadata(connectorMetadata, metadataNode, defaultConfigurationNode);
 
             // External files get no schema validation. Each one is read only for its Metadata
             // root.

@@ -1,4 +1,3 @@
-using LormeNix.Common.Localization;
 using System;
 
 namespace LormeNix.Common.Qvx

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using log4net;
 using LormeNix.Common.Metadata;
-using LormeNix.Common.Odbc.Exceptions;
 using GarvovexView.Qvx.QvxLibrary;
 using System;
 

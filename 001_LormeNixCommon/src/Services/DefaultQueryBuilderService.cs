@@ -246,6 +246,24 @@ namespace LormeNix.Common.Services
             }
             return results;
         }
+
+        /// <summary>
+        /// Wraps a name in the source's delimiters when DelimitAllTableInfo is set, when the name
+        /// is a keyword (in any case), holds one of the special characters or matches the regex
+        /// pattern. Without metadata the name is returned as it is.
+        /// </summary>
+        private string DelimitIfNeeded(string name, SourceInfoMetadata sourceInfoMetadata)
+        {
+            if (sourceInfoMetadata == null || string.IsNullOrEmpty(name))
+                return name;
+
+            var needsDelimiters = this.DelimitAllTableInfo
+                || sourceInfoMetadata.Keywords.Any(keyword => string.Equals(keyword, name, System.StringComparison.OrdinalIgnoreCase))
+                || (!string.IsNullOrEmpty(sourceInfoMetadata.SpecialCharacters) && name.IndexOfAny(sourceInfoMetadata.SpecialCharacters.ToCharArray()) >= 0)
+                || (!string.IsNullOrEmpty(sourceInfoMetadata.RegexPattern) && System.Text.RegularExpressions.Regex.IsMatch(name, sourceInfoMetadata.RegexPattern));
+
+            return needsDelimiters ? sourceInfoMetadata.DelimiterStart + name + sourceInfoMetadata.DelimiterEnd : name;
+        }
         #endregion Private Methods
     }
 }

@@ -13,6 +13,21 @@ namespace LormeNix.Common.Services
         /// <summary>
         /// Enterprise installation.
         /// </summary>
-        Enterprise = 1
+        Enterprise = 1,
+
+        /// <summary>
+        /// Cloud installation.
+        /// </summary>
+        Cloud = 2,
+
+        /// <summary>
+        /// Installation under the GarvovexView host.
+        /// </summary>
+        GarvovexView = 3,
+
+        /// <summary>
+        /// On-premise server installation.
+        /// </summary>
+        OnPremise = 4
     }
 }

@@ -73,7 +73,7 @@ namespace LormeNix.Common.Utilities
         public static IEnumerable<FieldInfo> BuildSelectedFields(QueryBuilderInfo queryBuilderInfo)
         {
             return queryBuilderInfo.Fields.Select(fieldRef => new FieldInfo(fieldRef.DisplayName,
-                $"{queryBuilderInfo.TableName}.{fieldRef.IdentifierName}", null, fieldRef.IdentifierName));
+                queryBuilderInfo.TableKey, null, $"{queryBuilderInfo.TableName}.{fieldRef.IdentifierName}"));
         }
     }
 }

@@ -11,7 +11,7 @@ namespace LormeNix.Common.Windows
 	{
 		public static readonly DependencyProperty DataSourceProperty = DependencyProperty.Register("DataSource", typeof(DataTable), typeof(PreviewGrid));
 
-		public static readonly DependencyProperty IsMaxRowCountVisibilityProperty = DependencyProperty.Register("IsMaxRowCountVisibility", typeof(Visibility), typeof(PreviewGrid));
+		public static readonly DependencyProperty IsMaxRowCountVisibilityProperty = DependencyProperty.Register("MaxRowCountVisibility", typeof(Visibility), typeof(PreviewGrid));
 
 		public DataTable DataSource
 		{

@@ -8,7 +8,6 @@ using LormeNix.Common.Metadata;
 using LormeNix.Common.Services;
 using LormeNix.Common.Windows.Connection;
 using LormeNix.Common.Windows.Select;
-using LormeNix.Common.Windows.SourceConfigurationSelection;
 
 namespace LormeNix.Common.Windows
 {

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LormeNix.SDK.Common.Commands;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Factories;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.JSON.Commands;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Factories;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 using LormeNix.Rest.Services;
 
 namespace LormeNix.Rest.Commands
@@ -17,40 +17,40 @@ namespace LormeNix.Rest.Commands
     /// </summary>
     public class RestGetRawScriptCommand : GetRawScriptCommand
     {
-        public RestGetRawScriptCommand(IQueryBuilderService queryBuilderService, ISourceMetadataService sourceMetadataService, IConnectionPropertiesFactory connectionPropertiesFactory, ICommandFactory commandFactory, TableInfoCacheService tableInfoCacheService, IConnectorMetadataService connectorMetadataService) : base(queryBuilderService, sourceMetadataService, connectionPropertiesFactory, commandFactory, tableInfoCacheService, connectorMetadataService)
+        public RestGetRawScriptCommand(IQueryBuilderService queryBuilderService, ISourceMetadataService sourceMetadataService, IConnectionPropertiesFactory connectionPropertiesFactory, TableInfoCacheService tableInfoCacheService, IConnectorMetadataService connectorMetadataService) : base(queryBuilderService, sourceMetadataService, connectionPropertiesFactory, tableInfoCacheService, connectorMetadataService)
         {
         }
 
-        protected override List<RawSelectInfo> GetRawScriptInfo(GetRawScriptCommandParameters parameters, ConnectionProperties properties,
-            SourceInfoMetadata sourceInfoMetadata, TableInfoCache tableInfoCache, ICommandContext commandContext)
+        protected override List<RawSelectInfo> GetRawScriptInfo(List<QueryBuilderInfo> queryBuilderInfoList, List<Property> selectProperties, ConnectionProperties properties,
+            SourceInfoMetadata sourceInfoMetadata, TableInfoCache tableInfoCache)
         {
             var rawSelects = new List<RawSelectInfo>();
             string databaseNameTemplateKey = null, databaseNameTemplateValue = null;
 
-            foreach (var queryBuilderInfo in parameters.QueryBuilderInfoList)
+            foreach (var queryBuilderInfo in queryBuilderInfoList)
             {
-                // The template key and value are passed by ref, so whatever one entry sets carries
-                // over to the following entries.
-                GetSelectScriptCommand.GetTableCustomParameters(_connectorMetadataService, queryBuilderInfo.TableQualifiers, properties.SetKey, ref databaseNameTemplateKey, ref databaseNameTemplateValue);
+                // The qualifiers the connector requires name the cached table looked up by name.
+                GetSelectScriptCommand.GetTableCustomParameters(_connectorMetadataService, queryBuilderInfo.TableQualifiers, properties.SetKey, out databaseNameTemplateKey, out databaseNameTemplateValue);
 
                 // build select info
                 var tableInfo = !string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ? 
                     tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey) : 
-                    tableInfoCache.GetTableInfo(queryBuilderInfo.TableQualifiers, queryBuilderInfo.TableName);                
+                    tableInfoCache.GetTableInfo(databaseNameTemplateKey, databaseNameTemplateValue, queryBuilderInfo.TableName);                
 
                 // On a cache miss the whole source schema is fetched, rekeyed, cached and
                 // persisted, and then the lookup is repeated.
                 if (tableInfo == null)
                 {
                     // get the schema (tables/fields) for source
-                    if (parameters.SelectProperties != null)
+                    var customParameters = new Dictionary<string, object>();
+                    if (selectProperties != null)
                     {
                         // add custom property values to metadata
-                        GetTablesFromHierarchyCommand.ApplyCustomParametersFromProperties(parameters.CustomParameters, parameters.SelectProperties);
+                        GetTablesFromHierarchyCommand.ApplyCustomParametersFromProperties(customParameters, selectProperties);
                     }
 
                     IEnumerable<TableInfo> sourceTables;
-                    var getTableMetadataParameters = GetTableMetadataParameters.Create(parameters.CustomParameters, null);
+                    var getTableMetadataParameters = GetTableMetadataParameters.Create(customParameters);
 
                     // Entries with nested tables use the hierarchy call. Its out flag is
                     // discarded.
@@ -60,7 +60,7 @@ namespace LormeNix.Rest.Commands
                     }
                     else
                     {
-                        sourceTables = sourceMetadataService.GetTables(properties, getTableMetadataParameters, commandContext.EngineCallContext);
+                        sourceTables = sourceMetadataService.GetTables(properties, getTableMetadataParameters);
                     }
 
                     // Change auto generated key to query builder key
@@ -74,11 +74,11 @@ namespace LormeNix.Rest.Commands
                     tableInfoCache.UpdateCache(sourceTables);
                     // Saves the refreshed cache for this session so that later commands can reuse
                     // it without fetching again.
-                    _tableInfoCacheService.SaveCurrentState(commandContext.SessionId);
+                    _tableInfoCacheService.SaveCurrentState();
 
                     tableInfo = !string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ?
                         tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey) :
-                        tableInfoCache.GetTableInfo(queryBuilderInfo.TableQualifiers, queryBuilderInfo.TableName);
+                        tableInfoCache.GetTableInfo(databaseNameTemplateKey, databaseNameTemplateValue, queryBuilderInfo.TableName);
                     
                     // If the table is still missing after a fresh fetch, the entry cannot be built
                     // and the whole command fails.
@@ -91,12 +91,12 @@ namespace LormeNix.Rest.Commands
                 var selectedFieldsInfo = tableInfo is HierarchicalTableInfo ?
                     SelectionMetadataUtils.BuildSelectedFieldsInfoHierarchy(queryBuilderInfo) :
                     new SelectedFieldsInfo(queryBuilderInfo.TableName,
-                        queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName)));
+                        queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName)), null);
 
                 var transforms = (queryBuilderService as RestQueryBuilderService).BuildRaw(sourceInfoMetadata, tableInfo, selectedFieldsInfo, queryBuilderInfo.TableQualifiers);
 
                 // add metadata to support nested table selections
-                var tableKeyInfoService = sourceMetadataService as ITableKeyInfoService;
+                var tableKeyInfoService = sourceMetadataService as RestMetadataService;
                 TableKeyInfo tableKeyInfo = null;
 
                 if (tableKeyInfoService != null)
@@ -114,7 +114,9 @@ namespace LormeNix.Rest.Commands
                     tableKeyInfo = tableKeyInfoService.GetTableKeyInfo(properties, queryBuilderInfo.TableName, queryBuilderInfo.TableQualifiers, tableInfoTarget);
                 }
 
-                rawSelects.Add(new RawSelectInfo(tableInfo.Key, CreateTableSelectMetadata(queryBuilderInfo, tableKeyInfo, parameters.SelectProperties, transforms, tableInfo.Key)));
+                var tableSelectMetadata = CreateTableSelectMetadata(queryBuilderInfo, tableKeyInfo, transforms);
+                tableSelectMetadata.TableKey = tableInfo.Key;
+                rawSelects.Add(new RawSelectInfo(tableInfo.Key, tableSelectMetadata));
             }
 
             return rawSelects;

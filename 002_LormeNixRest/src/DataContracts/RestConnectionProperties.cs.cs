@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Cryptography.X509Certificates;
-using LormeNix.SDK.Common.DataContracts;
+using LormeNix.Common.DataContracts;
 
 namespace LormeNix.Rest.DataContracts
 {

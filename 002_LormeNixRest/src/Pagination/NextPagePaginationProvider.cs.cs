@@ -2,7 +2,7 @@ using LormeNix.Parse.Data;
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Services;
-using LormeNix.SDK.Common.Exceptions;
+using LormeNix.Common.Exceptions;
 using System.Collections.Generic;
 
 namespace LormeNix.Rest.Pagination

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using LormeNix.Parse;
 using LormeNix.Parse.Data;
-using LormeNix.SDK.Common.DataContracts;
+using LormeNix.Common.DataContracts;
 
 namespace LormeNix.Rest.Parser
 {
@@ -66,7 +66,7 @@ namespace LormeNix.Rest.Parser
         .Select((f, i) => new { index = i, fi = f })
         .ToDictionary(pair => pair.fi.Alias ?? pair.fi.Name, pair => pair.index);
 
-      foreach (var row in _parserImpl.GetDataRows(stream, hTableMetadata.ToHTableMetadata(), outputFieldWithIndex, enableHashing))
+      foreach (var row in _parserImpl.GetDataRows(stream, hTableMetadata.ToHTableMetadata(), outputFieldWithIndex))
       {
         // FinishHashing is called once per row, after parsing and before the caller sees it, so
         // the hash covers every value of the row.

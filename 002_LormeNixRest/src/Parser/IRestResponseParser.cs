@@ -1,6 +1,6 @@
 using LormeNix.Parse;
 using LormeNix.Parse.Data;
-using LormeNix.SDK.Common.DataContracts;
+using LormeNix.Common.DataContracts;
 using System.Collections.Generic;
 
 namespace LormeNix.Rest.Parser

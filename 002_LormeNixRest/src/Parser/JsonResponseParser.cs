@@ -1,7 +1,7 @@
 using System.IO;
 using LormeNix.Parse;
 using LormeNix.Parse.Data;
-using LormeNix.SDK.Common.DataContracts;
+using LormeNix.Common.DataContracts;
 using System.Collections.Generic;
 
 namespace LormeNix.Rest.Parser
@@ -54,7 +54,7 @@ namespace LormeNix.Rest.Parser
 
     public IEnumerable<DataRow> GetHDataTable(StreamReader stream, RestTableMetadata hTableMetadata, FieldInfo[] outputFields, List<PaginationField> paginationProperties, bool enableHashing)
     {
-      foreach (var row in _parserImpl.GetDataRows(stream, hTableMetadata.ToHTableMetadata(), outputFields, paginationProperties, enableHashing))
+      foreach (var row in _parserImpl.GetDataRows(stream, hTableMetadata.ToHTableMetadata(), outputFields, paginationProperties))
       {
         // Rows are hashed one at a time while the caller enumerates, so nothing is buffered here.
         if (enableHashing)

@@ -5,7 +5,7 @@ using LormeNix.Parse;
 using LormeNix.Parse.Data;
 using LormeNix.Rest.Pagination;
 using LormeNix.Rest.Query;
-using LormeNix.SDK.Common.DataContracts;
+using LormeNix.Common.DataContracts;
 using Newtonsoft.Json;
 
 namespace LormeNix.Rest.Parser

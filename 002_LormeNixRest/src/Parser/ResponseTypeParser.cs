@@ -8,8 +8,8 @@ using System.Text.RegularExpressions;
 using LormeNix.Parse;
 using LormeNix.Rest.Utils;
 using LormeNix.Rest.Windows;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
 
 namespace LormeNix.Rest.Parser
 {
@@ -175,8 +175,8 @@ namespace LormeNix.Rest.Parser
       {
           // The parameters are cloned so that the responseType tried here does not change the
           // caller's parameters.
-          var parameters = Parameters.DeepClone();
-          parameters.AddCustomMetaParam("responseType", responseType.ToResponseString());
+          var parameters = ObjectUtils.DeepClone(Parameters);
+          MetaParamHelper.AddCustomMetaParam(parameters, "responseType", responseType.ToResponseString());
 
           var options = SourceOptions.CreateFromTableMetadata(parameters);
           var parser = RestResponseParserFactory.CreateParser(Properties, options, new KeyCache());

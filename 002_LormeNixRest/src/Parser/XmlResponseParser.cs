@@ -1,7 +1,7 @@
 using System.IO;
 using LormeNix.Parse;
 using LormeNix.Parse.Data;
-using LormeNix.SDK.Common.DataContracts;
+using LormeNix.Common.DataContracts;
 using System.Collections.Generic;
 
 namespace LormeNix.Rest.Parser
@@ -44,7 +44,7 @@ namespace LormeNix.Rest.Parser
 
     public IEnumerable<DataRow> GetHDataTable(StreamReader stream, RestTableMetadata hTableMetadata, FieldInfo[] outputFields, List<PaginationField> paginationFields, bool enableHashing)
     {
-      foreach (var row in _parserImpl.GetDataRows(stream, hTableMetadata.ToHTableMetadata(), outputFields, paginationFields, enableHashing))
+      foreach (var row in _parserImpl.GetDataRows(stream, hTableMetadata.ToHTableMetadata(), outputFields, paginationFields))
       {
         // Hashing is finished before the yield, so every row the caller receives is complete.
         if (enableHashing)

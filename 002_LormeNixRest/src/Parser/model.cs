@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using LormeNix.Parse;
 using LormeNix.Parse.Data;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 
 namespace LormeNix.Rest.Parser
 {

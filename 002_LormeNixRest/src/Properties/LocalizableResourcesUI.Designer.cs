@@ -145,7 +145,7 @@ namespace LormeNix.Rest.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unexpected lexem { &quot;{0}&quot; } is found at {1}:{2}.
+        ///   Looks up a localized string similar to Unexpected lexem {{ &quot;{0}{1}&quot; }} is found at {2}:{3}.
         /// </summary>
         public static string Parser_Ensure_Unexpected_lexem {
             get {

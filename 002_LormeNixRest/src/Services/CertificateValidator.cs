@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using LormeNix.SDK.Common.Exceptions;
+using LormeNix.Common.Exceptions;
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Properties;
@@ -108,7 +108,7 @@ namespace LormeNix.Rest.Services
             try
             {
                 // If we don't need to authenticate a client
-                if (connectionProperties.UseCertificate == UseCertificateWay.NoCert)
+                if (connectionProperties.UseCertificate == UseCertificateWay.No)
                     return;
                 AddInstalledOrFromFileCertificate(request, connectionProperties);
             }

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Properties;
 

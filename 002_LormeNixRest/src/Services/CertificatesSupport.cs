@@ -4,8 +4,8 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 
 namespace LormeNix.Rest.Services
 {

@@ -1,7 +1,7 @@
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Metadata;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Metadata;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -154,7 +154,7 @@ namespace LormeNix.Rest.Services
         {
             // Every location must build as an absolute Uri. The first one that throws ends the
             // loop, and its value goes into the message.
-            foreach (EncryptableNameValuePair location in property.NameValuePairs)
+            foreach (NameValuePair location in property.NameValuePairs)
             {
                 try
                 {

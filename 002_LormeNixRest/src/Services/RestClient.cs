@@ -5,17 +5,14 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using LormeNix.Rest.Constants;
 using LormeNix.Rest.DataContracts;
-using LormeNix.Rest.Helpers;
-using LormeNix.Rest.Helpers.DownloadHandlers;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Pagination;
 using LormeNix.Rest.Utils;
 using LormeNix.Rest.Windows;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 
 namespace LormeNix.Rest.Services
 {

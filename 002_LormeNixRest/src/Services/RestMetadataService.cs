@@ -11,15 +11,15 @@ using LormeNix.Rest.Logging;
 using LormeNix.Rest.Pagination;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
 using GarvovexView.Qvx.QvxLibrary;
 using Newtonsoft.Json;
 using LormeNix.Rest.Windows;
-using LormeNix.SDK.Common.Commands;
-using LormeNix.SDK.Common.DataContracts;
-using Property = LormeNix.SDK.Common.DataContracts.Property;
+using LormeNix.Common.JSON.Commands;
+using LormeNix.Common.DataContracts;
+using Property = LormeNix.Common.DataContracts.Property;
 
 namespace LormeNix.Rest.Services
 {
@@ -28,15 +28,15 @@ namespace LormeNix.Rest.Services
     /// a single table hierarchy from one live response, with generated keys and parent/child
     /// relations.
     /// </summary>
-    public class RestMetadataService : ISourceMetadataService, ITableKeyInfoService, IHierarchicalTableInfoFactory
+    public class RestMetadataService : ISourceMetadataService, ITableKeyInfoService
     {
-        public IEnumerable<string> GetContainerNames(IConnectionProperties connectionProperties, EngineCallContext engineCallContext)
+        public IEnumerable<string> GetContainerNames(IConnectionProperties connectionProperties)
         {
             // The connector has no real catalogue, so a single fixed name is always returned.
             return new[] { "table_000" };
         }
 
-        public IEnumerable<string> GetOwnerNames(IConnectionProperties properties, GetOwnerMetadataParameters parameters, EngineCallContext engineCallContext)
+        public IEnumerable<string> GetOwnerNames(IConnectionProperties properties, GetOwnerMetadataParameters parameters)
         {
             return new[] { "owner_000" };
         }
@@ -46,7 +46,7 @@ namespace LormeNix.Rest.Services
             throw new NotSupportedException();
         }
 
-        public IEnumerable<TableInfo> GetTables(IConnectionProperties connectionProperties, GetTableMetadataParameters tableMetadataParameters, EngineCallContext engineCallContext)
+        public IEnumerable<TableInfo> GetTables(IConnectionProperties connectionProperties, GetTableMetadataParameters tableMetadataParameters)
         {
             throw new NotSupportedException();
         }
@@ -99,7 +99,7 @@ namespace LormeNix.Rest.Services
                 var owerride = PaginationProviderFactory.GetProvider(properties, tempRestTableMetadata);
                 var requestOwerrideParameters = owerride?.PaginationOverrideParameters;
 
-                using (var response = RestClient.PrepareRequest(properties, overrideParameters: requestOwerrideParameters).GetResponse())
+                using (var response = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOwerrideParameters).GetResponse())
                 {
                     // This must run before the body is read, so a disallowed redirect fails rather
                     // than parsing the redirect target's reply.
@@ -278,17 +278,17 @@ namespace LormeNix.Rest.Services
             return tableInfo;
         }
 
-        public IEnumerable<FieldInfo> GetFields(IConnectionProperties connectionProperties, GetFieldMetadataParameters fieldMetadataParameters, EngineCallContext engineCallContext)
+        public IEnumerable<FieldInfo> GetFields(IConnectionProperties connectionProperties, GetFieldMetadataParameters fieldMetadataParameters)
         {
             throw new NotSupportedException();
         }
 
-        public ItemsData GetItemsByProperty(ICommandContext context, IConnectionProperties connectionProperties, CustomParametersDictionary parameters, string propertyName, string tableKey = null)
+        public IEnumerable<NameValuePair> GetItemsByProperty(IConnectionProperties connectionProperties, CustomParametersDictionary parameters, string propertyName)
         {
             return null;
         }
 
-        public SourceInfoMetadata GetSourceInfoMetadata(IConnectionProperties connectionProperties, EngineCallContext engineCallContext)
+        public SourceInfoMetadata GetSourceInfoMetadata(IConnectionProperties connectionProperties)
         {
             return new SourceInfoMetadata();
         }
@@ -318,9 +318,14 @@ namespace LormeNix.Rest.Services
             return tableKeyInfo;
         }
 
+        TableKeyInfo ITableKeyInfoService.GetTableKeyInfo(IConnectionProperties connectionProperties, string tableName, string containerName, string ownerName)
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
-        /// Sends the configured first request and sniffs the format. Undefined or unsupported
-        /// replies fall back to CSV, so the result is never Undefined.
+        /// Sends the configured first request and sniffs the format. Unknown or unsupported
+        /// replies fall back to CSV, so the result is never Unknown.
         /// </summary>
         public static ResponseType DetectResponseType(RestConnectionProperties properties)
         {
@@ -328,7 +333,7 @@ namespace LormeNix.Rest.Services
             var owerride = PaginationProviderFactory.GetProvider(properties, tempRestTableMetadata);
             var requestOwerrideParameters = owerride?.PaginationOverrideParameters;
 
-            var request = RestClient.PrepareRequest(properties, overrideParameters: requestOwerrideParameters);
+            var request = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOwerrideParameters);
             var fakeMetadataParameters = MetaParamHelper.CreateFakeMetadataParametrs();
             try
             {
@@ -341,7 +346,7 @@ namespace LormeNix.Rest.Services
                         Parameters = fakeMetadataParameters,
                         Properties = properties
                     }.GetResponseType(true);
-                    if (result == ResponseType.Undefined || result == ResponseType.NotSupported)
+                    if (result == ResponseType.Unknown || result == ResponseType.NotSupported)
                     {
                         result = ResponseType.CSV;
                     }

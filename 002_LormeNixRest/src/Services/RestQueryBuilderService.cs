@@ -6,11 +6,10 @@ using System.Linq;
 using System.Text;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Query;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.IO.Services;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Utils;
 using LormeNix.Rest.Properties;
@@ -108,6 +107,11 @@ namespace LormeNix.Rest.Services
             }
 
             return sb.ToString();
+        }
+
+        string IQueryBuilderService.Build(SourceInfoMetadata sourceInfoMetadata, TableInfo tableInfo, SelectedFieldsInfo selectedFieldsInfo, IEnumerable<string> objectQualifiers, bool forQDL, bool includeTableLabel)
+        {
+            return Build(sourceInfoMetadata, tableInfo, selectedFieldsInfo, objectQualifiers, forQDL, includeTableLabel);
         }
 
         private static string BuildPrecedingLoadForQDL(List<SelectedFieldInfo> selectedFields, HierarchicalTableInfo qdlHTable)
@@ -641,7 +645,7 @@ namespace LormeNix.Rest.Services
         {
             var sb = new StringBuilder();
 
-            sb.Append($"[Key='{tableInfo.Key}', DisplayName='{tableInfo.DisplayName}', TableName='{tableInfo.TableName}', " +
+            sb.Append($"[Key='{tableInfo.Key}', TableName='{tableInfo.TableName}', " +
                 $"TableQualifiers='{string.Join(",", tableInfo.TableQualifiers)}', Alias='{tableInfo.Alias}', PkFieldName='{tableInfo.PkFieldName}', " +
                 $"FkFieldName='{tableInfo.FkFieldName}', CustomPropertiesCount='{tableInfo.CustomProperties?.Count}', NestedTables={{");
 

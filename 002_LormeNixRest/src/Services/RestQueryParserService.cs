@@ -1,22 +1,27 @@
 using System;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Services;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Services;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Properties;
 using LormeNix.Rest.Query;
-using LormeNix.SDK.Common.Source;
+using LormeNix.Common.Source;
 using GarvovexView.Qvx.QvxLibrary;
 using System.Linq;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Utilities;
 
 namespace LormeNix.Rest.Services
 {
     public class RestQueryParserService : IQueryParserService
     {
+        SourceQueryDescriptor IQueryParserService.Parse(ISourceConnection sourceConnection, string query)
+        {
+            return Parse(sourceConnection, query);
+        }
+
         public SourceQueryDescriptor Parse(ISourceConnection sourceConnection, string query,
-            EngineCallContext engineCallContext, GetTableMetadataParameters tableMetadataParameters = null)
+            GetTableMetadataParameters tableMetadataParameters = null)
         {
             var lexer = new Lexer(query);
             var parser = new Query.Parser(lexer.Lexems);

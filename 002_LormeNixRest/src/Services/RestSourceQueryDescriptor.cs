@@ -6,11 +6,11 @@ using LormeNix.Rest.Logging;
 using LormeNix.Rest.Pagination;
 using LormeNix.Rest.Parser;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Source;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Source;
 
 namespace LormeNix.Rest.Services
 {
@@ -37,7 +37,7 @@ namespace LormeNix.Rest.Services
             this.TableQualifiersPath = tablePath;
             // -1 means the input is read with no symbol limit unless a caller sets one.
             this.LimitInputSymbolsCount = -1;
-            this.Fields.AddRange(fields);
+            (this.Fields as List<FieldInfo>).AddRange(fields);
         }
     }
 }

@@ -1,8 +1,8 @@
 using System.Linq;
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Services;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
 using GarvovexView.Qvx.QvxLibrary;
 using System;
 
@@ -14,7 +14,7 @@ namespace LormeNix.Rest.Services
         /// Returns true only when validation passes and RestClient.Test returns null; a non-null
         /// result is the error text shown.
         /// </summary>
-        public bool Test(IConnectionProperties properties, out string message, out string detailMessage, EngineCallContext engineCallContext, string connectionName = null, string connectionId = null)
+        public bool Test(IConnectionProperties properties, out string message, out string detailMessage)
         {
             detailMessage = null;
             var result = string.Empty;

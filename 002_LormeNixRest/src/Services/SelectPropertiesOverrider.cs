@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using LormeNix.Rest.DataContracts;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Metadata;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Metadata;
 
 namespace LormeNix.Rest.Services
 {

@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Utilities;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Services;
+using LormeNix.Common.Utilities;
 
 namespace LormeNix.Rest.Services
 {

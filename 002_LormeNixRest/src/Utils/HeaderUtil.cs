@@ -1,5 +1,5 @@
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.Exceptions;
+using LormeNix.Common.Exceptions;
 using System;
 using System.Globalization;
 

@@ -2,11 +2,11 @@ using System;
 using System.Net;
 using System.Collections.Generic;
 using System.Linq;
-using LormeNix.SDK.Common.Exceptions;
+using LormeNix.Common.Exceptions;
 using log4net;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Properties;
-using LormeNix.SDK.Common.Source;
+using LormeNix.Common.Source;
 
 namespace LormeNix.Rest.Utils
 {
@@ -49,7 +49,7 @@ namespace LormeNix.Rest.Utils
                     }
                     else
                     {
-                        // For list of blocked IPs items written in CIDR notation uses IPNetwork package : https://www.nuget.org/packages/IPNetwork/
+                        // For list of blocked IPs items written in CIDR notation uses IPNetwork2 package : https://www.nuget.org/packages/IPNetwork2/
                         System.Net.IPNetwork iPnetwork;
                         if (System.Net.IPNetwork.TryParse(blockedIP, out iPnetwork))
                         {

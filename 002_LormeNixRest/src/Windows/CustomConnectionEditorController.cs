@@ -3,27 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Hosting;
-using LormeNix.Rest.Connections.Helpers;
 using LormeNix.Rest.DataContracts;
 using LormeNix.Rest.Logging;
 using LormeNix.Rest.Properties;
 using LormeNix.Rest.Services;
-using LormeNix.Rest.Utils.OAuth;
-using LormeNix.Rest.Utils.OAuth.Okta.ApiClients;
-using LormeNix.SDK.Common.DataContracts;
-using LormeNix.SDK.Common.DataContracts.Options;
-using LormeNix.SDK.Common.Exceptions;
-using LormeNix.SDK.Common.Metadata;
-using LormeNix.SDK.Common.Security;
-using LormeNix.SDK.Common.Security.Authentication.OAuth2;
-using LormeNix.SDK.Common.Security.Authentication.OAuth2.Helpers;
-using LormeNix.SDK.Common.Security.Authentication.OAuth2.Models;
-using LormeNix.SDK.Common.Services;
-using LormeNix.SDK.Common.Source;
-using LormeNix.SDK.Common.Utilities;
-using LormeNix.SDK.Common.Windows;
-using LormeNix.SDK.Common.Windows.Models;
-using HttpMethod = LormeNix.Rest.Connections.Helpers.HttpMethod;
+using LormeNix.Common.DataContracts;
+using LormeNix.Common.Exceptions;
+using LormeNix.Common.Metadata;
+using LormeNix.Common.Services;
+using LormeNix.Common.Source;
+using LormeNix.Common.Utilities;
+using LormeNix.Common.Windows;
+using LormeNix.Common.Windows.Models;
 
 namespace LormeNix.Rest.Windows
 {

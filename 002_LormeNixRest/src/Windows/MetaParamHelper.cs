@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using LormeNix.SDK.Common.Services;
+using LormeNix.Common.Services;
 
 namespace LormeNix.Rest.Windows
 {

@@ -20,5 +20,16 @@ namespace LormeNix.Parse.Data
         {
             HashData += s;
         }
+
+        /// <summary>
+        /// Replaces the collected row text with its SHA-256 digest as hex.
+        /// </summary>
+        public void FinishHashing()
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                HashData = System.BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(HashData ?? ""))).Replace("-", "");
+            }
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using LormeNix.Common.Logging;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Utilities;

@@ -40,8 +40,8 @@ namespace LormeNix.Common.JSON.Commands
 
             var userConnectionCredentialString = CommandUtils.CreateCredentialsConnectionString( userCredentialsJson );
 
-            var connectionProperties = connectionPropertiesFactory.CreateFromJson( setKey,
-                                                                                   connectionPropertiesString,
+            var connectionProperties = connectionPropertiesFactory.CreateFromJson( connectionPropertiesString,
+                                                                                   userId,
                                                                                    userConnectionCredentialString );
 
             //NOTE: "userId" is used for the impersonated user
@@ -51,9 +51,9 @@ namespace LormeNix.Common.JSON.Commands
             var userIdValue = specialFieldUserIdProperty != null ? specialFieldUserIdProperty.Value : null;
             // The password credentials are encoded separately from the connect statement and
             // returned in their own field.
-            var credentialsConnectionString = ConnectionStringParser.Encode( connectionProperties.ToPasswordCredentialsString() );
+            var passwordCredentialsString = ConnectionStringParser.Encode( connectionProperties.ToPasswordCredentialsString() );
             
-            return new Response( connectionString, userIdValue, credentialsConnectionString );
+            return new Response( connectionString, userIdValue, passwordCredentialsString );
         }
 
         private string GetExecutableName()

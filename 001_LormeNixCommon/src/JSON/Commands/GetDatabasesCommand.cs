@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Unity;
 using LormeNix.Common.Factories;
-using LormeNix.Common.Logging;
 using LormeNix.Common.Services;
 
 namespace LormeNix.Common.JSON.Commands

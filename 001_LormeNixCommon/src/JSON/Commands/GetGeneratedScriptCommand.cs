@@ -83,7 +83,7 @@ namespace LormeNix.Common.JSON.Commands
                 var selectedFields = SelectionMetadataUtils.BuildSelectedFields(queryBuilderInfo).ToArray();
 
                 string dbName, ownerName;
-                GetTableCustomParameters(queryBuilderInfo.TableQualifiers, connectionProperties.SetKey, out dbName, out ownerName);
+                GetSelectScriptCommand.GetTableCustomParameters(_connectorMetadataService, queryBuilderInfo.TableQualifiers, connectionProperties.SetKey, out dbName, out ownerName);
 
                 // The cache is looked up only by the qualifiers the connector requires. Unneeded
                 // ones are blank, so tables that differ only in those qualifiers share a cache
@@ -103,7 +103,7 @@ namespace LormeNix.Common.JSON.Commands
                     // The identifier name is preferred, and the display name is used only when the
                     // identifier is null.
                     var selectedFields2 = queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName));
-                    selectedFieldsInfo = new SelectedFieldsInfo(queryBuilderInfo.TableName, selectedFields2);
+                    selectedFieldsInfo = new SelectedFieldsInfo(queryBuilderInfo.TableName, selectedFields2, null);
                 }
 
                 generateScriptSelectionInfoList.Add(new GenerateScriptSelectionInfo(tableInfo, selectedFieldsInfo));
@@ -112,26 +112,6 @@ namespace LormeNix.Common.JSON.Commands
             var scriptResult = this.queryBuilderService.BuildWithGeneratedLoad(connectionProperties, sourceInfoMetadata, generateScriptSelectionInfoList, scriptType, queryBuilderInfoList, useDmtEtlMimeType);
             return new Response(scriptResult);
         }
-
-        /// <summary>
-        /// Qualifiers are positional: index 0 is the database and index 1 the owner. Each is used
-        /// only if the prerequisite type requires it, otherwise it is an empty string. For example,
-        /// with ["db","dbo"] and Owner, the result is dbName "" and ownerName "dbo".
-        /// </summary>
-        private void GetTableCustomParameters(IList<string> tableQualifiers, string propertiesSetId, out string dbName, out string ownerName)
-        {
-            SelectPrerequisiteType requireDBandOwner;
-            this._connectorMetadataService.GetRequiredSelectProperties(propertiesSetId, out requireDBandOwner);
-
-            // A null qualifier list is treated as empty, so both names come back empty.
-            if (tableQualifiers == null)
-                tableQualifiers = new List<string>();
-
-            var di = tableQualifiers.Any() && (requireDBandOwner == SelectPrerequisiteType.Database || requireDBandOwner == SelectPrerequisiteType.DatabaseAndOwner) ? tableQualifiers[0] : string.Empty;
-            dbName = di;
-            ownerName = tableQualifiers.Count() > 1 && (requireDBandOwner == SelectPrerequisiteType.Owner || requireDBandOwner == SelectPrerequisiteType.DatabaseAndOwner) ? tableQualifiers[1] : string.Empty;
-        }
-
 
         [DataContract]
         protected class Response : DataContractResponse

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
+using LormeNix.Common.Metadata;
 using LormeNix.Common.Services;
 using LormeNix.Common.Utilities;
 
@@ -14,11 +15,11 @@ namespace LormeNix.Common.JSON.Commands
     /// </summary>
     public class GetRawScriptCommand : IJsonRequestCommand
     {
-        private readonly IQueryBuilderService queryBuilderService;
-        private readonly ISourceMetadataService sourceMetadataService;
+        protected readonly IQueryBuilderService queryBuilderService;
+        protected readonly ISourceMetadataService sourceMetadataService;
         private readonly IConnectionPropertiesFactory connectionPropertiesFactory;
-        private readonly TableInfoCacheService _tableInfoCacheService;
-        private readonly IConnectorMetadataService _connectorMetadataService;
+        protected readonly TableInfoCacheService _tableInfoCacheService;
+        protected readonly IConnectorMetadataService _connectorMetadataService;
 
         public GetRawScriptCommand(IQueryBuilderService queryBuilderService, ISourceMetadataService sourceMetadataService,
             IConnectionPropertiesFactory connectionPropertiesFactory, TableInfoCacheService tableInfoCacheService, IConnectorMetadataService connectorMetadataService)
@@ -36,15 +37,14 @@ namespace LormeNix.Common.JSON.Commands
             // parameter holds custom name/value properties.
             var jsonRequest = userParameters[0];
 
-            var rawSelectInfoMetadataList = new List<RawSelectInfo>();
-
             var customParameters = new Dictionary<string, string>();
+            List<Property> customParameterList = null;
 
             // Try and pass through custom parameters in 'third' field
             if (userParameters.Length > 1 && !string.IsNullOrWhiteSpace(userParameters[1]))
             {
                 var customParametersJson = userParameters[1];
-                var customParameterList = JsonUtils.ParseJson<List<Property>>(customParametersJson);
+                customParameterList = JsonUtils.ParseJson<List<Property>>(customParametersJson);
 
                 // A null parse result is skipped. A duplicate property name makes Dictionary.Add
                 // throw and fails the whole request.
@@ -63,6 +63,18 @@ namespace LormeNix.Common.JSON.Commands
             
             // An empty list returns a successful response with no entries.
             List<QueryBuilderInfo> queryBuilderInfosList = JsonUtils.ParseJson<List<QueryBuilderInfo>>(jsonRequest);
+
+            return new Response(GetRawScriptInfo(queryBuilderInfosList, customParameterList, connectionProps, sourceInfoMetadata, tableInfoCache));
+        }
+
+        /// <summary>
+        /// Builds the raw select of each request entry; customProperties are the request's optional
+        /// properties (null when absent).
+        /// </summary>
+        protected virtual List<RawSelectInfo> GetRawScriptInfo(List<QueryBuilderInfo> queryBuilderInfosList, List<Property> customProperties,
+            ConnectionProperties connectionProps, SourceInfoMetadata sourceInfoMetadata, TableInfoCache tableInfoCache)
+        {
+            var rawSelectInfoMetadataList = new List<RawSelectInfo>();
 
             foreach (var queryBuilderInfo in queryBuilderInfosList)
             {
@@ -117,10 +129,10 @@ namespace LormeNix.Common.JSON.Commands
                 rawSelectInfoMetadataList.Add(new RawSelectInfo(tableInfo.Key, tableSelectMetadata));
             }
 
-            return new Response(rawSelectInfoMetadataList);
+            return rawSelectInfoMetadataList;
         }
 
-        private static TableSelectMetadata CreateTableSelectMetadata(QueryBuilderInfo queryBuilderInfo, TableKeyInfo tableKeyInfo, string selectScript)
+        protected static TableSelectMetadata CreateTableSelectMetadata(QueryBuilderInfo queryBuilderInfo, TableKeyInfo tableKeyInfo, string selectScript)
         {
             return new TableSelectMetadata(queryBuilderInfo.TableKey, queryBuilderInfo.TableName, queryBuilderInfo.TableQualifiers, queryBuilderInfo.Fields, tableKeyInfo, selectScript);
         }
@@ -139,7 +151,7 @@ namespace LormeNix.Common.JSON.Commands
         }
 
         [DataContract]
-        private class RawSelectInfo
+        protected class RawSelectInfo
         {
             public RawSelectInfo(string tableKey, TableSelectMetadata tableMetadata)
             {

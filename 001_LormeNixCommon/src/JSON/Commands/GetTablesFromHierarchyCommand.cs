@@ -99,7 +99,7 @@ namespace LormeNix.Common.JSON.Commands
         /// Flattens properties into the dictionary depth first, adding sub-properties before their
         /// parent. Any duplicate name throws ArgumentException from Dictionary.Add.
         /// </summary>
-        internal static void ApplyCustomParametersFromProperties(IDictionary<string, object> customParameters,
+        public static void ApplyCustomParametersFromProperties(IDictionary<string, object> customParameters,
             IEnumerable<Property> properties)
         {
             properties.ForEach(prop =>

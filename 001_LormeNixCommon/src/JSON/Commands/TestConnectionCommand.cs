@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using LormeNix.Common.Logging;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Services;
 using LormeNix.Common.Utilities;
@@ -35,8 +34,8 @@ namespace LormeNix.Common.JSON.Commands
             var connectionPropertiesString = userParameters.Length > 1 ? userParameters[1] : null;
             var userCredentialsJson = userParameters.Length > 2 ? CommandUtils.CreateCredentialsConnectionString(userParameters[2]) : null;
 
-            var connectionProperties = connectionPropertiesFactory.CreateFromJson( setKey,
-                                                                                   connectionPropertiesString,
+            var connectionProperties = connectionPropertiesFactory.CreateFromJson( connectionPropertiesString,
+                                                                                   userId,
                                                                                    userCredentialsJson );
             string message;
             string detailMessage; 

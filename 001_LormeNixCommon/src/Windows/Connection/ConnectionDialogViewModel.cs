@@ -10,9 +10,7 @@ using LormeNix.Common.Services;
 using LormeNix.Common.Utilities;
 using LormeNix.Common.Windows.Models;
 
-using LormeNix.Common.Windows.Factories;
 
-using LormeNix.Common.Logging;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Properties;
 using Unity;
@@ -301,6 +299,11 @@ namespace LormeNix.Common.Windows.Connection
 
         public bool SupportsLicensing { get; set; }
 
+        /// <summary>
+        /// The dialog window showing this view model; it sets itself here once loaded.
+        /// </summary>
+        public Window CurrentWindow { get; set; }
+
         public IConnectionProperties GetDataConnectionProperties()
         {
             return this.GetProperties(true);
@@ -362,7 +365,7 @@ namespace LormeNix.Common.Windows.Connection
                 }
             }
 
-            return _connectionPropertiesFactory.CreateFromPropertyMap(merge ? this.ToDictionary(this.SourceConfigurationSelectionProperties) : dictionary);
+            return _connectionPropertiesFactory.CreateFromPropertyMap(merge ? this.ToDictionary(this.SourceConfigurationSelectionProperties) : dictionary, null, null);
         }
 
         private Dictionary<String, String> ToDictionary(IEnumerable<PropertyModel> propertyModels)

@@ -1,16 +1,11 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
-using LormeNix.Common.Logging;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Properties;
 using LormeNix.Common.Utilities;
-using LormeNix.Common.Validation;
-using LormeNix.Common.Windows.Data;
-using LormeNix.Common.Windows.Converters;
-using LormeNix.Common.Windows.ViewModels;
 
 namespace LormeNix.Common.Windows.Models
 {

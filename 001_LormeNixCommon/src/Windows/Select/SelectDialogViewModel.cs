@@ -332,7 +332,7 @@ namespace LormeNix.Common.Windows.Select
             if (SelectedDataSourceObject != null)
             {
                 SelectedFieldsInfo selectFieldsInfo = new SelectedFieldsInfo(SelectedDataSourceObject.TableMetadata.Key,
-                    _selectedFields.Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName)));
+                    _selectedFields.Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName, null)), null);
                 rawQuery = queryBuilderService.BuildForPreview(sourceInfoMetadata, SelectedDataSourceObject.TableMetadata, selectFieldsInfo, SelectedDataSourceObject.TableMetadata.TableQualifiers, rows);
             }
             rowQuery = rawQuery;
@@ -747,7 +747,7 @@ namespace LormeNix.Common.Windows.Select
             {
                 var selectFieldsInfo =
                     new SelectedFieldsInfo(SelectedDataSourceObject.TableMetadata.Key,
-                                           this._selectedFields.Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName)));
+                                           this._selectedFields.Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName, null)), null);
 
                 generatedQuery = queryBuilderService.Build(sourceInfoMetadata, SelectedDataSourceObject.TableMetadata, selectFieldsInfo, SelectedDataSourceObject.TableMetadata.TableQualifiers, false, true);
             }

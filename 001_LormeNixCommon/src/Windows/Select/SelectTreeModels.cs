@@ -9,7 +9,6 @@ using Unity;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Utilities;
 using LormeNix.Common.Windows.Models;
-using QvxLibrary;
 
 namespace LormeNix.Common.Windows.Select
 {

@@ -2,20 +2,12 @@ using System.Security;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using LormeNix.Parse;
-using LormeNix.Rest.Common;
 using LormeNix.Rest.Services;
-using RESTClient.HTTP;
-using LormeNix.SDK.Common;
+using LormeNix.Common;
 using LormeNix.Rest.Query;
 using System.Security.Cryptography.X509Certificates;
 using LormeNix.Parse.Data;
-using Autofac;
-using LormeNix.SDK.Common.CommonModel;
-using LormeNix.Definition;
 using LormeNix.Rest.Parser;
-using LormeNix.Rest.CommonModel;
-using LormeNix.Rest.Model;
-using LormeNix.Sdk.Windows.Query;
 using System.Security.Cryptography;
 
 namespace LormeNix.Rest.Windows.RestSelectDialog

@@ -1,1 +1,0 @@
-namespace GarvovexView.Qvx.QvxLibrary { public class Placeholder {} }
