@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using log4net;
 using log4net.Layout;
 
@@ -18,7 +20,16 @@ namespace LormeNix.Common
         public static void Configure(LoggingConfig config)
         {
             var factory = new LoggerFactory(config);
-            factory.CreateLogDirectory();
+            try
+            {
+                factory.CreateLogDirectory();
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // The default folder is not writable for this user (under Mono it lies in /usr/share): log under the temp folder.
+                config.LogPath = Path.Combine(Path.GetTempPath(), config.ConnectorName, "Log");
+                factory.CreateLogDirectory();
+            }
 
             var layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline%exception");
             var appender = factory.CreateFileAppender(config.ProcessId, layout, config.LogLevel);

@@ -45,6 +45,7 @@ namespace LormeNix.Rest
             container.RegisterInstance(RegisteredInstanceNames.ConnectorMetadata,
                 TemplateUtils.CreateConnectorMetadata("LormeNix.Rest.ConnectorMetadata.xml", typeof(Program)));
             container.RegisterSingleton<IConnectorMetadataService, ConnectorMetadataService>();
+            container.RegisterType<ISourceDataTypeMetadataService, ConnectorMetadataService>();
             container.RegisterSingleton<TableInfoCacheService>();
             container.RegisterSingleton<RestMetadataService>();
             container.RegisterFactory<ISourceMetadataService>(c => c.Resolve<RestMetadataService>());

@@ -124,7 +124,7 @@ namespace LormeNix.Common.Factories
             if (!string.IsNullOrEmpty(credentialsConnectionString))
                 properties.ApplyCredentailsFromConnectionString(credentialsConnectionString);
 
-            properties.SetKeyDisplayName = connectorMetadataService.GetConfigurations().FirstOrDefault(c => c.Value == properties.SetKey)?.Name;
+            properties.SetKeyDisplayName = connectorMetadataService.GetSourceConfiguration(properties.SetKey)?.DisplayName;
         }
 
         /// <summary>

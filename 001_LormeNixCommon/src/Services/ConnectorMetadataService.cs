@@ -11,7 +11,7 @@ namespace LormeNix.Common.Services
     /// Serves connector metadata. Property lists are handed out as clones, so callers can set
     /// values without changing the shared prototypes.
     /// </summary>
-    public class ConnectorMetadataService : IConnectorMetadataService
+    public class ConnectorMetadataService : IConnectorMetadataService, ISourceDataTypeMetadataService
     {
         private readonly ConnectorMetadata connectorMetadata;
 
@@ -115,6 +115,21 @@ namespace LormeNix.Common.Services
         public TypeMappingInfo GetTypeMapping(string setId, string nativeTypeName)
         {
             return this.connectorMetadata.GetTypeMapping(setId, nativeTypeName);
+        }
+
+        /// <summary>
+        /// One row per type mapping of the connection's source configuration, for the -metadata CSV file.
+        /// </summary>
+        public IEnumerable<MetadataInfo> GetTypeMetadata(IConnectionProperties connectionProperties)
+        {
+            return GetSourceConfiguration(connectionProperties.SetKey).TypeMapping.Values.Select(mapping =>
+            {
+                var info = new MetadataInfo { Description = mapping.SourceType.Name };
+                info.CustomProperties["SourceType"] = mapping.SourceType.Name;
+                info.CustomProperties["QvxFieldType"] = mapping.QvxTargetType.Type;
+                info.CustomProperties["FieldAttrType"] = mapping.QvxTargetType.AttrType;
+                return info;
+            }).ToList();
         }
 
     }

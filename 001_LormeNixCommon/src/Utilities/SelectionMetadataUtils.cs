@@ -36,8 +36,8 @@ namespace LormeNix.Common.Utilities
         }
 
         /// <summary>
-        /// The root table's fields are keyed by IdentifierName, while nested tables built by
-        /// BuildTables use the table-qualified full name instead.
+        /// The root table's fields are keyed by IdentifierName, as are those of the nested tables
+        /// built by BuildTables.
         /// </summary>
         public static SelectedFieldsInfo BuildSelectedFieldsInfoHierarchy(QueryBuilderInfo queryBuilderInfo)
         {
@@ -58,8 +58,6 @@ namespace LormeNix.Common.Utilities
             {
                 var fields = BuildSelectedFields(queryBuffer);
 
-                // For nested tables the selected field name is qualified, e.g. table "Orders" with
-                // field "Id" gives "Orders.Id".
                 listSelectedFieldsInfo.Add(new SelectedFieldsInfo(queryBuffer.TableKey,
                     fields.Select(f => new SelectedFieldInfo(f.FullName, f.Alias)), BuildTables(queryBuffer.NestedTables)));
             }
@@ -73,7 +71,7 @@ namespace LormeNix.Common.Utilities
         public static IEnumerable<FieldInfo> BuildSelectedFields(QueryBuilderInfo queryBuilderInfo)
         {
             return queryBuilderInfo.Fields.Select(fieldRef => new FieldInfo(fieldRef.DisplayName,
-                queryBuilderInfo.TableKey, null, $"{queryBuilderInfo.TableName}.{fieldRef.IdentifierName}"));
+                queryBuilderInfo.TableKey, null, fieldRef.IdentifierName));
         }
     }
 }

@@ -163,7 +163,7 @@ namespace LormeNix.Rest.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Field alias expected, but } or EOL could be returned.
+        ///   Looks up a localized string similar to Field alias expected, but }} or EOL could be returned.
         /// </summary>
         public static string Parser_Field_Field_alias_expected_ {
             get {
@@ -226,7 +226,7 @@ namespace LormeNix.Rest.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Table forigen key name expected. Or { in case this is last field or FK.
+        ///   Looks up a localized string similar to Table forigen key name expected. Or {{ in case this is last field or FK.
         /// </summary>
         public static string Parser_SelectStmtWithType_Table_foregin_key_name_expected_ {
             get {
@@ -235,7 +235,7 @@ namespace LormeNix.Rest.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Temp table name expected. or { to list fields.
+        ///   Looks up a localized string similar to Temp table name expected. or {{ to list fields.
         /// </summary>
         public static string Parser_SelectStmtWithType_Table_name_expected_ {
             get {

@@ -71,12 +71,14 @@ namespace LormeNix.Common.JSON.Commands
             // Database and owner values that the set's prerequisite does not use are set to null,
             // so stray dialog input does not take part in the cache lookup.
             if ( requiredSelectProperties == Metadata.SelectPrerequisiteType.None 
-                || requiredSelectProperties == Metadata.SelectPrerequisiteType.Owner )
+                || requiredSelectProperties == Metadata.SelectPrerequisiteType.Owner
+                || requiredSelectProperties == Metadata.SelectPrerequisiteType.Custom )
             {
                 parameters[ "database" ] = null;
             }
             if ( requiredSelectProperties == Metadata.SelectPrerequisiteType.None
-                || requiredSelectProperties == Metadata.SelectPrerequisiteType.Database )
+                || requiredSelectProperties == Metadata.SelectPrerequisiteType.Database
+                || requiredSelectProperties == Metadata.SelectPrerequisiteType.Custom )
             {
                 parameters[ "owner" ] = null;
             }
