@@ -16,7 +16,6 @@ namespace LormeNix.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            info.EnvironmentVariables["ALLOW_LOCALHOST_CONNECTION"] = "true";
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();

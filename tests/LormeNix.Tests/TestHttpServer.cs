@@ -21,8 +21,6 @@ namespace LormeNix.Tests
 
         public TestHttpServer()
         {
-            // The connector refuses loopback addresses unless this setting allows them.
-            Environment.SetEnvironmentVariable("ALLOW_LOCALHOST_CONNECTION", "true");
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
