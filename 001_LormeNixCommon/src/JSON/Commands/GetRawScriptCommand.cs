@@ -80,38 +80,11 @@ namespace LormeNix.Common.JSON.Commands
             {
                 var selectedFields = SelectionMetadataUtils.BuildSelectedFields(queryBuilderInfo).ToArray();
 
-                //** See if tableInfo is in cache **
-
                 string tableCustomArg1, tableCustomArg2;
-                // The custom arguments are worked out before the cache lookup because both the
-                // name-based lookup and the key-info call need them.
-                GetSelectScriptCommand.GetTableCustomParameters(_connectorMetadataService, queryBuilderInfo.TableQualifiers,
-                    connectionProps.SetKey, out tableCustomArg1, out tableCustomArg2);
+                SelectedFieldsInfo fields;
+                var tableInfo = GetSelectedTable(_connectorMetadataService, tableInfoCache, queryBuilderInfo, connectionProps.SetKey,
+                    out fields, out tableCustomArg1, out tableCustomArg2);
 
-                // A table key takes priority. Without one, the table is looked up by the two
-                // custom arguments plus the table name.
-                TableInfo tableInfo = string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ?
-                    tableInfoCache.GetTableInfo(tableCustomArg1, tableCustomArg2, queryBuilderInfo.TableName) :
-                    tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey);
-
-                // if table full field data is not in cache then build from basics
-                if (tableInfo == null)
-                {
-                    // A cache miss falls back to a plain TableInfo built only from the request, so
-                    // hierarchical handling below never applies to it.
-                    tableInfo = new TableInfo(queryBuilderInfo.TableName, queryBuilderInfo.TableQualifiers, SelectionMetadataUtils.BuildSelectedFields(queryBuilderInfo).ToArray(), null);
-                }
-
-                // Hierarchical tables need the nested field structure. Flat tables take each
-                // field's IdentifierName, or DisplayName when that is null.
-                var fields = tableInfo is HierarchicalTableInfo ?
-                    SelectionMetadataUtils.BuildSelectedFieldsInfoHierarchy(queryBuilderInfo) :
-                    new SelectedFieldsInfo(queryBuilderInfo.TableName, queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName)), null);
-
-                // Load properties are set on the TableInfo before Build runs. For a cached entry
-                // this changes the shared cached object.
-                tableInfo.LoadProperties = queryBuilderInfo.LoadProperties;
-                
                 var sql = queryBuilderService.Build(sourceInfoMetadata, tableInfo, fields, queryBuilderInfo.TableQualifiers, true, false);           
 
                 // Key info is optional. It is only fetched when the metadata service also
@@ -130,6 +103,47 @@ namespace LormeNix.Common.JSON.Commands
             }
 
             return rawSelectInfoMetadataList;
+        }
+
+        /// <summary>
+        /// Finds the table of a request entry in the cache and the fields selected of it; it also
+        /// gives the table's custom arguments, which the key-info call needs too.
+        /// </summary>
+        internal static TableInfo GetSelectedTable(IConnectorMetadataService connectorMetadataService, TableInfoCache tableInfoCache,
+            QueryBuilderInfo queryBuilderInfo, string setKey, out SelectedFieldsInfo fields, out string tableCustomArg1, out string tableCustomArg2)
+        {
+            //** See if tableInfo is in cache **
+
+            // The custom arguments are worked out before the cache lookup because both the
+            // name-based lookup and the key-info call need them.
+            GetSelectScriptCommand.GetTableCustomParameters(connectorMetadataService, queryBuilderInfo.TableQualifiers,
+                setKey, out tableCustomArg1, out tableCustomArg2);
+
+            // A table key takes priority. Without one, the table is looked up by the two
+            // custom arguments plus the table name.
+            TableInfo tableInfo = string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ?
+                tableInfoCache.GetTableInfo(tableCustomArg1, tableCustomArg2, queryBuilderInfo.TableName) :
+                tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey);
+
+            // if table full field data is not in cache then build from basics
+            if (tableInfo == null)
+            {
+                // A cache miss falls back to a plain TableInfo built only from the request, so
+                // hierarchical handling below never applies to it.
+                tableInfo = new TableInfo(queryBuilderInfo.TableName, queryBuilderInfo.TableQualifiers, SelectionMetadataUtils.BuildSelectedFields(queryBuilderInfo).ToArray(), null);
+            }
+
+            // Hierarchical tables need the nested field structure. Flat tables take each
+            // field's IdentifierName, or DisplayName when that is null.
+            fields = tableInfo is HierarchicalTableInfo ?
+                SelectionMetadataUtils.BuildSelectedFieldsInfoHierarchy(queryBuilderInfo) :
+                new SelectedFieldsInfo(queryBuilderInfo.TableName, queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName)), null);
+
+            // Load properties are set on the TableInfo before Build runs. For a cached entry
+            // this changes the shared cached object.
+            tableInfo.LoadProperties = queryBuilderInfo.LoadProperties;
+
+            return tableInfo;
         }
 
         protected static TableSelectMetadata CreateTableSelectMetadata(QueryBuilderInfo queryBuilderInfo, TableKeyInfo tableKeyInfo, string selectScript)

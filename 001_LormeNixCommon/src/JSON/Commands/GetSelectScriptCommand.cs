@@ -5,7 +5,6 @@ using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Services;
-using LormeNix.Common.Utilities;
 
 namespace LormeNix.Common.JSON.Commands
 {
@@ -42,21 +41,9 @@ namespace LormeNix.Common.JSON.Commands
             foreach (var queryBuilderInfo in JsonUtils.ParseJson<List<QueryBuilderInfo>>(userParameters[0]))
             {
                 string tableCustomArg1, tableCustomArg2;
-                GetTableCustomParameters(_connectorMetadataService, queryBuilderInfo.TableQualifiers, connectionProps.SetKey, out tableCustomArg1, out tableCustomArg2);
-
-                // As in getRawScript: the table key first, then the qualifiers and name; a table
-                // missing from the cache is built from the request alone.
-                var tableInfo = string.IsNullOrWhiteSpace(queryBuilderInfo.TableKey) ?
-                    tableInfoCache.GetTableInfo(tableCustomArg1, tableCustomArg2, queryBuilderInfo.TableName) :
-                    tableInfoCache.GetTableInfo(queryBuilderInfo.TableKey);
-                if (tableInfo == null)
-                    tableInfo = new TableInfo(queryBuilderInfo.TableName, queryBuilderInfo.TableQualifiers, SelectionMetadataUtils.BuildSelectedFields(queryBuilderInfo).ToArray(), null);
-
-                var fields = tableInfo is HierarchicalTableInfo ?
-                    SelectionMetadataUtils.BuildSelectedFieldsInfoHierarchy(queryBuilderInfo) :
-                    new SelectedFieldsInfo(queryBuilderInfo.TableName, queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName)), null);
-
-                tableInfo.LoadProperties = queryBuilderInfo.LoadProperties;
+                SelectedFieldsInfo fields;
+                var tableInfo = GetRawScriptCommand.GetSelectedTable(_connectorMetadataService, tableInfoCache, queryBuilderInfo, connectionProps.SetKey,
+                    out fields, out tableCustomArg1, out tableCustomArg2);
 
                 scripts.Add(queryBuilderService.Build(sourceInfoMetadata, tableInfo, fields, queryBuilderInfo.TableQualifiers));
             }
