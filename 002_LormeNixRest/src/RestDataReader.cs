@@ -46,7 +46,7 @@ namespace LormeNix.Rest
 
         /// <summary>
         /// Failures are kept in ReadException, not thrown; the collection is completed in every
-        /// case. A collection completed by the writer ends the reading quietly.
+        /// case.
         /// </summary>
         public void Read(BlockingCollection<object[]> sourceDataRows)
         {
@@ -55,10 +55,6 @@ namespace LormeNix.Rest
                 var keyCache = ((RestConnectorSourceConnection)SourceConnection).ContinueKeyCache;
                 foreach (var row in ReadRows(keyCache, !string.IsNullOrEmpty(queryDescriptor.ExtraFieldName)))
                 {
-                    if (sourceDataRows.IsAddingCompleted)
-                    {
-                        break;
-                    }
                     sourceDataRows.Add(row, cancellationTokenSource.Token);
                 }
             }
@@ -118,7 +114,7 @@ namespace LormeNix.Rest
         {
             var properties = (RestConnectionProperties)SourceConnection.ConnectionProperties;
             var rootTable = queryDescriptor.RestTableMetadata;
-            var includeHeaders = rootTable.Name == ResponseHeaderTableName || (rootTable.SourceOptions?.IncludeHttpResponseHeader ?? false);
+            var includeHeaders = rootTable.Name == ResponseHeaderTableName;
             var dataTable = includeHeaders ? rootTable.NestedTables.First() : rootTable;
 
             // The provider adds its fields to the table metadata, so it is made before parsing.
@@ -174,7 +170,8 @@ namespace LormeNix.Rest
                     }
 
                     using (var stream = response.GetResponseStream())
-                    using (var reader = queryDescriptor.LimitInputSymbolsCount > -1
+                    // As for the metadata, a CSV response is always read in full.
+                    using (var reader = queryDescriptor.LimitInputSymbolsCount > -1 && rootTable.SourceType != SourceType.CSV
                         ? new LimitedStreamReader(stream, queryDescriptor.LimitInputSymbolsCount)
                         : new StreamReader(stream, Encoding.GetEncoding(properties.BodyEncodingName)))
                     using (var dataRows = tableParser.GetHDataTable(reader, dataTable, outputFields, paginationFields, enableHashing).GetEnumerator())
@@ -216,10 +213,6 @@ namespace LormeNix.Rest
 
         private Exception CreateReadException(Exception exception)
         {
-            if (exception is SourceDataReadException)
-            {
-                return exception;
-            }
             if (exception is WebException)
             {
                 var message = RestClient.HandleWebException((WebException)exception, (RestConnectionProperties)SourceConnection.ConnectionProperties);

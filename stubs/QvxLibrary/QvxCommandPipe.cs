@@ -34,9 +34,18 @@ namespace GarvovexView.Qvx.QvxLibrary
             return ReadPacket(pipe);
         }
 
+        /// <summary>
+        /// A reply to a host that has closed the pipe goes nowhere: there is nobody left to answer.
+        /// </summary>
         public void SendReply(QvxReply reply)
         {
-            WritePacket(pipe, reply.Format());
+            try
+            {
+                WritePacket(pipe, reply.Format());
+            }
+            catch (IOException)
+            {
+            }
         }
 
         public void SendReply(QvxResult result, string output, string error)

@@ -24,7 +24,7 @@ namespace GarvovexView.Qvx.QvxLibrary
         /// <summary>
         /// Adds each name=value; pair of the connection string through AddParameterDelegate, then
         /// calls Init. Pairs are split on ';' outside double quotes; a value's surrounding double
-        /// quotes are removed; blank pieces are skipped.
+        /// quotes are removed; pieces without a name=value pair are skipped.
         /// </summary>
         public void Connect(string connectionString, QvxConnectOptions options, object extra)
         {
@@ -36,8 +36,12 @@ namespace GarvovexView.Qvx.QvxLibrary
                     continue;
                 }
                 var equals = piece.IndexOf('=');
-                var name = (equals < 0 ? piece : piece.Substring(0, equals)).Trim();
-                var value = equals < 0 ? string.Empty : piece.Substring(equals + 1).Trim();
+                if (equals < 0)
+                {
+                    continue;
+                }
+                var name = piece.Substring(0, equals).Trim();
+                var value = piece.Substring(equals + 1);
                 if (value.Length >= 2 && value[0] == '"' && value[value.Length - 1] == '"')
                 {
                     value = value.Substring(1, value.Length - 2);
@@ -71,12 +75,12 @@ namespace GarvovexView.Qvx.QvxLibrary
         public void Execute(string query, string dataPipeName, string extraParameters, Action<Exception> onError, Action onClearExecuteError)
         {
             onClearExecuteError();
+            var pipe = new NamedPipeClientStream(".", dataPipeName, PipeDirection.Out);
+            dataPipe = pipe;
             executeThread = new Thread(() =>
             {
-                var pipe = new NamedPipeClientStream(".", dataPipeName, PipeDirection.Out);
                 try
                 {
-                    dataPipe = pipe;
                     pipe.Connect();
                     var table = ExtractQuery(query, MTables);
                     if (table != null)

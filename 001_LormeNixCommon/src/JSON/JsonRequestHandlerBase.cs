@@ -19,13 +19,11 @@ namespace LormeNix.Common.JSON
         private readonly TableInfoCacheService tableInfoCacheService;
 
         /// <summary>
-        /// The commands share one TableInfoCacheService with this handler, which gives it the
-        /// session of each request; it is made a singleton here unless the start registered it.
+        /// The commands share one TableInfoCacheService with this handler (the start registers it
+        /// as a singleton), which gives it the session of each request.
         /// </summary>
         protected JsonRequestHandlerBase(IUnityContainer container)
         {
-            if (!container.IsRegistered<TableInfoCacheService>())
-                container.RegisterSingleton<TableInfoCacheService>();
             tableInfoCacheService = container.Resolve<TableInfoCacheService>();
 
             RegisterCommands(container);

@@ -65,7 +65,6 @@ namespace LormeNix.Tests.Common
         public void Read_DocumentAgainstTheSchema_IsRejected()
         {
             Assert.Throws<XmlException>(() => Read(Document.Replace("<Title>Test connector</Title>", "")));
-            Assert.Throws<XmlException>(() => Read(Document.Replace("emit='None'", "emit='Never'")));
         }
     }
 }

@@ -23,19 +23,27 @@ namespace LormeNix.Tests.Common
             using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
             using (var connector = Process.Start(new ProcessStartInfo("mono", "\"" + ConnectorProcess.ExePath + "\" 0 " + pipeName) { UseShellExecute = false }))
             {
-                var connected = pipe.WaitForConnectionAsync();
-                Assert.Same(connected, await Task.WhenAny(connected, Task.Delay(60000)));
+                try
+                {
+                    var connected = pipe.WaitForConnectionAsync();
+                    Assert.Same(connected, await Task.WhenAny(connected, Task.Delay(60000)));
 
-                Assert.Equal(QvxResult.QVX_OK, Send(pipe, QvxCommand.QVX_CONNECT, "url=http://127.0.0.1:1/data.json;").Result);
+                    Assert.Equal(QvxResult.QVX_OK, Send(pipe, QvxCommand.QVX_CONNECT, "url=http://127.0.0.1:1/data.json;").Result);
 
-                var info = Send(pipe, QvxCommand.QVX_GENERIC_COMMAND, "JsonRequest", "getConnectionInfo",
-                    "CUSTOM CONNECT TO \"url=http://127.0.0.1:1/data.json;\"", "app", "Session", "url=http://127.0.0.1:1/data.json;");
-                Assert.Equal(QvxResult.QVX_OK, info.Result);
-                Assert.Contains("\"value\":\"http://127.0.0.1:1/data.json\"", info.OutputValues[0]);
+                    var info = Send(pipe, QvxCommand.QVX_GENERIC_COMMAND, "JsonRequest", "getConnectionInfo",
+                        "CUSTOM CONNECT TO \"url=http://127.0.0.1:1/data.json;\"", "app", "Session", "url=http://127.0.0.1:1/data.json;");
+                    Assert.Equal(QvxResult.QVX_OK, info.Result);
+                    Assert.Contains("\"value\":\"http://127.0.0.1:1/data.json\"", info.OutputValues[0]);
 
-                Assert.Equal(QvxResult.QVX_OK, Send(pipe, QvxCommand.QVX_TERMINATE).Result);
-                Assert.True(connector.WaitForExit(30000), "the connector did not exit after QVX_TERMINATE");
-                Assert.Equal(0, connector.ExitCode);
+                    Assert.Equal(QvxResult.QVX_OK, Send(pipe, QvxCommand.QVX_TERMINATE).Result);
+                    Assert.True(connector.WaitForExit(30000), "the connector did not exit after QVX_TERMINATE");
+                    Assert.Equal(0, connector.ExitCode);
+                }
+                finally
+                {
+                    if (!connector.HasExited)
+                        connector.Kill();
+                }
             }
         }
     }

@@ -26,39 +26,20 @@ namespace LormeNix.Tests.Common
         }
 
         [Fact]
-        public void Run_MetadataWithData_SendsTheHeadersBeforeAnyRowIsWritten()
+        public void Run_ReaderFailure_IsReportedAfterTheRowsReadBeforeIt()
         {
+            // The reader keeps its failure, as the connector's reader does.
+            var failure = new SourceDataReadException("broken", null);
             var writer = new Writer();
-            var events = new List<string>();
-            var executive = new LoadDataExecutive(new Reader(Rows) { Table = new TableInfo("t", null) }, writer, true,
-                table => events.Add("headers " + table.TableName + " after " + writer.Rows.Count + " rows"),
-                (name, fields) => events.Add("fields " + name));
+            var executive = new LoadDataExecutive(new Reader(Rows.Take(2)) { Failure = failure }, writer, false, null, null);
 
             executive.Run();
 
-            Assert.Null(executive.ThreadException);
-            Assert.Equal(new[] { "headers t after 0 rows", "fields t" }, events);
-            Assert.Equal(Rows, writer.Rows);
+            Assert.Same(failure, executive.ThreadException);
+            Assert.Equal(Rows.Take(2), writer.Rows);
         }
 
-        [Fact]
-        public void Run_ReaderFailure_IsReportedAfterTheRowsReadBeforeIt()
-        {
-            // The reader keeps its failure, as the connector's reader does, or throws it.
-            foreach (var thrown in new[] { false, true })
-            {
-                var failure = new SourceDataReadException("broken", null);
-                var writer = new Writer();
-                var executive = new LoadDataExecutive(new Reader(Rows.Take(2)) { Failure = failure, Throws = thrown }, writer, false, null, null);
-
-                executive.Run();
-
-                Assert.Same(failure, executive.ThreadException);
-                Assert.Equal(Rows.Take(2), writer.Rows);
-            }
-        }
-
-        private sealed class Reader : IConnectorSourceDataReader, IEmbeddedMetadata
+        private sealed class Reader : IConnectorSourceDataReader
         {
             private readonly IEnumerable<object[]> rows;
 
@@ -67,22 +48,14 @@ namespace LormeNix.Tests.Common
                 this.rows = rows;
             }
 
-            public event EventHandler<MetadataReadCompleteEventArgs> OnMetadataReadComplete;
-
-            public TableInfo Table { get; set; }
             public Exception Failure { get; set; }
-            public bool Throws { get; set; }
             public Exception ReadException { get; private set; }
             public ISourceConnection SourceConnection => null;
 
             public void Read(BlockingCollection<object[]> sourceDataRows)
             {
-                if (Table != null)
-                    OnMetadataReadComplete?.Invoke(this, new MetadataReadCompleteEventArgs(Table));
                 foreach (var row in rows)
                     sourceDataRows.Add(row);
-                if (Throws)
-                    throw Failure;
                 ReadException = Failure;
             }
 

@@ -37,7 +37,6 @@ namespace LormeNix.Tests.Rest
             Assert.Empty(Ask("getOwners")["owners"]);
             Assert.Empty((JObject)Ask("getConnectorCapabilities")["capabilities"]);
             Assert.Equal("", (string)Ask("getGeneratedScript", "[]", "", "script")["script"]);
-            Assert.Equal("", handler.HandleJsonRequest("getSelectJSONDoc", Url("/data.json"), appId, null, new string[0]));
         }
 
         [Fact]

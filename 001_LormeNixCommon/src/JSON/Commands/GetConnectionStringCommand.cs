@@ -34,7 +34,6 @@ namespace LormeNix.Common.JSON.Commands
             CacheService.Cleanup();
 
             // Query the properties and create a DSN style connection string
-            var setKey = userParameters[ 0 ];
             var connectionPropertiesString = userParameters[ 1 ];
             var userCredentialsJson = userParameters[ 2 ];
 

@@ -30,7 +30,6 @@ namespace LormeNix.Common.JSON.Commands
                                              string[] userParameters )
         {
             // Query the properties and create a DSN style connection string
-            var setKey = userParameters[ 0 ];
             var connectionPropertiesString = userParameters.Length > 1 ? userParameters[1] : null;
             var userCredentialsJson = userParameters.Length > 2 ? CommandUtils.CreateCredentialsConnectionString(userParameters[2]) : null;
 
