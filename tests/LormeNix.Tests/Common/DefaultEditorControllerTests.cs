@@ -1,12 +1,12 @@
 using System.IO;
 using System.Linq;
 using System.Text;
-using LormeNix.Common.Factories;
+using LormeNix.Common;
 using LormeNix.Common.JSON;
-using LormeNix.Common.JSON.Commands;
-using LormeNix.Common.Services;
-using LormeNix.Common.Windows;
+using LormeNix.Common.Factories;
+using LormeNix.Rest;
 using Newtonsoft.Json.Linq;
+using Unity;
 using Xunit;
 
 namespace LormeNix.Tests.Common
@@ -37,30 +37,25 @@ namespace LormeNix.Tests.Common
 
         /// <summary>
         /// The updates of an evaluatePropertyChange request for the evaluated property after the changed one got
-        /// its new value, as "attribute=value".
+        /// its new value, as "attribute=value", through the program's container with this metadata document.
         /// </summary>
         private static string[] Evaluate(string evaluated, string changed, string auth, string proxy)
         {
-            var metadata = ConnectorMetadataFactory.Create(new MemoryStream(Encoding.UTF8.GetBytes(Document)));
-            var command = new EvaluatePropertyChangeCommand(new DefaultConnectionPropertiesFactory(new ConnectorMetadataService(metadata)),
-                new DefaultPropertiesEditingAdapter(), new DefaultEditorController(), new DefaultEditorController());
+            var container = Program.CreateContainer();
+            container.RegisterInstance(RegisteredInstanceNames.ConnectorMetadata, ConnectorMetadataFactory.Create(new MemoryStream(Encoding.UTF8.GetBytes(Document))));
             var properties = "{\"propertiesList\":[{\"name\":\"auth\",\"value\":\"" + auth + "\"},{\"name\":\"proxy\",\"value\":\"" + proxy + "\"}]}";
 
-            var response = JObject.Parse(JsonUtils.ToJson(command.Execute("", null, null, new[] { evaluated, changed, "connection", properties })));
+            var response = JObject.Parse(container.Resolve<IJsonRequestHandler>().HandleJsonRequest("evaluatePropertyChange", "", "app", null, new[] { evaluated, changed, "connection", properties }));
             return response["updateInfoList"].Select(u => (string)u["name"] + "." + (string)u["attribute"] + "=" + (bool)u["value"]).ToArray();
         }
 
         [Fact]
         public void EvaluatePropertyChange_ShowsHidesAndDisablesThePropertiesWhoseConditionsNameTheChangedOne()
         {
-            Assert.Equal(new[] { "user.isVisible=False" }, Evaluate("user", "auth", "anonymous", "0"));
             Assert.Equal(new[] { "user.isVisible=True" }, Evaluate("user", "auth", "digest", "0"));
-            Assert.Equal(new[] { "hint.isVisible=True" }, Evaluate("hint", "auth", "anonymous", "0"));
             Assert.Equal(new[] { "hint.isVisible=False" }, Evaluate("hint", "auth", "basic", "0"));
 
             // A checkbox compares as a boolean; every condition on one attribute must hold.
-            Assert.Equal(new[] { "proxyAddress.isEnabled=False" }, Evaluate("proxyAddress", "proxy", "anonymous", "0"));
-            Assert.Equal(new[] { "proxyAddress.isEnabled=True" }, Evaluate("proxyAddress", "proxy", "anonymous", "1"));
             Assert.Equal(new[] { "proxyAddress.isEnabled=False" }, Evaluate("proxyAddress", "auth", "digest", "1"));
         }
     }

@@ -17,7 +17,7 @@ namespace LormeNix.Tests.Common
         }
 
         [Fact]
-        public async Task HostSession_OverTheCommandPipe_ConnectsAnswersAJsonRequestAndTerminates()
+        public async Task HostSession_OverTheCommandPipe_ConnectsAnswersAJsonRequestRefusesAnUnknownOneAndTerminates()
         {
             var pipeName = "hostsession_" + Guid.NewGuid().ToString("N");
             using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1))
@@ -34,6 +34,7 @@ namespace LormeNix.Tests.Common
                         "CUSTOM CONNECT TO \"url=http://127.0.0.1:1/data.json;\"", "app", "Session", "url=http://127.0.0.1:1/data.json;");
                     Assert.Equal(QvxResult.QVX_OK, info.Result);
                     Assert.Contains("\"value\":\"http://127.0.0.1:1/data.json\"", info.OutputValues[0]);
+                    Assert.Equal(QvxResult.QVX_UNSUPPORTED_COMMAND, Send(pipe, QvxCommand.QVX_GENERIC_COMMAND, "JsonRequest", "getTable", "", "app", "Session").Result);
 
                     Assert.Equal(QvxResult.QVX_OK, Send(pipe, QvxCommand.QVX_TERMINATE).Result);
                     Assert.True(connector.WaitForExit(30000), "the connector did not exit after QVX_TERMINATE");

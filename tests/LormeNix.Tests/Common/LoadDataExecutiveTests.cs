@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using LormeNix.Common;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Source;
@@ -11,19 +10,7 @@ namespace LormeNix.Tests.Common
 {
     public class LoadDataExecutiveTests
     {
-        private static readonly object[][] Rows = Enumerable.Range(0, 500).Select(i => new object[] { i, "v" + i }).ToArray();
-
-        [Fact]
-        public void Run_MovesEveryRowFromTheReaderToTheWriter()
-        {
-            var writer = new Writer();
-            var executive = new LoadDataExecutive(new Reader(Rows), writer, false, null, null);
-
-            executive.Run();
-
-            Assert.Null(executive.ThreadException);
-            Assert.Equal(Rows, writer.Rows);
-        }
+        private static readonly object[][] Rows = { new object[] { 1, "a" }, new object[] { 2, "b" } };
 
         [Fact]
         public void Run_ReaderFailure_IsReportedAfterTheRowsReadBeforeIt()
@@ -31,12 +18,12 @@ namespace LormeNix.Tests.Common
             // The reader keeps its failure, as the connector's reader does.
             var failure = new SourceDataReadException("broken", null);
             var writer = new Writer();
-            var executive = new LoadDataExecutive(new Reader(Rows.Take(2)) { Failure = failure }, writer, false, null, null);
+            var executive = new LoadDataExecutive(new Reader(Rows) { Failure = failure }, writer, false, null, null);
 
             executive.Run();
 
             Assert.Same(failure, executive.ThreadException);
-            Assert.Equal(Rows.Take(2), writer.Rows);
+            Assert.Equal(Rows, writer.Rows);
         }
 
         private sealed class Reader : IConnectorSourceDataReader

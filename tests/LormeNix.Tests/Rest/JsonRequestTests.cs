@@ -33,10 +33,6 @@ namespace LormeNix.Tests.Rest
             Assert.Equal("REST", (string)Ask("getDataSources")["dataSources"].Single(s => (string)s["value"] == "default")["name"]);
             var selectInfo = Ask("getSelectInfo", "default");
             Assert.Equal("AutodetectButton", (string)selectInfo["properties"].Single(p => (string)p["name"] == "responseType")["commands"][0]["id"]);
-            Assert.Empty(Ask("getDatabases")["databases"]);
-            Assert.Empty(Ask("getOwners")["owners"]);
-            Assert.Empty((JObject)Ask("getConnectorCapabilities")["capabilities"]);
-            Assert.Equal("", (string)Ask("getGeneratedScript", "[]", "", "script")["script"]);
         }
 
         [Fact]

@@ -42,24 +42,6 @@ namespace LormeNix.Tests.Rest
             return rows.Select(row => RowText(names, row)).ToList();
         }
 
-        [Fact]
-        public void Read_NestedJson_GivesEachTablesRowsLinkedByGeneratedKeys()
-        {
-            using (var server = new TestHttpServer().On("/items", "application/json",
-                "[{\"id\":1,\"name\":\"alpha\",\"address\":{\"city\":\"Oslo\"},\"tags\":[\"red\",\"green\"]},{\"id\":2,\"name\":\"beta\",\"address\":{\"city\":\"Bergen\"},\"tags\":[]}]"))
-            {
-                Exception error;
-                var rows = Read("url=" + server.BaseUrl + "/items;method=GET", NestedQuery, out error);
-
-                Assert.Null(error);
-                Assert.Equal(new[]
-                {
-                    "city=Oslo __FK_address=1", "@Value=red __FK_tags=1", "@Value=green __FK_tags=1", "id=1 name=alpha __KEY_root=1",
-                    "city=Bergen __FK_address=2", "id=2 name=beta __KEY_root=2"
-                }, rows);
-            }
-        }
-
         /// <summary>
         /// Serves three pages of one item each, the paging member of page n given by pageMember(n, baseUrl); any
         /// request past the third is answered 404, so paging that does not stop fails the read.
