@@ -290,6 +290,8 @@ namespace LormeNix.Common.Windows.Select
             var requiredPropertyModels = requiredProperties.Select(InitializeViewModel);
             SelectPrerequisiteType = selectPrerequisiteType;
             RequiredSelectProperties = new List<PropertyModel>(requiredPropertyModels);
+            // The dialog binds these before Initialize runs.
+            OnPropertyChanged(nameof(RequiredSelectProperties));
 
             // Set up subscription for all models
             RequiredSelectProperties.ForEach(pm => pm.RegisterPropertyChange(PropertyModelPropertyChanged));
