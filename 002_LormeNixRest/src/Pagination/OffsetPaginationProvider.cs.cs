@@ -147,9 +147,10 @@ namespace LormeNix.Rest.Pagination
                     TotalField.Value = null;
                 }
 
-                if (iterate)
+                // A limit that did not parse is 0 and would not move the offset, so no next page
+                // is asked for.
+                if (iterate && limit > 0)
                 {
-                    // If the limit did not parse it is 0, so the offset does not move.
                     StartValue = (offset + limit).ToString();
                     UpdatePaginationParameters();
                     return true;

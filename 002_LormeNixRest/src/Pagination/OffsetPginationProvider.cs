@@ -158,10 +158,11 @@ namespace LormeNix.Rest.Pagination
                     TotalField.Value = null;
                 }
 
-                if (canIterate)
+                // A count that does not parse is 0 and would not move the offset, so no next page
+                // is asked for.
+                if (canIterate && pageCount > 0)
                 {
-                    // With start 0 and count 50 the next request asks for start 50; a non-numeric
-                    // start or count parses as 0, so the offset does not advance.
+                    // With start 0 and count 50 the next request asks for start 50.
                     StartValue = (startValue + pageCount).ToString();
                     UpdatePaginationParameters();
                     return true;

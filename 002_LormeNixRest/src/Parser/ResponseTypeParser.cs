@@ -58,8 +58,8 @@ namespace LormeNix.Rest.Parser
       FormatPatterns = new Dictionary<ResponseType, string>();
       // The prefix lets vendor types such as "application/vnd.x+json" match; the CSV pattern has
       // no prefix, so it matches only "application/csv".
-      FormatPatterns.Add(ResponseType.XML, @"(.*[^a-zA-Z0-9])*(?<type>(xml)|(soap)|(svg))");
-      FormatPatterns.Add(ResponseType.JSON, @"(.*[^a-zA-Z0-9])*(?<type>(json))");
+      FormatPatterns.Add(ResponseType.XML, @"(.*[^a-zA-Z0-9])?(?<type>(xml)|(soap)|(svg))");
+      FormatPatterns.Add(ResponseType.JSON, @"(.*[^a-zA-Z0-9])?(?<type>(json))");
       FormatPatterns.Add(ResponseType.CSV, @"(?<type>(csv))");
     }
 

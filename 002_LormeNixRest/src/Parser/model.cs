@@ -40,7 +40,7 @@ namespace LormeNix.Rest.Parser
 
 
     public FieldMetadata(string name)
-      : this(name, name)
+      : this(name, null)
     {
 
     }
@@ -410,6 +410,9 @@ namespace LormeNix.Rest.Parser
     {
       var dict = new CustomParametersDictionary();
 
+      dict["responseType"] = ResponseType;
+      dict["csvHasHeader"] = CsvHasHeader;
+      dict["includeHttpResponseHeader"] = IncludeHttpResponseHeader;
       dict["csvDelimiter"] = initialCsvDelimiter;
       dict["csvCustomDelimiter"] = initialCsvCustomDelimiter;
 

@@ -165,6 +165,10 @@ namespace LormeNix.Rest.Query
                     this.Line++;
                     this.Column = 1;
                 }
+                else
+                {
+                    this.Column++;
+                }
                 this.Offset++;
             }
             return InBounds();
@@ -185,8 +189,14 @@ namespace LormeNix.Rest.Query
         /// <param name="len"></param>
         public void Skip(int len = 1)
         {
+            var skipped = this.Source.Substring(this.Offset, len);
             this.Offset += len;
-            this.Column += len;            
+            this.Column += len;
+            if (skipped.Contains('\n'))
+            {
+                this.Line += skipped.Count(c => c == '\n');
+                this.Column = len - skipped.LastIndexOf('\n');
+            }
         }
     }
 
@@ -268,13 +278,13 @@ namespace LormeNix.Rest.Query
 
                     _source.Skip(l);
 
-                    // Line and Col are taken after Skip, so they point just past the token rather
-                    // than at its start.
+                    // Line and Col are taken after Skip; a static token holds no line break, so
+                    // its start is its length back.
                     return new Lexem()
                     {
                         Kind = definition.Kind,
                         Line = _source.Line,
-                        Col = _source.Column,
+                        Col = _source.Column - l,
                         Length = l
                         //no lexem text for this kind
                     };
@@ -295,8 +305,6 @@ namespace LormeNix.Rest.Query
                 var m = definition.Representation.Match(_source.Source, _source.Offset);
                 if (m.Success)
                 {
-                    _source.Skip(m.Length);
-
                     var l = new Lexem()
                     {
                         Kind = definition.Kind,
@@ -305,6 +313,7 @@ namespace LormeNix.Rest.Query
                         Length = m.Length,
                         Value = m.Value
                     };
+                    _source.Skip(m.Length);
 
                     // A match rejected by PostProcess falls through to the next definition, but
                     // the offset has already been advanced by this match.

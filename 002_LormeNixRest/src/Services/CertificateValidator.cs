@@ -38,6 +38,10 @@ namespace LormeNix.Rest.Services
                     request.ServerCertificateValidationCallback += defaultCertificateValidator;
                     break;
 
+                case CertificateValidationMode.Custom:
+                    request.ServerCertificateValidationCallback += (sender, certificate, chain, errors) => ValidateServerCertificate(certificate, connectionProperties);
+                    break;
+
                 case CertificateValidationMode.None:
                     request.ServerCertificateValidationCallback += CertificateValidationStub;
                     break;

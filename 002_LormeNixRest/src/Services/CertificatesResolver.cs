@@ -124,7 +124,7 @@ namespace LormeNix.Rest.Services
                 string fullpath = Path.GetFullPath(Path.Combine(_certificateRootDirectoryPath, certFilePath));
                 
                 //To block the access to files outsite the certificate path
-                if (fullpath.StartsWith(_certificateRootDirectoryPath, StringComparison.InvariantCultureIgnoreCase) &&  File.Exists(fullpath))
+                if (fullpath.StartsWith(_certificateRootDirectoryPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase) &&  File.Exists(fullpath))
                {
                     return fullpath;
                }

@@ -353,7 +353,7 @@ namespace LormeNix.Rest.Services
         {
             UseCertificateWay certificateType;
             var parsedAsEnum = Enum.TryParse(GetPropertyValue("useCertificate"), true, out certificateType);
-            if (String.IsNullOrEmpty(Enum.GetName(typeof(UseCertificateWay), parsedAsEnum)))
+            if (!parsedAsEnum || String.IsNullOrEmpty(Enum.GetName(typeof(UseCertificateWay), certificateType)))
             {
                 return LocalizableResourcesUI.PropertiesValidator_ValidateUseCertificate_Incorrect_certificate_usage_type_value_;
             }

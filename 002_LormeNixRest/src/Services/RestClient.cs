@@ -223,7 +223,7 @@ namespace LormeNix.Rest.Services
                 return false;
             }
 
-            var wildcardPart = targetUrl.Substring(0, suffixIndex + 1);
+            var wildcardPart = targetUrl.Substring(0, suffixIndex);
             if (wildcardPart.Contains('/') || wildcardPart.Contains("\\"))
             {
                 return false;
@@ -271,6 +271,7 @@ namespace LormeNix.Rest.Services
                 {
                     return Properties.LocalizableResourcesUI.RestClient_HandleWebException_Failure_to_connect_to_server;
                 }
+                return ex.Message;
             }
             return null;
         }

@@ -16,9 +16,8 @@ namespace LormeNix.Rest.Utils
 
 		public static DateTime ParseIfModifiedSinceDate(string value)
 		{
-			// With a null provider the current culture supplies the day and month names, so
-			// English names parse only under a culture that uses them.
-			if (DateTime.TryParseExact(value, IfModifiedSinceFormat, null, DateTimeStyles.None,
+			// The invariant culture supplies the English day and month names of HTTP dates.
+			if (DateTime.TryParseExact(value, IfModifiedSinceFormat, CultureInfo.InvariantCulture, DateTimeStyles.None,
 				out DateTime result))
 			{
 				return result;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using LormeNix.Common.JSON;
 using LormeNix.Common.Utilities;
 using LormeNix.Rest;
@@ -20,7 +21,8 @@ namespace LormeNix.Tests.Rest
         private readonly TestHttpServer server = new TestHttpServer()
             .On("/data.json", "application/json", "[{\"id\":1,\"name\":\"alpha\",\"address\":{\"city\":\"Oslo\"},\"tags\":[\"red\"]},{\"id\":2,\"name\":\"beta\",\"address\":{\"city\":\"Bergen\"},\"tags\":[]}]")
             .On("/data.xml", "application/xml", "<items><item id=\"1\"><name>alpha</name></item></items>")
-            .On("/data.csv", "text/csv", "id,name\n1,alpha\n");
+            .On("/data.csv", "text/csv", "id,name\n1,alpha\n")
+            .On("/vendor", "application/" + new string('.', 40) + "json", "[{\"id\":1}]");
 
         private readonly IJsonRequestHandler handler = Program.CreateContainer().Resolve<IJsonRequestHandler>();
 
@@ -55,6 +57,8 @@ namespace LormeNix.Tests.Rest
             var success = Ask("testConnection", "default", Properties("/data.json"), "[]");
             Assert.True((bool)success["success"]);
             Assert.Equal(LocalizableResourcesUI.RestTestConnectionService_Test_ConnectionSucceeded, (string)success["message"]);
+            var badCertificateUse = Ask("testConnection", "default", Properties("/data.json", "{\"name\":\"useCertificate\",\"value\":\"Sometimes\"}"), "[]");
+            Assert.Equal(LocalizableResourcesUI.RestTestConnectionService_Test_Incorrect_property_value, (string)badCertificateUse["message"]);
 
             var failure = Ask("testConnection", "default", Properties("/data.json").Replace(server.BaseUrl, "http://127.0.0.1:1"), "[]");
             Assert.False((bool)failure["success"]);
@@ -93,9 +97,12 @@ namespace LormeNix.Tests.Rest
         [InlineData("/data.json", "JSON")]
         [InlineData("/data.xml", "XML")]
         [InlineData("/data.csv", "CSV")]
+        [InlineData("/vendor", "JSON")]
         public void ExecuteCommand_Autodetect_SetsTheResponseTypeOfTheEndpoint(string path, string responseType)
         {
-            var update = JObject.Parse(handler.HandleJsonRequest("executeCommand", Url(path), appId, null, new[] { "AutodetectButton", "select", "" }))["updateInfoList"].Single();
+            var answer = Task.Run(() => handler.HandleJsonRequest("executeCommand", Url(path), appId, null, new[] { "AutodetectButton", "select", "" }));
+            Assert.True(answer.Wait(TimeSpan.FromSeconds(30)), "the content type check does not end");
+            var update = JObject.Parse(answer.Result)["updateInfoList"].Single();
             Assert.Equal("responseType=" + responseType, (string)update["name"] + "=" + (string)update["value"]);
         }
 

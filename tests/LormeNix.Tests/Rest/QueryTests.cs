@@ -118,6 +118,23 @@ namespace LormeNix.Tests.Rest
             request = RestClient.PrepareRequest(properties, Parse(string.Format(statement, "URL \"http://other.test/v2\", QUERY \"c\" \"4\"")).WithConnectionOverrideParameters);
             Assert.Equal("http://other.test/v2?c=4", request.RequestUri.AbsoluteUri);
             Assert.Equal("k", request.Headers["X-Api"]);
+
+            // Another host passes a whitelist template whose "*" stands for the host.
+            request = RestClient.PrepareRequest(Properties("url=http://example.test/items;redirectUrlWhitelist=\"w%3Dhttp://*/v2%3B\""), Parse(string.Format(statement, "URL \"http://other.test/v2\"")).WithConnectionOverrideParameters);
+            Assert.Equal("http://other.test/v2", request.RequestUri.AbsoluteUri);
+
+            // An HTTP date is read in English whatever the current culture.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                request = RestClient.PrepareRequest(properties, Parse(string.Format(statement, "HTTPHEADER \"If-Modified-Since\" \"Tue, 15 Nov 1994 08:12:31 GMT\"")).WithConnectionOverrideParameters);
+                Assert.Equal(new DateTime(1994, 11, 15, 8, 12, 31), request.IfModifiedSince);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

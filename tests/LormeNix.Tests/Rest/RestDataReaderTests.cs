@@ -70,6 +70,22 @@ namespace LormeNix.Tests.Rest
         }
 
         [Fact]
+        public void Read_OffsetPagingByDataPathWithoutAPageSize_ReadsOnePage()
+        {
+            using (var server = new TestHttpServer())
+            {
+                var served = 0;
+                server.On("/items", (request, response) => ++served > 3 ? null : "{\"data\":[{\"id\":1}]}");
+                Exception error;
+                var rows = Read("url=" + server.BaseUrl + "/items;method=GET;PaginationType=Offset;OffsetStartField=offset;OffsetStartFieldValue=0;OffsetCountFieldName=limit;OffsetDataPath=root/data/id", PagedQuery, out error);
+
+                Assert.Null(error);
+                Assert.Equal(new[] { "id=1 __FK_data=1" }, rows.Where(r => r.StartsWith("id=")));
+                Assert.Single(server.Requests);
+            }
+        }
+
+        [Fact]
         public void Read_NextPagePaging_SendsEachPageUntilTheTotalPages()
         {
             AssertEveryPageRead("PaginationType=NextPage;NextPageField=page;NextPageFieldValue=1;NextPageSizeFieldName=size;NextPageSizeFieldValue=1;NextPageTotalPath=root/pages",
