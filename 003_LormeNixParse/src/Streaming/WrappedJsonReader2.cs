@@ -119,10 +119,10 @@ namespace LormeNix.Parse.Streaming
             if(_sourceType == SourceType.Reader)
             {
                 // Handle nested Json documents
-                if(_reader.Depth > 0 || (_reader.TokenType != JsonToken.EndArray && _reader.TokenType != JsonToken.EndObject))
+                if(_reader.Depth > 0 || _reader.TokenType == JsonToken.StartObject || _reader.TokenType == JsonToken.StartArray || _reader.TokenType == JsonToken.Comment)
                 {
-                    // The inner reader's result is passed on directly, so its end of input ends
-                    // this reader with no postfix tokens.
+                    // At depth 0 only an opening object or array (or a comment) leads on; a
+                    // closing token or a scalar ends the first top-level value.
                     return _reader.Read();
                 }
 

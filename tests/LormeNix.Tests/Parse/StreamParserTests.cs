@@ -49,6 +49,17 @@ namespace LormeNix.Tests.Parse
         }
 
         [Fact]
+        public void JsonParserWrapsEveryDocumentAndSkipsAScalarOne()
+        {
+            var parser = new JsonStreamParser(new KeyCache());
+            var metadata = parser.GetMetadataMulti(Reader("{\"id\":1} {\"id\":2}"), new GetMetadataOptions());
+            var fields = OutputFields(metadata);
+            var rows = Rows(parser.GetDataRows(Reader("{\"id\":1} \"note\" {\"id\":2}"), metadata, fields, new List<PaginationField>()), fields, "id");
+
+            Assert.Equal(new[] { "1", "2" }, rows);
+        }
+
+        [Fact]
         public void XmlParserReadsAttributesElementsAndRepeatedContent()
         {
             const string xml = "<root><item id=\"1\"><name>a</name><tag>p</tag><tag>q</tag></item><item id=\"2\"><name>b</name></item></root>";
