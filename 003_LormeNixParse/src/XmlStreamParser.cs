@@ -461,10 +461,9 @@ namespace LormeNix.Parse
             {
                 if (nestedTable != null)
                 {
-                    // A table's text content is hashed into the parent row, but it is stored in
-                    // the table's own row.
-                    parentRow.AppendHashData("XmlContent");
-                    parentRow.AppendHashData(xmlContent);
+                    // A table's text content is hashed into, and stored in, the table's own row.
+                    row.AppendHashData("XmlContent");
+                    row.AppendHashData(xmlContent);
 
                     if (nestedTable.XmlHasContent)
                     {

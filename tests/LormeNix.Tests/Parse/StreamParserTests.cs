@@ -74,6 +74,17 @@ namespace LormeNix.Tests.Parse
         }
 
         [Fact]
+        public void XmlParserHashesTableTextIntoTheTablesOwnRow()
+        {
+            const string xml = "<root><item id=\"1\">x</item><item id=\"1\">y</item></root>";
+            var parser = new XmlStreamParser(new KeyCache());
+            var metadata = parser.GetMetadata(Reader(xml), false, -1, new GetMetadataOptions());
+            var rows = parser.GetDataRows(Reader(xml), metadata, OutputFields(metadata), new List<PaginationField>()).ToList();
+
+            Assert.NotEqual(rows[0].HashData, rows[1].HashData);
+        }
+
+        [Fact]
         public void CsvParserTakesNamesFromTheHeaderAndHonoursQuotes()
         {
             const string csv = "id,name\n1,a\n2,\"b,c\"\n";
