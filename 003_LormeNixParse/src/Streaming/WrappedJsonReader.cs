@@ -68,7 +68,10 @@ namespace LormeNix.Parse.Streaming
         {
             get
             {
-                var depth = base.Depth;
+                // Before the first Read and while the synthetic prefix is reported, the token read
+                // ahead is the document's first, at depth 0; base.Depth would judge it by the
+                // TokenType reported instead.
+                var depth = !_firstReadPerformed || _sourceType == SourceType.PrefixTokens ? 0 : base.Depth;
 
                 var adjustedDepth = depth + _depthAdjust;
 
@@ -176,10 +179,16 @@ namespace LormeNix.Parse.Streaming
         }
 
         /// <see cref="JsonReader"/>
-        public new JsonToken TokenType
+        public override JsonToken TokenType
         {
             get
             {
+                // As for any JsonReader, there is no current token before the first Read.
+                if(!_firstReadPerformed)
+                {
+                    return JsonToken.None;
+                }
+
                 switch(_sourceType)
                 {
                     case SourceType.PrefixTokens:

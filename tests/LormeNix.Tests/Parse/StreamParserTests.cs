@@ -5,6 +5,9 @@ using System.Text;
 using LormeNix.Common.DataContracts;
 using LormeNix.Parse;
 using LormeNix.Parse.Data;
+using LormeNix.Parse.Streaming;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LormeNix.Tests.Parse
@@ -57,6 +60,16 @@ namespace LormeNix.Tests.Parse
             var rows = Rows(parser.GetDataRows(Reader("{\"id\":1} \"note\" {\"id\":2}"), metadata, fields, new List<PaginationField>()), fields, "id");
 
             Assert.Equal(new[] { "1", "2" }, rows);
+        }
+
+        [Theory]
+        [InlineData("[1,2]", false, "{\"root\":[1,2]}")]
+        [InlineData("{\"a\":{\"b\":1}}", true, "{\"root\":{\"a\":{\"b\":1}}}")]
+        public void WrappedJsonReaderShowsTheWrapperThroughJsonReader(string json, bool forceWrap, string expected)
+        {
+            JsonReader reader = new WrappedJsonReader(new StringReader(json), forceWrap);
+
+            Assert.Equal(expected, JToken.ReadFrom(reader).ToString(Formatting.None));
         }
 
         [Fact]
