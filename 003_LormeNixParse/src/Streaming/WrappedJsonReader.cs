@@ -130,6 +130,12 @@ namespace LormeNix.Parse.Streaming
 
             if(_sourceType == SourceType.PostfixTokens)
             {
+                // Once all postfix tokens are used up, every further Read returns false.
+                if(_postfixTokens.Count == 0)
+                {
+                    return false;
+                }
+
                 // The depth is lowered again after EndObject is popped.
                 _depthAdjust -= _postfixTokens.Peek().DepthAdjustValue;
 
@@ -198,6 +204,13 @@ namespace LormeNix.Parse.Streaming
                         return base.TokenType;
 
                     case SourceType.PostfixTokens:
+                        // After the postfix tokens run out, TokenType and Value report None and
+                        // null instead of throwing.
+                        if(_postfixTokens.Count == 0)
+                        {
+                            return JsonToken.None;
+                        }
+
                         return _postfixTokens.Peek().Token;
                 }
                 throw new InvalidOperationException("Unknown SourceType: " + _sourceType);
@@ -218,6 +231,11 @@ namespace LormeNix.Parse.Streaming
                         return base.Value;
 
                     case SourceType.PostfixTokens:
+                        if(_postfixTokens.Count == 0)
+                        {
+                            return null;
+                        }
+
                         return _postfixTokens.Peek().Value;
                 }
 
