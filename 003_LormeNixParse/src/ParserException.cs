@@ -7,6 +7,7 @@ namespace LormeNix.Parse
     /// Raised while parsing a source; NotSupportedInput lets callers tell input-caused failures
     /// apart from other errors.
     /// </summary>
+    [Serializable]
     public class ParserException : ApplicationException
     {
         /// <summary>
@@ -22,8 +23,17 @@ namespace LormeNix.Parse
 
         /// <summary>
         /// The serialization constructor lets the exception cross serialization boundaries like
-        /// other exceptions.
+        /// other exceptions, NotSupportedInput with it.
         /// </summary>
-        protected ParserException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+        protected ParserException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            NotSupportedInput = info.GetBoolean(nameof(NotSupportedInput));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue(nameof(NotSupportedInput), NotSupportedInput);
+        }
     }
 }
