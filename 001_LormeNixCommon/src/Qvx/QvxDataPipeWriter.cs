@@ -189,8 +189,10 @@ namespace LormeNix.Common.Qvx
                     QvxFieldType type = typeLookup[columndIndex];
                     string textValue = null;
                     /*-- Variable size values are serialized in the default case. --*/
-                    int fieldLength = 8;  /*-- If the length cannot be determined by type, assume 8 bytes. --*/
-                    if (type == QvxFieldType.QVX_TEXT)
+                    int fieldLength = 8;  /*-- The numeric types below take at most 8 bytes. --*/
+                    // Every other type is written as text, in the QVX_TEXT or the default case.
+                    if (type != QvxFieldType.QVX_INTEGER && type != QvxFieldType.QVX_UNSIGNED_INTEGER && type != QvxFieldType.QVX_UNSIGNED_SMALL_INT
+                        && type != QvxFieldType.QVX_UNSIGNED_TINY_INT && type != QvxFieldType.QVX_REAL)
                     {
                         textValue = dataObject.ToString();
                         // The byte count, not the character count, is the length written to the
@@ -243,10 +245,10 @@ namespace LormeNix.Common.Qvx
                             }
                             break;
                         case QvxFieldType.QVX_UNSIGNED_INTEGER:
-                            WriteInt64(nonNullIndicatorIndex, dataObject);
+                            WriteUInt64(nonNullIndicatorIndex, dataObject);
                             break;
                         case QvxFieldType.QVX_UNSIGNED_SMALL_INT:
-                            WriteInt16(nonNullIndicatorIndex, dataObject);
+                            WriteUInt16(nonNullIndicatorIndex, dataObject);
                             break;
                         case QvxFieldType.QVX_UNSIGNED_TINY_INT:
                             WriteByte(columndIndex, nonNullIndicatorIndex, dataObject);

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
+using GarvovexView.Qvx.QvxLibrary;
 using LormeNix.Common;
 using LormeNix.Common.DataContracts;
+using LormeNix.Common.Qvx;
 using LormeNix.Common.Source;
 using Xunit;
 
@@ -24,6 +27,24 @@ namespace LormeNix.Tests.Common
 
             Assert.Same(failure, executive.ThreadException);
             Assert.Equal(Rows, writer.Rows);
+        }
+
+        [Fact]
+        public void Run_ThroughThePipeWriter_WritesUnsignedValuesAboveTheSignedRange()
+        {
+            var fields = new List<QvxField>
+            {
+                new QvxField("small", QvxFieldType.QVX_UNSIGNED_SMALL_INT, QvxNullRepresentation.QVX_NULL_FLAG_SUPPRESS_DATA, FieldAttrType.INTEGER),
+                new QvxField("big", QvxFieldType.QVX_UNSIGNED_INTEGER, QvxNullRepresentation.QVX_NULL_FLAG_SUPPRESS_DATA, FieldAttrType.INTEGER)
+            };
+            var pipe = new MemoryStream();
+            var executive = new LoadDataExecutive(new Reader(new[] { new object[] { "40000", "18446744073709551615" } }), new QvxDataPipeWriter(pipe, fields), false, null, null);
+
+            executive.Run();
+
+            Assert.Null(executive.ThreadException);
+            // Row separator, then per value a 0 null flag and its little-endian bytes; the table separator last.
+            Assert.Equal(new byte[] { 0x1E, 0, 0x40, 0x9C, 0, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x1C }, pipe.ToArray());
         }
 
         private sealed class Reader : IConnectorSourceDataReader
