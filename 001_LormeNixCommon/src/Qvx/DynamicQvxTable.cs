@@ -29,9 +29,8 @@ namespace LormeNix.Common.Qvx
             {
                 if (this.fields == null)
                 {
-                    // The loaded fields are cached in this class only. base.Fields keeps whatever
-                    // was last set through the setter.
-                    this.fields = GetFields(this);
+                    // The loaded fields are kept in base.Fields too, for readers of the QvxTable.
+                    this.fields = base.Fields = GetFields(this);
                 }
                 return fields;
             }

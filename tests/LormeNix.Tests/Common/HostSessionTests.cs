@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading.Tasks;
 using GarvovexView.Qvx.QvxLibrary;
+using LormeNix.Common.Qvx;
 using Xunit;
 
 namespace LormeNix.Tests.Common
@@ -14,6 +15,16 @@ namespace LormeNix.Tests.Common
         {
             QvxCommandPipe.WritePacket(pipe, new QvxRequest { Command = command, Parameters = parameters }.Format());
             return new QvxReply(QvxCommandPipe.ReadPacket(pipe));
+        }
+
+        [Fact]
+        public void DynamicQvxTable_FieldsLoadedOnFirstRead_ReachTheTableTheHostReads()
+        {
+            var fields = new[] { new QvxField("id", QvxFieldType.QVX_TEXT, QvxNullRepresentation.QVX_NULL_FLAG_SUPPRESS_DATA, FieldAttrType.ASCII) };
+            var table = new DynamicQvxTable { TableName = "root", GetFields = t => fields };
+
+            Assert.Same(fields, table.Fields);
+            Assert.Same(fields, new QvxDataTable(table).Fields);
         }
 
         [Fact]
