@@ -183,7 +183,7 @@ namespace LormeNix.Common.Qvx
                     {
                         TableName = tableName,
                         GetTableRows = () => GetData(),
-                        GetFields = t => GetFieldMetadata(t.TableName, parameters)
+                        GetFields = t => GetFieldMetadata(table.TableName, parameters)
                     });
             }
         }
