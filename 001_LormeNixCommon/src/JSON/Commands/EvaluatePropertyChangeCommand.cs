@@ -54,8 +54,7 @@ namespace LormeNix.Common.JSON.Commands
         {
             PropertyModel evaluatingPropertyModel = null;
             PropertyModel changedPropertyModel = null;
-            // The Select is lazy, so the models and the two captured variables are filled only
-            // when the sequence is enumerated.
+            // The models are built once, so both controller calls see the same instances.
             var propertyModels = properties.Select(p =>
             {
                 var model = propertiesEditingAdapter.GetEditingModel(p, false);
@@ -70,12 +69,9 @@ namespace LormeNix.Common.JSON.Commands
                     changedPropertyModel = model;
                 }
                 return model;
-            });
-            // Each enumeration of propertyModels calls GetEditingModel again and builds new model
-            // instances, so the two calls may see different objects.
+            }).ToList();
             editorController.UpdatePropertyModels(propertyModels);
-            // Either captured model is null when no property has that name, or when the sequence
-            // has not yet been enumerated at this point.
+            // Either captured model is null when no property has that name.
             return editorController.EvaluatePropertyChange(propertyModels, evaluatingPropertyModel, changedPropertyModel);
         }
 
