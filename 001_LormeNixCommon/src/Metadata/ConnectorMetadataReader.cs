@@ -531,8 +531,11 @@ namespace LormeNix.Common.Metadata
             foreach (XmlNode optionNode in inputOptionsNode.ChildNodes)
             {
                 // Each option element supplies its key through an attribute. Its display name,
-                // description and properties come from child elements.
+                // description and properties come from child elements; a missing one stays empty.
                 key = XmlReaderUtils.GetAttributeString(optionNode, "key");
+                displayName = string.Empty;
+                description = string.Empty;
+                optionProperties = null;
 
                 foreach (XmlNode optionChildNode in optionNode.ChildNodes)
                 {

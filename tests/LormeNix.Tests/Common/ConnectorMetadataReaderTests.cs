@@ -62,6 +62,20 @@ namespace LormeNix.Tests.Common
         }
 
         [Fact]
+        public void Read_RadioOptions_EachKeepsOnlyItsOwnTextsAndProperties()
+        {
+            var metadata = Read(Document.Replace("<Property><Name>headers</Name><InputType>keyvaluepairs</InputType></Property>",
+                @"<Property><Name>auth</Name><InputType>radio</InputType><RadioOptions>
+                    <Option key='basic'><DisplayName>Basic</DisplayName><Description>User and password</Description>
+                      <OptionProperties><Property><Name>user</Name></Property></OptionProperties></Option>
+                    <Option key='none' /></RadioOptions></Property>"));
+
+            var options = ((RadioOptionsProperty)metadata.SourceConfigurationsDictionary["other"].PropertiesList.Single()).OptionsList.Options;
+            Assert.Equal(new[] { "basic:Basic:User and password:user", "none:::" },
+                options.Select(o => o.Key + ":" + o.DisplayName + ":" + o.Description + ":" + string.Join(",", o.Properties.Select(p => p.Name))));
+        }
+
+        [Fact]
         public void Read_DocumentAgainstTheSchema_IsRejected()
         {
             Assert.Throws<XmlException>(() => Read(Document.Replace("<Title>Test connector</Title>", "")));
