@@ -12,6 +12,9 @@ namespace LormeNix.Common.Windows.Models
 	{
 		protected Dispatcher CurrentViewDispatcher;
 		private int _isWaitingDeepth = 0;
+		// The counter's own lock: a completion runs on the UI thread and must not wait for a
+		// main action, which holds the lock on this.
+		private readonly object _isWaitingLock = new object();
 
 		public bool IsWaiting
 		{
@@ -57,7 +60,10 @@ namespace LormeNix.Common.Windows.Models
 
 		protected void RunLongOperation(Action mainAction, Action<Exception> exceptionAction = null)
 		{
-			EnterIsWaiting();
+			lock (_isWaitingLock)
+			{
+				EnterIsWaiting();
+			}
 			var bw = new BackgroundWorker();
 			bw.DoWork += (s, e) =>
 							{
@@ -70,7 +76,7 @@ namespace LormeNix.Common.Windows.Models
 							};
 			bw.RunWorkerCompleted += (sender, args) =>
 										{
-											lock (this)
+											lock (_isWaitingLock)
 											{
 												ExitIsWaiting();
 												if (args.Error != null)
