@@ -434,16 +434,17 @@ namespace LormeNix.Common.Windows.Select
 
                 this.sourceInfoMetadata = sourceMetadataService.GetSourceInfoMetadata(connectionProperties);
 
-                bool isValid;
-                var parameters = GetSelectValues(out isValid);
-                if (isValid)
-                    LoadObjects(parameters);
-
                 // Only the properties at the first model's dependency level get their item lists
                 // now. Later levels are reloaded from PropertyModelPropertyChanged when a value
                 // they depend on changes.
                 var startingDependencyIndex = RequiredSelectProperties.Any() ? RequiredSelectProperties.First().DependencyIndex : 0;
                 RequiredSelectProperties.Where(pm => pm.DependencyIndex == startingDependencyIndex).ToList().ForEach((LoadItems));
+
+                // The objects are loaded after the items, since LoadItems clears the object list.
+                bool isValid;
+                var parameters = GetSelectValues(out isValid);
+                if (isValid)
+                    LoadObjects(parameters);
             },
             (ex) =>
             {
