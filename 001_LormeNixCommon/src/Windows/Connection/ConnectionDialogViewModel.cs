@@ -377,9 +377,9 @@ namespace LormeNix.Common.Windows.Connection
                 if (propertyModel is KeyValuePairPropertyModel)
                 {
                     var nameValuePairs = (propertyModel as KeyValuePairPropertyModel).NameValuePairs;
-                    // Pairs with a blank name are dropped; a duplicate name makes ToDictionary
-                    // throw.
-                    var value = ConnectionStringParser.Compose(nameValuePairs.Where(p => !string.IsNullOrWhiteSpace(p.Name)).ToDictionary(p => p.Name, p => p.Value));
+                    // Pairs with a blank name are dropped; of a repeated name the parser keeps the
+                    // last value.
+                    var value = ConnectionStringParser.Compose(nameValuePairs.Where(p => !string.IsNullOrWhiteSpace(p.Name)).Select(p => new KeyValuePair<string, string>(p.Name, p.Value)));
                     dictionary[propertyModel.Name] = value;
                 }
                 else if (propertyModel is RadioPropertyModel)
