@@ -261,6 +261,7 @@ namespace LormeNix.Common.Windows.Select
             {
                 _datasourceObjects = value;
                 OnPropertyChanged("HTables");
+                UpdateQueryText();
             } }
 
         #endregion Properties
@@ -405,10 +406,11 @@ namespace LormeNix.Common.Windows.Select
             var objects = sourceMetadataService.GetTableHierarchy(connectionProperties, GetTableMetadataParameters.Create(parameters), out allMetadataReturned);
 
             // A null hierarchy leaves an empty list, and no change notification is raised for
-            // HTables in this case.
+            // HTables in this case; the query text is recomputed either way.
             if (objects == null)
             {
                 _datasourceObjects = new List<HierarchicalTableVm>();
+                UpdateQueryText();
                 return;
             }
 
@@ -416,6 +418,7 @@ namespace LormeNix.Common.Windows.Select
 
             _datasourceObjects = new List<HierarchicalTableVm>(tablesVms);
             OnPropertyChanged("HTables");
+            UpdateQueryText();
         }
 
         private HierarchicalTableVm BuildTableVm(HierarchicalTableInfo tableInfo)
