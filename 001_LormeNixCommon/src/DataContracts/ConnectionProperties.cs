@@ -388,7 +388,7 @@ namespace LormeNix.Common.DataContracts
         public void SetValue(string propName, object value)
         {
             DebugHelper.Assert(value != null);
-            Property prop = propertiesList.FirstOrDefault(p => p.Name == propName);
+            Property prop = PropertiesList.FirstOrDefault(p => p.Name == propName);
             if (prop == null)
             {
                 throw new InvalidOperationException(string.Format("Property '{0}' is not exist.", propName));

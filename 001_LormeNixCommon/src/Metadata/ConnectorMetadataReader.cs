@@ -185,10 +185,13 @@ namespace LormeNix.Common.Metadata
 
             // The schema is an embedded resource. Its manifest name has to match the namespace and
             // file name used at build time.
-            Stream schemaStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("LormeNix.Common.ConnectionMetadata.xsd");
-            // Problems reported while reading the schema are ignored. Only problems found while
-            // validating the document count.
-            XmlSchema schema = XmlSchema.Read(schemaStream, (sender, args) => { });
+            XmlSchema schema;
+            using (Stream schemaStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("LormeNix.Common.ConnectionMetadata.xsd"))
+            {
+                // Problems reported while reading the schema are ignored. Only problems found while
+                // validating the document count.
+                schema = XmlSchema.Read(schemaStream, (sender, args) => { });
+            }
             xmlDoc.Schemas.Add(schema);
 
             // Warnings are recorded but leave isValid true. Only Error severity makes the document

@@ -25,7 +25,7 @@ namespace LormeNix.Common.Utilities
                     continue;
                 }
                 var attribute = (DataMemberAttribute)customAttributes.First();
-                dataMemberNames.Add(attribute.Name);
+                dataMemberNames.Add(attribute.Name ?? p.Name);
             }
             return dataMemberNames;
         }
