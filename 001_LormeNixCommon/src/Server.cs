@@ -564,16 +564,18 @@ namespace LormeNix.Common
             GarvovexView.Qvx.QvxLibrary.QvxLog.Log(GarvovexView.Qvx.QvxLibrary.QvxLogFacility.Application, GarvovexView.Qvx.QvxLibrary.QvxLogSeverity.Information, $"HandleStandalone(ConnectionString:{connectionTestString})");
             GarvovexView.Qvx.QvxLibrary.QvxLog.Log(GarvovexView.Qvx.QvxLibrary.QvxLogFacility.Application, GarvovexView.Qvx.QvxLibrary.QvxLogSeverity.Information, $"HandleStandalone(TargetPath:{targetPath})");
 
+            // A connection left open is closed first, since this request replaces it.
+            this.CloseConnection();
             try
             {
-                // Connect failure clears the connection before rethrowing, so a later request
-                // never sees a half-made one. Unlike Connect, the resolved instance is not
-                // disposed here.
+                // Connect failure disposes and clears the connection before rethrowing, so a later
+                // request never sees a half-made one, as in Connect.
                 this.Connection = this.Connection = container.Resolve<QvxPipeConnection>();
                 this.Connection.Connect(connectionTestString, request.Options, null);
             }
             catch (Exception)
             {
+                this.Connection?.Dispose();
                 this.Connection = null;
                 throw;
             }
