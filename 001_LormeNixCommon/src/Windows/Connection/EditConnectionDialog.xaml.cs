@@ -88,7 +88,12 @@ namespace LormeNix.Common.Windows.Connection
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // The properties applied before the failure stay set; the user is told why the
+                // rest were not.
+                MessageBox.Show(ex.GetBaseException().Message, "Error");
+            }
         }
         private void SetProperties(string filePath, ConnectionDialogViewModel connectionDialogViewModel)
         {

@@ -69,14 +69,13 @@ namespace LormeNix.Common.Windows.Models
         }
 
         /// <summary>
-        /// This matches Value against Item1 of the new options, while every other lookup matches
-        /// against Item2.
+        /// This matches Value against Item2 of the new options, as every other lookup does.
         /// </summary>
         private Tuple<String, String> GetNewSelectedValue(IEnumerable<Tuple<String, String>> newOptions)
         {
             Tuple<String, String> result = null;
             if (!String.IsNullOrEmpty(Value))
-                result = newOptions.FirstOrDefault(op => op.Item1 == Value);
+                result = newOptions.FirstOrDefault(op => op.Item2 == Value);
             return result;
         }
 
