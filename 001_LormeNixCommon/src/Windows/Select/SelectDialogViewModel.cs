@@ -149,8 +149,8 @@ namespace LormeNix.Common.Windows.Select
             get
             {
                 // Where(f => true) only gives an IEnumerable so OrderBy can be applied
-                // conditionally. This throws if the selected object's Fields is still null.
-                var fieldsOfFirstNode = SelectedDataSourceObject != null ? SelectedDataSourceObject.Fields.Where(f => true) : new List<SelectBuilderField>();
+                // conditionally. An object whose Fields failed to load shows no fields.
+                var fieldsOfFirstNode = SelectedDataSourceObject?.Fields != null ? SelectedDataSourceObject.Fields.Where(f => true) : new List<SelectBuilderField>();
 
                 // FieldFormatSelected must be non-null here. Both full constructors set it to the
                 // first entry, which is original order.
@@ -350,9 +350,10 @@ namespace LormeNix.Common.Windows.Select
             }
             set
             {
-                // Replacing the collection does not re-subscribe CollectionChanged. Only the
-                // instance created in the constructor raises change updates.
+                // The change handler moves from the old collection to the new one.
+                _selectedFields.CollectionChanged -= _selectedFields_CollectionChanged;
                 _selectedFields = value;               
+                _selectedFields.CollectionChanged += _selectedFields_CollectionChanged;
                 UpdateQueryText();
                 UpdateRawQueryText(true);
             }
@@ -827,13 +828,14 @@ namespace LormeNix.Common.Windows.Select
                     queryText = rowQuery = SelectDialogViewModel.StripLoadStatement(currentQueryText);
                 }
 
-                // The generated preview query overwrites rowQuery with the row-limited version.
-                // RawQueryText shows that cached text until the next full rebuild.
+                // The row-limited preview query is built through rowQuery, which is then cleared so
+                // RawQueryText rebuilds the full query for the script and commands.
                 if (string.IsNullOrEmpty(queryText))
                 {
                     var rows = PreviewViewModel.MaxRowCount;
                     UpdateRawQueryText(firePropertyChange: false, rows: rows);                     
                     queryText = rowQuery;
+                    rowQuery = null;
                 }
 
                 PreviewViewModel.Preview(connectionProperties, queryText);

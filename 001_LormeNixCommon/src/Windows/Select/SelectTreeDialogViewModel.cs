@@ -405,11 +405,12 @@ namespace LormeNix.Common.Windows.Select
             bool allMetadataReturned;
             var objects = sourceMetadataService.GetTableHierarchy(connectionProperties, GetTableMetadataParameters.Create(parameters), out allMetadataReturned);
 
-            // A null hierarchy leaves an empty list, and no change notification is raised for
-            // HTables in this case; the query text is recomputed either way.
+            // A null hierarchy leaves an empty list; the view is told so it drops the old
+            // tables, and the query text is recomputed either way.
             if (objects == null)
             {
                 _datasourceObjects = new List<HierarchicalTableVm>();
+                OnPropertyChanged("HTables");
                 UpdateQueryText();
                 return;
             }
@@ -610,10 +611,10 @@ namespace LormeNix.Common.Windows.Select
 
         private bool CanDoPreview()
         {
-            // Preview is allowed whenever the root tree yields any query text, even if nothing is
-            // ticked in the selected table; only when that text is blank does it fall back to
-            // checking the selected table's own fields.
-            if (!string.IsNullOrWhiteSpace(RawQueryText)) { return true; }
+            // Preview needs a selected table, whose data it shows. It is then allowed whenever the
+            // root tree yields any query text, even if nothing is ticked in the selected table;
+            // only when that text is blank does it fall back to checking the table's own fields.
+            if (SelectedDataSourceObject != null && !string.IsNullOrWhiteSpace(RawQueryText)) { return true; }
             if (SelectedDataSourceObject != null)
             {
                 // Fields is not checked for null here, unlike in FieldsOfSelectedDataSourceObject.
