@@ -160,16 +160,7 @@ namespace LormeNix.Rest.Query
         {
             while (InBounds() && _spaceChars.Contains(Source[Offset]))
             {
-                if (Source[Offset] == '\n')
-                {
-                    this.Line++;
-                    this.Column = 1;
-                }
-                else
-                {
-                    this.Column++;
-                }
-                this.Offset++;
+                this.Skip();
             }
             return InBounds();
         }
@@ -189,13 +180,17 @@ namespace LormeNix.Rest.Query
         /// <param name="len"></param>
         public void Skip(int len = 1)
         {
-            var skipped = this.Source.Substring(this.Offset, len);
-            this.Offset += len;
-            this.Column += len;
-            if (skipped.Contains('\n'))
+            for (var end = this.Offset + len; this.Offset < end; this.Offset++)
             {
-                this.Line += skipped.Count(c => c == '\n');
-                this.Column = len - skipped.LastIndexOf('\n');
+                if (Source[Offset] == '\n')
+                {
+                    this.Line++;
+                    this.Column = 1;
+                }
+                else
+                {
+                    this.Column++;
+                }
             }
         }
     }
