@@ -51,7 +51,7 @@ namespace LormeNix.Parse
                 hTableMetadata = getMetadataOptions.OnMetadataLoaded(hTableMetadata);
             }
 
-            TableMatadataUtils.ForCsv(hTableMetadata, null);
+            TableMetadataUtils.ForCsv(hTableMetadata, null);
             return hTableMetadata;
         }
 

@@ -133,7 +133,7 @@ namespace LormeNix.Parse
                 // finalised below.
                 table = getMetadataOptions.OnMetadataLoaded(table);
             }
-            TableMatadataUtils.ForJson(table, _metadataBuilderOptions);
+            TableMetadataUtils.ForJson(table, _metadataBuilderOptions);
 
             return table;
         }

@@ -105,7 +105,7 @@ namespace LormeNix.Parse
                 hTableMetadata = getMetadataOptions.OnMetadataLoaded(hTableMetadata);
             }
 
-            TableMatadataUtils.ForXml(hTableMetadata, _metadataBuilderOptions);
+            TableMetadataUtils.ForXml(hTableMetadata, _metadataBuilderOptions);
             return hTableMetadata;
         }
 

@@ -11,7 +11,7 @@ namespace LormeNix.Parse
     /// Builds display aliases and parent/child key field names on table metadata trees for JSON,
     /// XML and CSV sources.
     /// </summary>
-    static class TableMatadataUtils
+    static class TableMetadataUtils
     {
         public static void ForJson(HierarchicalTableMetadata hTable, MetadataBuilderOptions metadataBuilderOptions)
         {
