@@ -155,10 +155,8 @@ namespace LormeNix.Parse
             // ParseObjectData looks up children by name under the table it is given. Putting the
             // metadata under an unnamed parent lets the top-level table be found in the same way
             // as any nested one.
-            var hTableOverrided = new HierarchicalTableMetadata("");
-            hTableOverrided.NestedTables.Add(hTableMetadata);
-
-            var hTableTagged = hTableOverrided;
+            var hRootTable = new HierarchicalTableMetadata("");
+            hRootTable.NestedTables.Add(hTableMetadata);
 
             bool jsonWrap = hTableMetadata.JsonWrap;
 
@@ -189,7 +187,7 @@ namespace LormeNix.Parse
                     break;
                 }
 
-                foreach (var dataRow in ParseObjectData(wrappedReader, hTableTagged, fieldLookup, paginationFields))
+                foreach (var dataRow in ParseObjectData(wrappedReader, hRootTable, fieldLookup, paginationFields))
                 {
                     yield return dataRow;
                 }
