@@ -205,7 +205,6 @@ namespace LormeNix.Parse.CSV
         /// </summary>
         public IEnumerable<string[]> ReadRows(int count = 0)
         {
-            string[] cachedResult;
             for (int i = 0; count == 0 || i < count; i++)
             {
                 var result = ReadRow();
@@ -214,8 +213,7 @@ namespace LormeNix.Parse.CSV
                     yield break;
                 }
 
-                cachedResult = result;
-                yield return cachedResult;
+                yield return result;
             }
         }
 
