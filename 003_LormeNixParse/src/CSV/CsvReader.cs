@@ -95,8 +95,8 @@ namespace LormeNix.Parse.CSV
             {
                 // A mismatched row is rejoined with the delimiter only to show it in the message.
                 // Quotes are not restored.
-                var ss = string.Join(_columnDelimiter.ToString(CultureInfo.InvariantCulture), itemList);
-                var message = $"CSV is not valid: columns number of row {_rowNumber} is different from previous rows ({_columnsNumber} and {itemList.Count}).{Environment.NewLine}  row: {ss}";
+                var rowText = string.Join(_columnDelimiter.ToString(CultureInfo.InvariantCulture), itemList);
+                var message = $"CSV is not valid: columns number of row {_rowNumber} is different from previous rows ({_columnsNumber} and {itemList.Count}).{Environment.NewLine}  row: {rowText}";
                 throw new InvalidDataException(message);
             }
 
