@@ -54,10 +54,10 @@ namespace LormeNix.Parse
                     DateParseHandling = DateParseHandling.None // prevents parsing dates, will return raw text.
                 };
 
-                WrappedJsonReader2 wrappedReader;
+                WrappedJsonDocumentReader wrappedReader;
                 do
                 {
-                    wrappedReader = new WrappedJsonReader2(jsonReader, false);
+                    wrappedReader = new WrappedJsonDocumentReader(jsonReader, false);
                     // Stop at the first token that does not open an object. This covers the end of
                     // the stream, a reader that failed to initialise, and any document whose first
                     // token is something else.
@@ -174,12 +174,12 @@ namespace LormeNix.Parse
                 DateParseHandling = DateParseHandling.None // prevents parsing dates, will return raw text.
             };
 
-            WrappedJsonReader2 wrappedReader;
+            WrappedJsonDocumentReader wrappedReader;
             while (true)
             {
                 // A new wrapper per document, driven by the metadata's JsonWrap flag, so every
                 // document in the stream is read with the same wrapping.
-                wrappedReader = new WrappedJsonReader2(reader, jsonWrap);
+                wrappedReader = new WrappedJsonDocumentReader(reader, jsonWrap);
 
                 if (wrappedReader.InitError || !wrappedReader.Read())
                 {

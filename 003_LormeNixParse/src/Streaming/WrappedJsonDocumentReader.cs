@@ -9,7 +9,7 @@ namespace LormeNix.Parse.Streaming
     /// Same wrapping as WrappedJsonReader, but over any JsonReader and ending at the close of the
     /// first top-level value, so readers of several documents can be wrapped.
     /// </summary>
-    public class WrappedJsonReader2 : JsonReader
+    public class WrappedJsonDocumentReader : JsonReader
     {
         private readonly JsonReader _reader;
         private readonly bool _wrapRootArray;
@@ -40,7 +40,7 @@ namespace LormeNix.Parse.Streaming
 
         public bool WrapRootArray => _wrapRootArray;
 
-        public WrappedJsonReader2(JsonReader reader, bool forceWrap)
+        public WrappedJsonDocumentReader(JsonReader reader, bool forceWrap)
         {
             _reader = reader;
             // The first token is read ahead; on an empty source it stays None and the reader
