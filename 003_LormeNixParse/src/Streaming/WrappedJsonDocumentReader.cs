@@ -77,11 +77,7 @@ namespace LormeNix.Parse.Streaming
         {
             get
             {
-                var depth = _reader.Depth;
-
-                var adjustedDepth = depth + _depthAdjust;
-
-                return adjustedDepth;
+                return _reader.Depth + _depthAdjust;
             }
         }
 

@@ -73,9 +73,7 @@ namespace LormeNix.Parse.Streaming
                 // TokenType reported instead.
                 var depth = !_firstReadPerformed || _sourceType == SourceType.PrefixTokens ? 0 : base.Depth;
 
-                var adjustedDepth = depth + _depthAdjust;
-
-                return adjustedDepth;
+                return depth + _depthAdjust;
             }
         }
 
