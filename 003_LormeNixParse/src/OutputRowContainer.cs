@@ -24,8 +24,7 @@ namespace LormeNix.Parse
         }
         public static OutputRowContainer CreateNew()
         {
-            OutputRowContainer container = new OutputRowContainer();
-            return container;
+            return new OutputRowContainer();
         }
 
         public string this[string alias] {
