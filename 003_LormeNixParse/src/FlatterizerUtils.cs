@@ -10,20 +10,20 @@ namespace LormeNix.Parse
         /// </summary>
         public static bool SetKeyValues(OutputRowContainer row, HierarchicalTableMetadata hTable, IKeyCache keyCache)
         {
-            bool f = false;
+            bool hasLinkingFields = false;
             if (hTable.PkFieldName != null)
             {
                 row.SetKeyValue(hTable.PkFieldName, keyCache.Get(hTable.PkFieldName));
-                f = true;
+                hasLinkingFields = true;
             }
             if (hTable.FkFieldName != null)
             {
                 // The foreign key takes the parent's current primary key value, so the parent row
                 // must be cached first.
                 row.SetKeyValue(hTable.FkFieldName, keyCache.Get(hTable.Parent.PkFieldName));
-                f = true;
+                hasLinkingFields = true;
             }
-            return f;
+            return hasLinkingFields;
         }
     }
 }
