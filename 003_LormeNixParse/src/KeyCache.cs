@@ -17,7 +17,7 @@ namespace LormeNix.Parse
             _keys = new Dictionary<string, int>();
         }
 
-        /// <see cref="LormeNix.Common.Utilities.IKeyCache"/>
+        /// <see cref="IKeyCache"/>
         public string Get(string name)
         {
             int counter;
@@ -32,7 +32,7 @@ namespace LormeNix.Parse
             return counter.ToString(CultureInfo.InvariantCulture);
         }
 
-        /// <see cref="LormeNix.Common.Utilities.IKeyCache"/>
+        /// <see cref="IKeyCache"/>
         public string GetNew(string name)
         {
             int counter = 0;
@@ -48,7 +48,7 @@ namespace LormeNix.Parse
             return counter.ToString(CultureInfo.InvariantCulture);
         }
 
-        /// <see cref="LormeNix.Common.Utilities.IKeyCache"/>
+        /// <see cref="IKeyCache"/>
         public void Clear()
         {
             _keys.Clear();
