@@ -1,7 +1,7 @@
 namespace LormeNix.Parse
 {
     /// <summary>
-    /// Lookup cache for keys by name; no implementation is shown.
+    /// Lookup cache for keys by name.
     /// </summary>
     public interface IKeyCache
     {
