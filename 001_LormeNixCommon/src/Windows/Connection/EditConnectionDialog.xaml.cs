@@ -155,16 +155,16 @@ namespace LormeNix.Common.Windows.Connection
                     var prop = GetConnectionProperties(connectionDialogViewModel).FirstOrDefault(pm => pm.Value == null || pm.Value.Name == property.Key);
                     switch (prop.Key)
                     {
-                        case ProperyModelType.KeyValuePairPropertyModel:
+                        case PropertyModelType.KeyValuePairPropertyModel:
                             SetKVPairPropertyValue(property.Value, (KeyValuePairPropertyModel) prop.Value);
                             break;
-                        case ProperyModelType.BooleanPropertyModel:
+                        case PropertyModelType.BooleanPropertyModel:
                             SetBooleanPropertyValue(property.Value, (BooleanPropertyModel)prop.Value);
                             break;
-                        case ProperyModelType.RadioPropertyModel:
+                        case PropertyModelType.RadioPropertyModel:
                             SetRadioPropertyValue(property.Value, (RadioPropertyModel)prop.Value);
                             break;
-                        case ProperyModelType.Unknown:
+                        case PropertyModelType.Unknown:
                             if (prop.Value == null) continue;
                             SetPropertyValue(property.Value, prop.Value);
                             break;
@@ -178,7 +178,7 @@ namespace LormeNix.Common.Windows.Connection
 
             /// Enumerates a Connection model to reveal the property list
             /// It is using a check of model type in order to get inside items in radio options
-            private IEnumerable<KeyValuePair<ProperyModelType, PropertyModel>> GetConnectionProperties(ConnectionDialogViewModel model)
+            private IEnumerable<KeyValuePair<PropertyModelType, PropertyModel>> GetConnectionProperties(ConnectionDialogViewModel model)
             {
 
                 // Top-level properties are searched before those nested in radio options, so a
@@ -205,7 +205,7 @@ namespace LormeNix.Common.Windows.Connection
             /// Member names must match model class names exactly, because pairing parses
             /// GetType().Name into this enum.
             /// </summary>
-            private enum ProperyModelType
+            private enum PropertyModelType
             {
                 PropertyModel,
                 KeyValuePairPropertyModel,
@@ -215,19 +215,19 @@ namespace LormeNix.Common.Windows.Connection
             };
 
             /// <summary>
-            /// Creates pair of ProperyModelType and wrapped type
+            /// Creates pair of PropertyModelType and wrapped type
             /// </summary>
-            private static KeyValuePair<ProperyModelType, PropertyModel> CreatePropertyModelPair(PropertyModel propertyModel)
+            private static KeyValuePair<PropertyModelType, PropertyModel> CreatePropertyModelPair(PropertyModel propertyModel)
             {
                 if (propertyModel == null)
-                    return new KeyValuePair<ProperyModelType, PropertyModel>(ProperyModelType.Unknown, null);
+                    return new KeyValuePair<PropertyModelType, PropertyModel>(PropertyModelType.Unknown, null);
                 var values = propertyModel.GetType().Name;
                 // Model classes with no member of that name become Unknown and are set as plain
                 // values.
-                if (!Enum.TryParse<ProperyModelType>(values, true, out var type))
-                    type = ProperyModelType.Unknown;
+                if (!Enum.TryParse<PropertyModelType>(values, true, out var type))
+                    type = PropertyModelType.Unknown;
 
-                return new KeyValuePair<ProperyModelType, PropertyModel>(type, propertyModel);
+                return new KeyValuePair<PropertyModelType, PropertyModel>(type, propertyModel);
             }
 
             private void SetPropertyValue(IEnumerable<string> propertyValue, PropertyModel prop)

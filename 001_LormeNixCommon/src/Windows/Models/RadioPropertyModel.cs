@@ -79,15 +79,15 @@ namespace LormeNix.Common.Windows.Models
 			return SelectedValue.Key;
 		}
 
-		private RadioOptionViewModel CreateViewModel(RadioOption radionOption)
+		private RadioOptionViewModel CreateViewModel(RadioOption radioOption)
 		{
 			DefaultPropertiesEditingAdapter adapter = new DefaultPropertiesEditingAdapter();
 
 			// Each option's nested settings get their own editing models, built lazily when
 			// Properties is first copied.
-			IEnumerable<PropertyModel> properties = radionOption.Properties.Select(prop => adapter.GetEditingModel(prop, false));
+			IEnumerable<PropertyModel> properties = radioOption.Properties.Select(prop => adapter.GetEditingModel(prop, false));
 
-			return new RadioOptionViewModel(radionOption, properties);
+			return new RadioOptionViewModel(radioOption, properties);
 		}
 
 		/// <summary>

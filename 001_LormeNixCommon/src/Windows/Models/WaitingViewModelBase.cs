@@ -11,7 +11,7 @@ namespace LormeNix.Common.Windows.Models
 	public class WaitingViewModelBase : ViewModelBase
 	{
 		protected Dispatcher CurrentViewDispatcher;
-		private int _isWaitingDeepth = 0;
+		private int _isWaitingDepth = 0;
 		// The counter's own lock: a completion runs on the UI thread and must not wait for a
 		// main action, which holds the lock on this.
 		private readonly object _isWaitingLock = new object();
@@ -20,7 +20,7 @@ namespace LormeNix.Common.Windows.Models
 		{
 			get 
 			{ 
-				return _isWaitingDeepth > 0; 
+				return _isWaitingDepth > 0; 
 			}
 		}	  
 
@@ -40,10 +40,10 @@ namespace LormeNix.Common.Windows.Models
 
 		private void EnterIsWaiting()
 		{
-			_isWaitingDeepth++;
+			_isWaitingDepth++;
 			// Notifies only on 0 to 1 and 1 to 0, so overlapping operations do not make the busy
 			// flag flicker.
-			if (_isWaitingDeepth == 1)
+			if (_isWaitingDepth == 1)
 			{
 				OnPropertyChanged("IsWaiting");
 			}
@@ -51,8 +51,8 @@ namespace LormeNix.Common.Windows.Models
 
 		private void ExitIsWaiting()
 		{
-			_isWaitingDeepth--;
-			if (_isWaitingDeepth == 0)
+			_isWaitingDepth--;
+			if (_isWaitingDepth == 0)
 			{
 				OnPropertyChanged("IsWaiting");
 			}
