@@ -6,6 +6,6 @@ namespace LormeNix.Common.Windows.Select
     public class FieldFormatType
     {
         public FieldOrder FieldOrder { get; set; }
-        public string FieldOrderDescriprion { get; set; }
+        public string FieldOrderDescription { get; set; }
     }
 }

@@ -64,8 +64,8 @@ namespace LormeNix.Common.Windows.Select
 
             FieldFormatTypes = new List<FieldFormatType>
                             {
-                                new FieldFormatType{FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
-                                new FieldFormatType{FieldOrder = FieldOrder.TextOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
+                                new FieldFormatType{FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
+                                new FieldFormatType{FieldOrder = FieldOrder.TextOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
                             };
             FieldFormatSelected = FieldFormatTypes[0];
 
@@ -88,8 +88,8 @@ namespace LormeNix.Common.Windows.Select
 
             FieldFormatTypes = new List<FieldFormatType>
                             {
-                                new FieldFormatType{FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
-                                new FieldFormatType{FieldOrder = FieldOrder.TextOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
+                                new FieldFormatType{FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
+                                new FieldFormatType{FieldOrder = FieldOrder.TextOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
                             };
             FieldFormatSelected = FieldFormatTypes[0];
         }

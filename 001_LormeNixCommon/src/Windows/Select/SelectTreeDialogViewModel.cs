@@ -69,8 +69,8 @@ namespace LormeNix.Common.Windows.Select
 
             FieldFormatTypes = new List<FieldFormatType>()
             {
-                new FieldFormatType(){ FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
-                new FieldFormatType(){ FieldOrder = FieldOrder.TextOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
+                new FieldFormatType(){ FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
+                new FieldFormatType(){ FieldOrder = FieldOrder.TextOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
             };
             // Original order is the default sort.
             FieldFormatSelected = FieldFormatTypes[0];
@@ -92,8 +92,8 @@ namespace LormeNix.Common.Windows.Select
             _helpService = new HelpService(connectorMetadataService);
             FieldFormatTypes = new List<FieldFormatType>()
             {
-                new FieldFormatType(){ FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
-                new FieldFormatType(){ FieldOrder = FieldOrder.TextOrder, FieldOrderDescriprion = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
+                new FieldFormatType(){ FieldOrder = FieldOrder.OriginalOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_OriginalOrderText},
+                new FieldFormatType(){ FieldOrder = FieldOrder.TextOrder, FieldOrderDescription = LocalizableResourcesUI.SelectDialogSort_AlphabeticallOrderText}
             };
             FieldFormatSelected = FieldFormatTypes[0];
         }
