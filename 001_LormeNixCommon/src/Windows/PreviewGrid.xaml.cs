@@ -11,7 +11,7 @@ namespace LormeNix.Common.Windows
 	{
 		public static readonly DependencyProperty DataSourceProperty = DependencyProperty.Register("DataSource", typeof(DataTable), typeof(PreviewGrid));
 
-		public static readonly DependencyProperty IsMaxRowCountVisibilityProperty = DependencyProperty.Register("MaxRowCountVisibility", typeof(Visibility), typeof(PreviewGrid));
+		public static readonly DependencyProperty MaxRowCountVisibilityProperty = DependencyProperty.Register("MaxRowCountVisibility", typeof(Visibility), typeof(PreviewGrid));
 
 		public DataTable DataSource
 		{
@@ -30,12 +30,12 @@ namespace LormeNix.Common.Windows
 		{
 			get
 			{
-				return (Visibility)GetValue(IsMaxRowCountVisibilityProperty);
+				return (Visibility)GetValue(MaxRowCountVisibilityProperty);
 			}
 
 			set
 			{
-				SetValue(IsMaxRowCountVisibilityProperty, value);
+				SetValue(MaxRowCountVisibilityProperty, value);
 			}
 		}
 
