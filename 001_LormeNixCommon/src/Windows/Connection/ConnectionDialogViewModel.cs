@@ -98,12 +98,12 @@ namespace LormeNix.Common.Windows.Connection
             SourceConfigurationSelectionProperties = new System.Collections.ObjectModel.ObservableCollection<PropertyModel>(sourceConfigurationSelectionProperties.Select(InitializeViewModel));
             foreach (var property in SourceConfigurationSelectionProperties)
             {
-                var property1 = property as SelectPropertyModel;
-                if (property1 != null)
+                var selectProperty = property as SelectPropertyModel;
+                if (selectProperty != null)
                 {
                     // Preselects the option whose value is "default"; while it stays selected,
                     // CanDoAccept and CanDoTestConnection return false.
-                    property1.SelectedValue = property1.Options.FirstOrDefault(option => option.Item2 == defaultSelectSourceConfiguration);
+                    selectProperty.SelectedValue = selectProperty.Options.FirstOrDefault(option => option.Item2 == defaultSelectSourceConfiguration);
                 }
             }
         }

@@ -73,13 +73,13 @@ namespace LormeNix.Common.Windows.Connection
                     if (droppedItems != null)
                     {
 
-                        if (droppedItems is string[] filePath)
+                        if (droppedItems is string[] filePaths)
                         {
                             // Only a single dropped file is handled; dropping several does
                             // nothing.
-                            if (filePath.Count() > 1)
+                            if (filePaths.Count() > 1)
                                 return;
-                            var firstfile = filePath[0];
+                            var firstfile = filePaths[0];
                             if (System.IO.File.Exists(firstfile))
                             {
                                 this.SetProperties(firstfile, this.DataContext as ConnectionDialogViewModel);
@@ -221,10 +221,10 @@ namespace LormeNix.Common.Windows.Connection
             {
                 if (propertyModel == null)
                     return new KeyValuePair<PropertyModelType, PropertyModel>(PropertyModelType.Unknown, null);
-                var values = propertyModel.GetType().Name;
+                var typeName = propertyModel.GetType().Name;
                 // Model classes with no member of that name become Unknown and are set as plain
                 // values.
-                if (!Enum.TryParse<PropertyModelType>(values, true, out var type))
+                if (!Enum.TryParse<PropertyModelType>(typeName, true, out var type))
                     type = PropertyModelType.Unknown;
 
                 return new KeyValuePair<PropertyModelType, PropertyModel>(type, propertyModel);

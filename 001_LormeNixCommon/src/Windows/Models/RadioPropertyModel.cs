@@ -98,12 +98,12 @@ namespace LormeNix.Common.Windows.Models
 		/// <param name="propertyChangedEventArgs">Property change arguments</param>
 		private void RadioOptionViewModelOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
 		{
-			var radioPropertyViewModel = sender as RadioOptionViewModel;
+			var radioOptionViewModel = sender as RadioOptionViewModel;
 			// Unchecking is ignored; only the newly checked option moves the selection, so an old
 			// option going false does not clear it.
-			if (propertyChangedEventArgs.PropertyName == "IsChecked" && radioPropertyViewModel != null && radioPropertyViewModel.IsChecked)
+			if (propertyChangedEventArgs.PropertyName == "IsChecked" && radioOptionViewModel != null && radioOptionViewModel.IsChecked)
 			{
-				SelectedValue = radioPropertyViewModel;
+				SelectedValue = radioOptionViewModel;
 			}
 		}
 	}
