@@ -296,7 +296,7 @@ namespace LormeNix.Common.Windows.Select
             }
         }
 
-        private string rowQuery = null;
+        private string rawQueryText = null;
 
         public string RawQueryText
         {
@@ -307,21 +307,21 @@ namespace LormeNix.Common.Windows.Select
                 if (!IsSelectReadonly)
                 {
                     // Editable scripts are previewed as typed, minus any leading LOAD statements.
-                    // The result is also cached in rowQuery, so a later switch to read-only mode
+                    // The result is also cached in rawQueryText, so a later switch to read-only mode
                     // still has a value to return.
-                    retRawQuery = rowQuery = SelectDialogViewModel.StripLoadStatement(currentQueryText);
+                    retRawQuery = rawQueryText = SelectDialogViewModel.StripLoadStatement(currentQueryText);
                     return retRawQuery;
                 }
 
                 // Read-only scripts are built lazily by the query builder. An empty cache triggers
                 // one build without raising a change notification, because this runs inside a
                 // getter.
-                if (string.IsNullOrEmpty(rowQuery))
+                if (string.IsNullOrEmpty(rawQueryText))
                 {
                     UpdateRawQueryText(firePropertyChange: false);
                 }
 
-                return rowQuery;
+                return rawQueryText;
             }
         }
 
@@ -335,7 +335,7 @@ namespace LormeNix.Common.Windows.Select
                     _selectedFields.Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName, null)), null);
                 rawQuery = queryBuilderService.BuildForPreview(sourceInfoMetadata, SelectedDataSourceObject.TableMetadata, selectFieldsInfo, SelectedDataSourceObject.TableMetadata.TableQualifiers, rows);
             }
-            rowQuery = rawQuery;
+            rawQueryText = rawQuery;
             if (firePropertyChange)
             {
                 OnPropertyChanged("RawQueryText");
@@ -825,17 +825,17 @@ namespace LormeNix.Common.Windows.Select
                 // PreviewViewModel.MaxRowCount rows is generated instead.
                 if (!IsSelectReadonly)
                 {
-                    queryText = rowQuery = SelectDialogViewModel.StripLoadStatement(currentQueryText);
+                    queryText = rawQueryText = SelectDialogViewModel.StripLoadStatement(currentQueryText);
                 }
 
-                // The row-limited preview query is built through rowQuery, which is then cleared so
+                // The row-limited preview query is built through rawQueryText, which is then cleared so
                 // RawQueryText rebuilds the full query for the script and commands.
                 if (string.IsNullOrEmpty(queryText))
                 {
                     var rows = PreviewViewModel.MaxRowCount;
                     UpdateRawQueryText(firePropertyChange: false, rows: rows);                     
-                    queryText = rowQuery;
-                    rowQuery = null;
+                    queryText = rawQueryText;
+                    rawQueryText = null;
                 }
 
                 PreviewViewModel.Preview(connectionProperties, queryText);

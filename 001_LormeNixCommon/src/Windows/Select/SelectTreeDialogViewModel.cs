@@ -37,7 +37,7 @@ namespace LormeNix.Common.Windows.Select
         private IList<FieldFormatType> _fieldFormatTypes;
         private FieldFormatType _fieldFormatSelected;
         private Action<bool?> _acceptDelegate;
-        private string _QueryText;
+        private string _queryText;
 
         private bool includePrecedingLoad;
 
@@ -220,7 +220,7 @@ namespace LormeNix.Common.Windows.Select
 
         public string QueryText
         {
-            get { return _QueryText; }
+            get { return _queryText; }
         }
 
         public string RawQueryText
@@ -303,10 +303,10 @@ namespace LormeNix.Common.Windows.Select
             bool allPropertiesSelected;
             // The tree loads up front only when every required property already has a value, for
             // example from saved connection properties.
-            var @paramDictionary = GetSelectValues(out allPropertiesSelected);
+            var paramDictionary = GetSelectValues(out allPropertiesSelected);
             if (allPropertiesSelected)
             {
-                LoadObjects(@paramDictionary);
+                LoadObjects(paramDictionary);
             }
 
             // Load from any EXE property values
@@ -484,7 +484,7 @@ namespace LormeNix.Common.Windows.Select
 
         private void UpdateQueryText()
         {
-            _QueryText = CreateQueryText();
+            _queryText = CreateQueryText();
             OnPropertyChanged("RawQueryText");
             OnPropertyChanged("QueryText");
             (Preview as DynamicCommand).RaiseCanExecuteChanged();

@@ -47,11 +47,11 @@ namespace LormeNix.Common.Windows.Select
 
             // An optimization to not check all tables if user just checked a data field, but not all
             // this could not take effect when more that 1 data field is selected
-            int selFields = DataFields.Count(f => f.IsChecked);
+            int selectedDataFieldCount = DataFields.Count(f => f.IsChecked);
             // With more than one and fewer than Count-1 data fields checked, for example 3 of 6,
             // one more tick leaves the data/key picture unchanged, so key handling and the state
             // update are skipped. Keys are not counted, as AutoCheckKeys ticks them itself.
-            if (selFields > 1 && selFields + 1 < DataFields.Count())
+            if (selectedDataFieldCount > 1 && selectedDataFieldCount + 1 < DataFields.Count())
             {
                 RaiseOnChanged();
                 return;
