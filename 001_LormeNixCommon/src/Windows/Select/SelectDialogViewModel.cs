@@ -832,8 +832,7 @@ namespace LormeNix.Common.Windows.Select
                 // RawQueryText rebuilds the full query for the script and commands.
                 if (string.IsNullOrEmpty(queryText))
                 {
-                    var rows = PreviewViewModel.MaxRowCount;
-                    UpdateRawQueryText(firePropertyChange: false, rows: rows);                     
+                    UpdateRawQueryText(firePropertyChange: false, rows: PreviewViewModel.MaxRowCount);                     
                     queryText = rawQueryText;
                     rawQueryText = null;
                 }

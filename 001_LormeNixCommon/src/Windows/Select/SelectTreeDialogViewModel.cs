@@ -238,8 +238,7 @@ namespace LormeNix.Common.Windows.Select
 
                 // The -1 and null arguments are passed as they are to the preview builder; this
                 // text is also handed to property commands.
-                var query = queryBuilderService.BuildForPreview(sourceInfoMetadata, rootTable.Metadata, selectedFieldsInfo, null, -1);
-                return query;
+                return queryBuilderService.BuildForPreview(sourceInfoMetadata, rootTable.Metadata, selectedFieldsInfo, null, -1);
             }
         }
 
@@ -500,8 +499,7 @@ namespace LormeNix.Common.Windows.Select
 
             // Built from the first loaded table, taken as the root of the hierarchy, together with
             // all its nested tables.
-            var query = queryBuilderService.Build(sourceInfoMetadata, rootTable.Metadata, selectedFields, null, false, true);
-            return query;
+            return queryBuilderService.Build(sourceInfoMetadata, rootTable.Metadata, selectedFields, null, false, true);
         }
 
         private CustomParametersDictionary GetSelectValues(out bool isValid)
@@ -603,10 +601,8 @@ namespace LormeNix.Common.Windows.Select
             // metadata key and only fields that are checked and not keys, and nested infos are
             // attached after conversion. A table with no checked fields still appears, with an
             // empty selection.
-            var selectedFieldsInfo = hTableVm.DeepConvert(t => t.NestedTables, t => new SelectedFieldsInfo(t.Metadata.Key, t.Fields.Where(f => f.IsChecked && !f.IsKey).Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName, null)), null),
+            return hTableVm.DeepConvert(t => t.NestedTables, t => new SelectedFieldsInfo(t.Metadata.Key, t.Fields.Where(f => f.IsChecked && !f.IsKey).Select(f => new SelectedFieldInfo(f.FieldMetadata.FullName, null)), null),
                 (info, infos) => info.NestedTables = infos.ToList());
-
-            return selectedFieldsInfo;
         }
 
         private bool CanDoPreview()
