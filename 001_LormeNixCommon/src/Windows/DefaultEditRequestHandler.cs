@@ -64,7 +64,7 @@ namespace LormeNix.Common.Windows
             NativeWindowUtils.DisableWindow(parentHWnd);
             try
             {
-                var window = this._container.Resolve<Window>("ConnectionDialog");
+                var window = this._container.Resolve<Window>(RegisteredInstanceNames.ConnectionDialog);
 
                 var windowInteropHelper = new WindowInteropHelper(window);
                 // Owning the dialog by the host's native handle keeps the WPF window above the
@@ -150,7 +150,7 @@ namespace LormeNix.Common.Windows
             try
             {
 
-                var window = this._container.Resolve<Window>("SelectBuilderDialog");
+                var window = this._container.Resolve<Window>(RegisteredInstanceNames.SelectBuilderDialog);
 
                 var windowInteropHelper = new WindowInteropHelper(window);
                 windowInteropHelper.Owner = parentHWnd;

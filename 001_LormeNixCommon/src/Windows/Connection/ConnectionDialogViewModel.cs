@@ -38,7 +38,7 @@ namespace LormeNix.Common.Windows.Connection
                                          IPropertiesEditingAdapter propertiesEditingAdapter,
                                          IConnectionPropertiesFactory connectionPropertiesFactory,
                                          IConnectorMetadataService connectorMetadataService,
-                                         [Dependency("ConnectionEditorController")]IEditorController editorController)
+                                         [Dependency(RegisteredTypeNames.ConnectionEditorController)]IEditorController editorController)
         {
             _testConnectionService = testConnectionService;
             _propertiesEditingAdapter = propertiesEditingAdapter;

@@ -49,7 +49,7 @@ namespace LormeNix.Common.Windows.Select
         private readonly HelpService _helpService;
 
         [InjectionConstructor]
-        public SelectDialogViewModel(ISourceMetadataService sourceMetadataService, IConnectorMetadataService connectorMetadataService, IQueryBuilderService queryBuilderService, IPropertiesEditingAdapter propertiesEditingAdapter, PreviewDataViewModel previewDataViewModel, [Dependency("SelectEditorController")] IEditorController editorController, ISelectPropertiesOverrider selectPropertiesOverrider)
+        public SelectDialogViewModel(ISourceMetadataService sourceMetadataService, IConnectorMetadataService connectorMetadataService, IQueryBuilderService queryBuilderService, IPropertiesEditingAdapter propertiesEditingAdapter, PreviewDataViewModel previewDataViewModel, [Dependency(RegisteredTypeNames.SelectEditorController)] IEditorController editorController, ISelectPropertiesOverrider selectPropertiesOverrider)
         {
             this.sourceMetadataService = sourceMetadataService;
             this.connectorMetadataService = connectorMetadataService;

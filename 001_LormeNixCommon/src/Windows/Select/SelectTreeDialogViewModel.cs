@@ -56,7 +56,7 @@ namespace LormeNix.Common.Windows.Select
             IQueryBuilderService queryBuilderService,
             IPropertiesEditingAdapter propertiesEditingAdapter,
             PreviewDataViewModel previewDataViewModel,
-            [Dependency("SelectEditorController")] IEditorController editorController,
+            [Dependency(RegisteredTypeNames.SelectEditorController)] IEditorController editorController,
             ISelectPropertiesOverrider selectPropertiesOverrider)
         {
             this.sourceMetadataService = sourceMetadataService;
