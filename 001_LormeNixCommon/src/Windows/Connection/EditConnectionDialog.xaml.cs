@@ -11,7 +11,7 @@ using LormeNix.Common.Windows.Models;
 namespace LormeNix.Common.Windows.Connection
 {
     /// <summary>
-    /// Interaction logic for ConnectionDialog.xaml
+    /// Interaction logic for EditConnectionDialog.xaml
     /// </summary>
     public partial class EditConnectionDialog
     {
