@@ -333,7 +333,7 @@ namespace LormeNix.Common.Windows.Connection
         private IConnectionProperties GetProperties(bool connectionPropertiesOnly)
         {
             var dictionary = this.ToDictionary(this.ConnectionProperties);
-            var merge = false;
+            var selectionOverridesValue = false;
 
             if (SourceConfigurationSelectionProperties != null)
             {
@@ -343,7 +343,7 @@ namespace LormeNix.Common.Windows.Connection
                     {
                         if (!(String.IsNullOrEmpty(dictionary[property.Name]) || dictionary[property.Name] == property.Value))
                         {
-                            merge = true;
+                            selectionOverridesValue = true;
                         }
 
                         dictionary[property.Name] = property.Value;
@@ -365,7 +365,7 @@ namespace LormeNix.Common.Windows.Connection
                 }
             }
 
-            return _connectionPropertiesFactory.CreateFromPropertyMap(merge ? this.ToDictionary(this.SourceConfigurationSelectionProperties) : dictionary, null, null);
+            return _connectionPropertiesFactory.CreateFromPropertyMap(selectionOverridesValue ? this.ToDictionary(this.SourceConfigurationSelectionProperties) : dictionary, null, null);
         }
 
         private Dictionary<String, String> ToDictionary(IEnumerable<PropertyModel> propertyModels)

@@ -587,11 +587,11 @@ namespace LormeNix.Common.Windows.Select
                     // tables may not match the new property values.
                     this.ClearObjectsList();
 
-                    var value = this.sourceMetadataService.GetItemsByProperty(this.connectionProperties,
+                    var items = this.sourceMetadataService.GetItemsByProperty(this.connectionProperties,
                         parameters, selectViewModel.Name);
-                    if (value != null)
+                    if (items != null)
                     {
-                        ExecuteInUIThread(() => selectViewModel.SetOptions(value.Select(x => 
+                        ExecuteInUIThread(() => selectViewModel.SetOptions(items.Select(x => 
                             new Tuple<string, string>(x.Value, x.Name))));
                     }
                 }                
