@@ -150,16 +150,16 @@ namespace LormeNix.Common.Windows.Select
             {
                 // Where(f => true) only gives an IEnumerable so OrderBy can be applied
                 // conditionally. An object whose Fields failed to load shows no fields.
-                var fieldsOfFirstNode = SelectedDataSourceObject?.Fields != null ? SelectedDataSourceObject.Fields.Where(f => true) : new List<SelectBuilderField>();
+                var selectedObjectFields = SelectedDataSourceObject?.Fields != null ? SelectedDataSourceObject.Fields.Where(f => true) : new List<SelectBuilderField>();
 
                 // FieldFormatSelected must be non-null here. Both full constructors set it to the
                 // first entry, which is original order.
                 if (FieldFormatSelected.FieldOrder == FieldOrder.TextOrder)
                 {
-                    fieldsOfFirstNode = fieldsOfFirstNode.OrderBy(f => f.DisplayName);
+                    selectedObjectFields = selectedObjectFields.OrderBy(f => f.DisplayName);
                 }
 
-                return fieldsOfFirstNode.ToList();     
+                return selectedObjectFields.ToList();     
             }
         }
 
