@@ -199,7 +199,7 @@ namespace LormeNix.Rest.DataContracts
         /// This attribute should be deprecated and AuthenticationType should be used, 
         /// however for backward compatibility it is not possible.
         /// </summary>
-        public bool ForceBasicAuthenticaion
+        public bool ForceBasicAuthentication
         {
             // Backed by the "forceAuthenticationType" key, whose name differs from the property's.
             get => GetBoolValue("forceAuthenticationType", false);
@@ -256,7 +256,7 @@ namespace LormeNix.Rest.DataContracts
         /// <summary>
         /// Certificate Store Location
         /// </summary>
-        public StoreLocation СertificateStoreLocation
+        public StoreLocation CertificateStoreLocation
         {
             get => GetEnumValue("certificateStoreLocation", StoreLocation.CurrentUser);
             set => SetValue("certificateStoreLocation", value);

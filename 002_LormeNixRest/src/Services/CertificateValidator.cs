@@ -131,7 +131,7 @@ namespace LormeNix.Rest.Services
             if (connectionProperties.UseCertificate == UseCertificateWay.Installed)
             {
                 certificate = CertificatesResolver.GetInstalledCertificate(connectionProperties.CertificateStoreName,
-                    connectionProperties.СertificateStoreLocation, connectionProperties.CertificateThumbprint);
+                    connectionProperties.CertificateStoreLocation, connectionProperties.CertificateThumbprint);
             }
             else
             {
