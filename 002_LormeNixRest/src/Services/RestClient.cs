@@ -242,7 +242,7 @@ namespace LormeNix.Rest.Services
                 using (var testResponse = request.GetResponse())
                 {
                     WebResponseHandler.HandlePossibleRedirect(testResponse as HttpWebResponse);
-                    var fakeMetaParam = MetaParamHelper.CreateFakeMetadataParametrs();
+                    var fakeMetaParam = MetaParamHelper.CreateFakeMetadataParameters();
                     if (connectionProperties.CheckResponseTypeOnTestConnection)
                     {
                         var responseType = new ResponseTypeParser(testResponse) { Parameters = fakeMetaParam, Properties = connectionProperties }.GetResponseType(false);
@@ -444,12 +444,12 @@ namespace LormeNix.Rest.Services
         {
         }
 
-        private static void SetNtmlCurrentUserAuth(HttpWebRequest request)
+        private static void SetNtlmCurrentUserAuth(HttpWebRequest request)
         {
             request.Credentials = CredentialCache.DefaultNetworkCredentials;
         }
 
-        private static void SetNtmlAuth(HttpWebRequest request, RestConnectionProperties connectionProperties)
+        private static void SetNtlmAuth(HttpWebRequest request, RestConnectionProperties connectionProperties)
         {
             var cache = new CredentialCache();
             cache.Add(new Uri(string.Format("{0}://{1}:{2}", request.RequestUri.Scheme, request.RequestUri.Host, request.RequestUri.Port)), "NTLM", new NetworkCredential(connectionProperties.UserName, connectionProperties.Password));
@@ -486,10 +486,10 @@ namespace LormeNix.Rest.Services
                     SetAnonymousAuth(request);
                     break;
                 case "ntlm":
-                    SetNtmlAuth(request, connectionProperties);
+                    SetNtlmAuth(request, connectionProperties);
                     break;
                 case "ntlm_current":
-                    SetNtmlCurrentUserAuth(request);
+                    SetNtlmCurrentUserAuth(request);
                     break;
                 case "basic":
                     SetBasicAuth(request, connectionProperties);

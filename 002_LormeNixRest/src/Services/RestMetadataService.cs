@@ -334,7 +334,7 @@ namespace LormeNix.Rest.Services
             var requestOwerrideParameters = owerride?.PaginationOverrideParameters;
 
             var request = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOwerrideParameters);
-            var fakeMetadataParameters = MetaParamHelper.CreateFakeMetadataParametrs();
+            var fakeMetadataParameters = MetaParamHelper.CreateFakeMetadataParameters();
             try
             {
                 ResponseType result;

@@ -290,7 +290,7 @@ namespace LormeNix.Rest.Services
 
                 var fieldStr = rawScript
                     ? BuildRawSelectFieldLine(field)
-                    : BuilSelectdFieldLine(field, forQDL, isKeyField);
+                    : BuildSelectFieldLine(field, forQDL, isKeyField);
 
                 sb.Append(fieldStr);
 
@@ -399,7 +399,7 @@ namespace LormeNix.Rest.Services
             }
         }
 
-        private static string BuilSelectdFieldLine(FieldInfo field, bool forQDL, bool isKeyField)
+        private static string BuildSelectFieldLine(FieldInfo field, bool forQDL, bool isKeyField)
         {
             // Skip using AS on key fields and QDL
             var useAs = field.FullName != field.Alias && !string.IsNullOrEmpty(field.Alias) && !forQDL && !isKeyField;

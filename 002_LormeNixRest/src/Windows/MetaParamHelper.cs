@@ -9,7 +9,7 @@ namespace LormeNix.Rest.Windows
 		/// Builds default CSV metadata parameters: no header, semicolon delimiter, double quote,
 		/// 1000 preload symbols, and no response headers.
 		/// </summary>
-		public static GetTableMetadataParameters CreateFakeMetadataParametrs()
+		public static GetTableMetadataParameters CreateFakeMetadataParameters()
 		{
 			var parameters = new GetTableMetadataParameters();
 			AddCustomMetaParam(parameters, "csvHasHeader", false);
