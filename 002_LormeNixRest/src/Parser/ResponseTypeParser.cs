@@ -63,14 +63,14 @@ namespace LormeNix.Rest.Parser
       FormatPatterns.Add(ResponseType.CSV, @"(?<type>(csv))");
     }
 
-    private readonly IList<ResponseType> _resopnseTypes = new List<ResponseType>();
+    private readonly IList<ResponseType> _responseTypes = new List<ResponseType>();
 
     public ResponseTypeParser(WebResponse response)
     {
       _response = response;
-      _resopnseTypes.Add(ResponseType.XML);
-      _resopnseTypes.Add(ResponseType.JSON);
-      _resopnseTypes.Add(ResponseType.CSV);
+      _responseTypes.Add(ResponseType.XML);
+      _responseTypes.Add(ResponseType.JSON);
+      _responseTypes.Add(ResponseType.CSV);
     }
 
     private Regex FormatRegex(ResponseType response)
@@ -83,10 +83,10 @@ namespace LormeNix.Rest.Parser
     /// probed, starting with the type taken from the header and then the remaining types in the
     /// order XML, JSON, CSV.
     /// </summary>
-    public ResponseType GetResponseType(bool forseAnalyzeResponse = true)
+    public ResponseType GetResponseType(bool forceAnalyzeResponse = true)
     {
       var responseType = GetResponseTypeFromContentType(_response.ContentType);
-      if (responseType == ResponseType.NotSupported && !forseAnalyzeResponse)
+      if (responseType == ResponseType.NotSupported && !forceAnalyzeResponse)
         return ResponseType.NotSupported;
 
       CreateCache();
@@ -102,7 +102,7 @@ namespace LormeNix.Rest.Parser
         return responseType;
       }
       // If no parser succeeds, FirstOrDefault returns the enum's default value.
-      return _resopnseTypes.Except(new[] { responseType }).FirstOrDefault(TryGetMetadata);
+      return _responseTypes.Except(new[] { responseType }).FirstOrDefault(TryGetMetadata);
     }
 
     private ResponseType GetResponseTypeFromContentType(string contentType)
@@ -112,7 +112,7 @@ namespace LormeNix.Rest.Parser
       {
         return ResponseType.NotSupported;
       }
-      return _resopnseTypes.FirstOrDefault(x => FormatRegex(x).IsMatch(contentType));
+      return _responseTypes.FirstOrDefault(x => FormatRegex(x).IsMatch(contentType));
     }
 
     /// <summary>

@@ -96,10 +96,10 @@ namespace LormeNix.Rest.Services
                 var tempRestTableMetadata = new RestTableMetadata("");
                 // The pagination provider may change the first request (for example a page size),
                 // so metadata is read from the same request the data load will use.
-                var owerride = PaginationProviderFactory.GetProvider(properties, tempRestTableMetadata);
-                var requestOwerrideParameters = owerride?.PaginationOverrideParameters;
+                var paginationProvider = PaginationProviderFactory.GetProvider(properties, tempRestTableMetadata);
+                var requestOverrideParameters = paginationProvider?.PaginationOverrideParameters;
 
-                using (var response = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOwerrideParameters).GetResponse())
+                using (var response = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOverrideParameters).GetResponse())
                 {
                     // This must run before the body is read, so a disallowed redirect fails rather
                     // than parsing the redirect target's reply.
@@ -330,10 +330,10 @@ namespace LormeNix.Rest.Services
         public static ResponseType DetectResponseType(RestConnectionProperties properties)
         {
             var tempRestTableMetadata = new RestTableMetadata("");
-            var owerride = PaginationProviderFactory.GetProvider(properties, tempRestTableMetadata);
-            var requestOwerrideParameters = owerride?.PaginationOverrideParameters;
+            var paginationProvider = PaginationProviderFactory.GetProvider(properties, tempRestTableMetadata);
+            var requestOverrideParameters = paginationProvider?.PaginationOverrideParameters;
 
-            var request = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOwerrideParameters);
+            var request = RestClient.PrepareRequest(properties, paginationOverrideParameters: requestOverrideParameters);
             var fakeMetadataParameters = MetaParamHelper.CreateFakeMetadataParameters();
             try
             {

@@ -126,10 +126,10 @@ namespace LormeNix.Rest.Services
 
             if (qdlHTable.Parent != null)
             {
-                var patentPkField = qdlHTable.Parent.PkFieldName;
+                var parentPkField = qdlHTable.Parent.PkFieldName;
                 // The FK column takes the parent's PK name so the two tables link on the same
                 // column name.
-                aliases[qdlHTable.FkFieldName] = patentPkField;
+                aliases[qdlHTable.FkFieldName] = parentPkField;
             }
 
             // Alias order: user alias, then table alias, then the raw field name.
@@ -740,7 +740,7 @@ namespace LormeNix.Rest.Services
             return isPaginationCustom;
         }
 
-        public string OverridePropertiesForScript(string query, IConnectionProperties connectionProperties, IList<Property> proeprtiesToOverride)
+        public string OverridePropertiesForScript(string query, IConnectionProperties connectionProperties, IList<Property> propertiesToOverride)
         {
             return query;
         }
