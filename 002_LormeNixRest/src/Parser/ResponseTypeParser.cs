@@ -186,7 +186,7 @@ namespace LormeNix.Rest.Parser
           // at the beginning of the body.
           using (var stream = new StreamReader(new MemoryStream(dataCache)))
           {
-              tableMetadata = parser.GetHMetadata(stream, new GetMetadataOptions(), (int)cachedStringSize);
+              tableMetadata = parser.GetHMetadata(stream, new GetMetadataOptions(), cachedStringSize);
           }
 
           return tableMetadata;

@@ -257,7 +257,7 @@ namespace LormeNix.Rest.Services
             var hTableInfo = selectionTree.Table;
 
             // Filter available fields
-            var fieldsToSelect = ((TableInfo)hTableInfo).Fields.Where(f => selectionTree.SelectedFields.Select(selectedField => selectedField.FieldName).Contains(f.FullName)).ToList();
+            var fieldsToSelect = hTableInfo.Fields.Where(f => selectionTree.SelectedFields.Select(selectedField => selectedField.FieldName).Contains(f.FullName)).ToList();
 
             // Add auxiliary fields
             if (!forPreview && !selectionTree.SelectAnyway)
@@ -470,7 +470,7 @@ namespace LormeNix.Rest.Services
             sb.Append($"LOAD");
 
             // Filter available fields
-            var fieldsToSelect = ((TableInfo)hTable).Fields.Where(f => selectionTree.SelectedFields.Select(selectedField => selectedField.FieldName).Contains(f.FullName)).ToList();
+            var fieldsToSelect = hTable.Fields.Where(f => selectionTree.SelectedFields.Select(selectedField => selectedField.FieldName).Contains(f.FullName)).ToList();
 
 
             FieldInfo fkField = null;
