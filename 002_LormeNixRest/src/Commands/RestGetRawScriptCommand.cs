@@ -64,11 +64,11 @@ namespace LormeNix.Rest.Commands
                     }
 
                     // Change auto generated key to query builder key
-                    foreach (var tableInfo1 in sourceTables)
+                    foreach (var sourceTable in sourceTables)
                     {
                         // Rekeying has to happen before UpdateCache, so the retry lookup by
                         // queryBuilderInfo.TableKey can find the table.
-                        ChangeTableKey(tableInfo1, queryBuilderInfo);
+                        ChangeTableKey(sourceTable, queryBuilderInfo);
                     }
 
                     tableInfoCache.UpdateCache(sourceTables);

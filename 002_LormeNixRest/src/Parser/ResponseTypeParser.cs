@@ -130,12 +130,12 @@ namespace LormeNix.Rest.Parser
       {
         const int bufferSize = 8192;
         var outStream = new MemoryStream(bufferSize);
-        int num = ObjectUtils.CopyStream(stream, outStream, bufferSize);
-        if (num == 0) return;
+        int byteCount = ObjectUtils.CopyStream(stream, outStream, bufferSize);
+        if (byteCount == 0) return;
 
         // Shrinking the capacity to the byte count makes GetBuffer return exactly the bytes that
         // were copied.
-        outStream.Capacity = num;
+        outStream.Capacity = byteCount;
         dataCache = outStream.GetBuffer();
       }
 

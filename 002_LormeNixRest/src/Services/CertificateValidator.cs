@@ -158,8 +158,8 @@ namespace LormeNix.Rest.Services
             }
             try
             {
-                var x = Convert.FromBase64String(encodedStr);
-                return string.IsNullOrEmpty(password) ? new X509Certificate2(x) : new X509Certificate2(x, password);
+                var rawData = Convert.FromBase64String(encodedStr);
+                return string.IsNullOrEmpty(password) ? new X509Certificate2(rawData) : new X509Certificate2(rawData, password);
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
