@@ -47,7 +47,7 @@ namespace LormeNix.Rest.Services
             var request = (HttpWebRequest)WebRequest.Create(PrepareUriForRequest(connectionProperties, withConnectionOverrideParameters, paginationOverrideParameters));
             request.AutomaticDecompression = DecompressionMethods.GZip;
 
-            if (connectionProperties.HttpProtocol == "1.0")
+            if (connectionProperties.HttpProtocol == HttpProtocolConstants.Version10)
             {
                 request.ProtocolVersion = HttpVersion.Version10;
                 request.KeepAlive = connectionProperties.IsKeepAlive;
