@@ -39,7 +39,7 @@ namespace LormeNix.Rest.Services
                 return string.Empty;
             }
 
-            var sb = new IntendedStringBuilder();
+            var sb = new IndentedStringBuilder();
 
             bool customPaginationType = CheckIfPaginationTypeIsCustom(connectionProperties);
 
@@ -156,7 +156,7 @@ namespace LormeNix.Rest.Services
             var hTableInfo = (HierarchicalTableInfo)tableInfo;
 
             var selectionTree = BuildSelectionTree(hTableInfo, selectedFieldsInfo, false);
-            var sb = new IntendedStringBuilder();
+            var sb = new IndentedStringBuilder();
 
             // Preview skips the auxiliary key fields and uses the display aliases.
             BuildSelectStatement(sb, selectionTree, false, true, false);
@@ -224,7 +224,7 @@ namespace LormeNix.Rest.Services
                 return string.Empty;
             }
 
-            var sb = new IntendedStringBuilder();
+            var sb = new IndentedStringBuilder();
 
             // Build select statement
             sb.Append("SQL ");
@@ -238,7 +238,7 @@ namespace LormeNix.Rest.Services
             return sb.ToString();
         }
 
-        private void BuildSelectStatement(IntendedStringBuilder sb, SelectionTree selectionTree, bool forQDL, bool forPreview, bool rawScript)
+        private void BuildSelectStatement(IndentedStringBuilder sb, SelectionTree selectionTree, bool forQDL, bool forPreview, bool rawScript)
         {
             // Nodes with no weight that are not forced by SelectAnyway are left out of the SELECT
             // together with their whole subtree.
@@ -248,7 +248,7 @@ namespace LormeNix.Rest.Services
             }
 
             sb.Append("SELECT ");
-            sb.IntendUp();
+            sb.IndentUp();
 
             // Despite its name, "first" is true once a field has been written, and it then
             // triggers the comma separator.
@@ -313,7 +313,7 @@ namespace LormeNix.Rest.Services
                 first = true;
             }
 
-            sb.IntendDown();
+            sb.IndentDown();
             sb.AppendLine();
 
             sb.Append("FROM ");
@@ -367,7 +367,7 @@ namespace LormeNix.Rest.Services
             }
         }
 
-        private static void AppendSourceOptions(IntendedStringBuilder sb, HierarchicalTableInfo hTable)
+        private static void AppendSourceOptions(IndentedStringBuilder sb, HierarchicalTableInfo hTable)
         {
             if (!hTable.CustomProperties.GetBooleanValue("hasSourceOptions", false))
             {

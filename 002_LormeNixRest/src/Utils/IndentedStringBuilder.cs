@@ -6,16 +6,16 @@ namespace LormeNix.Rest.Utils
 {
     /// <summary>
     /// Wrapper for StringBuilder class. 
-    /// It allows easily track intend level by automatic inserting TAB symbols after each new line symbol. 
+    /// It allows easily track indent level by automatic inserting TAB symbols after each new line symbol. 
     /// </summary>
-    public class IntendedStringBuilder
+    public class IndentedStringBuilder
     {
         private readonly StringBuilder _stringBuilder = new StringBuilder();
-        private int _intendValue;
+        private int _indentValue;
 
-        public int IntendValue
+        public int IndentValue
         {
-            get { return _intendValue; }
+            get { return _indentValue; }
         }
 
         public StringBuilder BaseStringBuilder
@@ -23,14 +23,14 @@ namespace LormeNix.Rest.Utils
             get { return _stringBuilder; }
         }
 
-        public void IntendUp()
+        public void IndentUp()
         {
-            _intendValue++;
+            _indentValue++;
         }
 
-        public void IntendDown()
+        public void IndentDown()
         {
-            _intendValue--;
+            _indentValue--;
         }
 
         public StringBuilder Append(string value)
@@ -83,7 +83,7 @@ namespace LormeNix.Rest.Utils
         private void InsertIndent()
         {
             if ((_stringBuilder.Length == 0) || Environment.NewLine.Contains(_stringBuilder[_stringBuilder.Length - 1]))
-                _stringBuilder.Append('\t', _intendValue);
+                _stringBuilder.Append('\t', _indentValue);
         }
     }
 }
