@@ -125,7 +125,7 @@ namespace LormeNix.Rest.Pagination
                 // Values that do not parse fall back to 0.
                 var isTotalValueParsed = int.TryParse(TotalField.Value, out int total);
                 var isLimitValueParsed = int.TryParse(CountValue, out int limit);
-                var isCurrentPageValueParsed = int.TryParse(StartValue, out int offset);
+                var isOffsetValueParsed = int.TryParse(StartValue, out int offset);
                 // When a total path is configured, a response without a numeric total is a
                 // definition error.
                 if (!string.IsNullOrEmpty(TotalPath) && !isTotalValueParsed)
@@ -141,7 +141,7 @@ namespace LormeNix.Rest.Pagination
                     DataField.Value = null;
                     iterate = true;
                 }
-                else if (isTotalValueParsed && isLimitValueParsed && isCurrentPageValueParsed && total > offset + limit)
+                else if (isTotalValueParsed && isLimitValueParsed && isOffsetValueParsed && total > offset + limit)
                 {
                     iterate = true;
                     TotalField.Value = null;

@@ -250,9 +250,7 @@ namespace LormeNix.Rest.Services
             sb.Append("SELECT ");
             sb.IndentUp();
 
-            // Despite its name, "first" is true once a field has been written, and it then
-            // triggers the comma separator.
-            bool first = false;
+            bool hasPrevious = false;
 
             var hTableInfo = selectionTree.Table;
 
@@ -282,7 +280,7 @@ namespace LormeNix.Rest.Services
                 // Key fields are always written without AS so their names match across levels.
                 var isKeyField = field.FullName == hTableInfo.PkFieldName || field.FullName == hTableInfo.FkFieldName;
 
-                nextLineFormat = first
+                nextLineFormat = hasPrevious
                     ? ","
                     : "";
 
@@ -294,12 +292,12 @@ namespace LormeNix.Rest.Services
 
                 sb.Append(fieldStr);
 
-                first = true;
+                hasPrevious = true;
             }
 
             foreach (SelectionTree node in selectionTree.Nodes.Where(node => node.ToUseInSelect))
             {
-                nextLineFormat = first
+                nextLineFormat = hasPrevious
                     ? ","
                     : "";
 
@@ -310,7 +308,7 @@ namespace LormeNix.Rest.Services
                 BuildSelectStatement(sb, node, forQDL, forPreview, rawScript);
                 sb.Append(")");
 
-                first = true;
+                hasPrevious = true;
             }
 
             sb.IndentDown();
@@ -487,10 +485,10 @@ namespace LormeNix.Rest.Services
             }
 
             // Code the FK name so that it'd match its PK on the parent level
-            bool first = false;
+            bool hasPrevious = false;
             foreach (var field in fieldsToSelect)
             {
-                if (first)
+                if (hasPrevious)
                 {
                     sb.AppendLine(",");
                 }
@@ -508,7 +506,7 @@ namespace LormeNix.Rest.Services
 
                 sb.Append(fieldStr);
 
-                first = true;
+                hasPrevious = true;
             }
 
 
