@@ -97,9 +97,8 @@ namespace LormeNix.Rest
 
 			// Walks the path of table names from the root down to the selected table; First throws
 			// if a name on the path has no matching metadata node.
-			var result = selectedTable.BuildNodePath(t => t.Parent, t => t.TableName).Aggregate(interimRtm,
+			return selectedTable.BuildNodePath(t => t.Parent, t => t.TableName).Aggregate(interimRtm,
 				(current, pathItem) => current.NestedTables.First(t => t.Name == pathItem));
-			return result;
 
 		}
 

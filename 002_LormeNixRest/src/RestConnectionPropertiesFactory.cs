@@ -29,9 +29,7 @@ namespace LormeNix.Rest
 			// Pairs are encrypted before being handed on, so the stored string is never the plain
 			// values.
 			var nvPairsString = values.GetEncryptedNameValuePairsString();
-			var properties = CreateFromPropertyMap(values.Values, userId, credentialsConnectionString, nvPairsString);
-
-			return properties;
+			return CreateFromPropertyMap(values.Values, userId, credentialsConnectionString, nvPairsString);
 		}
 
 	    public override ConnectionProperties CreateFromPropertyMap(IDictionary<string, string> map, string userId, string credentialsConnectionString, string nvpCredentialsString)

@@ -21,8 +21,7 @@ namespace LormeNix.Rest
             // constructor must name its parameter exactly "connectionProperties".
             var param = new ParameterOverride("connectionProperties", connectionProperties);
             // Each call resolves a new connection carrying the given settings.
-            var conn = _container.Resolve<ISourceConnection>(param);
-            return conn;
+            return _container.Resolve<ISourceConnection>(param);
         }
     }
 }

@@ -449,9 +449,7 @@ namespace LormeNix.Rest.Services
             // parent's PK name.
             var fieldNameEscaped = string.IsNullOrEmpty(field.Alias) | isFk ? field.Name : field.Alias;
 
-            var result = useAs ? $@"[{fieldNameEscaped}] AS [{alias}]" : $@"[{fieldNameEscaped}]";
-
-            return result;
+            return useAs ? $@"[{fieldNameEscaped}] AS [{alias}]" : $@"[{fieldNameEscaped}]";
         }
 
         /// <summary>
