@@ -8,7 +8,7 @@ namespace LormeNix.Rest
 {
 	public class RestResponseParserFactory
 	{
-		public static IRestResponseParser CreateParser(IConnectionProperties parameters, SourceOptions sourceOptions, IKeyCache keyCache)
+		public static IRestResponseParser CreateParser(IConnectionProperties properties, SourceOptions sourceOptions, IKeyCache keyCache)
 		{
 			// Matching is case sensitive: "json" or "Xml" falls through to the exception.
 			switch (sourceOptions.ResponseType)
@@ -18,7 +18,7 @@ namespace LormeNix.Rest
 				case "XML":
 					// Assumes the properties are RestConnectionProperties; any other type makes
 					// this cast throw.
-					return new XmlResponseParser(keyCache, ((RestConnectionProperties)parameters).XMLDTD);
+					return new XmlResponseParser(keyCache, ((RestConnectionProperties)properties).XMLDTD);
 				case "CSV":
 					return new CsvResponseParser(keyCache, sourceOptions.CsvHasHeader, sourceOptions.CsvDelimiter, sourceOptions.CsvQuote);
 			}
