@@ -183,7 +183,7 @@ namespace LormeNix.Common.DataContracts
             SetPropertyValues(propertyValuesMap);
         }
 
-        public void ApplyCredentailsFromConnectionString(string credentialsConnectionString)
+        public void ApplyCredentialsFromConnectionString(string credentialsConnectionString)
         {
             // Credentials connection string may consist of parameter pairs,
             // for example, UID={UserId};PWD={Password}, or of a password only.
@@ -280,15 +280,15 @@ namespace LormeNix.Common.DataContracts
                     var selectedOption = radioProperty.OptionsList.Options.FirstOrDefault(ro => ro.Key == value);
                     if (selectedOption != null)
                     {
-                        foreach (var radionOptionProperty in selectedOption.Properties)
+                        foreach (var radioOptionProperty in selectedOption.Properties)
                         {
                             // Option properties are matched by exact case, unlike the outer
                             // lookup. A missing key gives a default pair with a null key, which is
                             // skipped. Only the chosen option's properties are set.
-                            var kvp = propertyValuesMap.FirstOrDefault(pair => pair.Key == radionOptionProperty.Name);
+                            var kvp = propertyValuesMap.FirstOrDefault(pair => pair.Key == radioOptionProperty.Name);
                             if (!string.IsNullOrEmpty(kvp.Key))
                             {
-                                radionOptionProperty.Value = kvp.Value;
+                                radioOptionProperty.Value = kvp.Value;
                             }
                         }
                     }
@@ -357,12 +357,12 @@ namespace LormeNix.Common.DataContracts
                                             var selectedOption = radioProperty.OptionsList.Options.FirstOrDefault(ro => ro.Key == radioProperty.Value);
                                             if (selectedOption != null)
                                             {
-                                                foreach (var radionOptionProperty in selectedOption.Properties)
+                                                foreach (var radioOptionProperty in selectedOption.Properties)
                                                 {
                                                     // Option properties and sub-properties are emitted
                                                     // even when their values are empty, unlike their
                                                     // parent.
-                                                    garvovexConnectionString += ConnectionStringParser.ComposeProperty(radionOptionProperty.Name, radionOptionProperty.Value, quoteValue: true);
+                                                    garvovexConnectionString += ConnectionStringParser.ComposeProperty(radioOptionProperty.Name, radioOptionProperty.Value, quoteValue: true);
                                                 }
                                             }
                                         }

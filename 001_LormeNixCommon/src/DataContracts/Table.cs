@@ -128,7 +128,7 @@ namespace LormeNix.Common.DataContracts
         /// Separator between qualifiers in the key. Qualifiers "db" and "dbo" with table "T" build
         /// the key "db.dbo.T".
         /// </summary>
-        private const string TableQualiferSeparator = ".";
+        private const string TableQualifierSeparator = ".";
 
         /// <summary>Creates a new instance of a Table describing the specified fields in a table</summary>
         /// <param name="tableName">The name of the table these fields map to</param>
@@ -226,7 +226,7 @@ namespace LormeNix.Common.DataContracts
             string key = string.Empty;
             foreach( var qualifier in TableQualifiers )
             {
-                key += string.Format( "{0}{1}", qualifier, TableQualiferSeparator );
+                key += string.Format( "{0}{1}", qualifier, TableQualifierSeparator );
             }
 
             key += TableName;

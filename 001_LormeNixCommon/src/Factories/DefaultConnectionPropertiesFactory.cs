@@ -122,7 +122,7 @@ namespace LormeNix.Common.Factories
             if (userIdProperty != null && !string.IsNullOrEmpty(userId))
                 userIdProperty.Value = userId;
             if (!string.IsNullOrEmpty(credentialsConnectionString))
-                properties.ApplyCredentailsFromConnectionString(credentialsConnectionString);
+                properties.ApplyCredentialsFromConnectionString(credentialsConnectionString);
 
             properties.SetKeyDisplayName = connectorMetadataService.GetSourceConfiguration(properties.SetKey)?.DisplayName;
         }

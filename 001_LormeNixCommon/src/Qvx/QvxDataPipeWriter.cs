@@ -169,7 +169,7 @@ namespace LormeNix.Common.Qvx
                 // single file separator written after the last row.
                 fieldBuffer[fieldBufferIndex++] = RecordSeparator;
 
-                int columndIndex = 0;
+                int columnIndex = 0;
                 foreach (object dataObject in dataArray)
                 {
                     if (dataObject == null)
@@ -181,12 +181,12 @@ namespace LormeNix.Common.Qvx
                         // A null value is encoded as the indicator byte 1 with no value bytes
                         // following.
                         fieldBuffer[fieldBufferIndex++] = 1;
-                        ++columndIndex;
+                        ++columnIndex;
                         continue;
                     }
 
                     /*-- The expectation is that for the value to be serialized, the correct type was determined when declaring columns. --*/
-                    QvxFieldType type = typeLookup[columndIndex];
+                    QvxFieldType type = typeLookup[columnIndex];
                     string textValue = null;
                     /*-- Variable size values are serialized in the default case. --*/
                     int fieldLength = 8;  /*-- The numeric types below take at most 8 bytes. --*/
@@ -221,12 +221,12 @@ namespace LormeNix.Common.Qvx
                         case QvxFieldType.QVX_INTEGER:
                             // The integer width comes from source metadata. Columns without
                             // ExtendedQvxField metadata have length 0 and therefore throw here.
-                            int byteLength = lengthLookup[columndIndex];
+                            int byteLength = lengthLookup[columnIndex];
 
                             switch (byteLength)
                             {
                                 case 1:
-                                    WriteByte(columndIndex, nonNullIndicatorIndex, dataObject);
+                                    WriteByte(columnIndex, nonNullIndicatorIndex, dataObject);
                                     break;
                                 case 2:
                                     WriteInt16(nonNullIndicatorIndex, dataObject);
@@ -251,7 +251,7 @@ namespace LormeNix.Common.Qvx
                             WriteUInt16(nonNullIndicatorIndex, dataObject);
                             break;
                         case QvxFieldType.QVX_UNSIGNED_TINY_INT:
-                            WriteByte(columndIndex, nonNullIndicatorIndex, dataObject);
+                            WriteByte(columnIndex, nonNullIndicatorIndex, dataObject);
                             break;
                         case QvxFieldType.QVX_REAL:
                             WriteReal(nonNullIndicatorIndex, dataObject);
@@ -266,7 +266,7 @@ namespace LormeNix.Common.Qvx
                             WriteText(dataObject, textValue, fieldLength);
                             break;
                     }
-                    ++columndIndex;
+                    ++columnIndex;
                 }
             }
             catch (InvalidDataException ex)
