@@ -195,7 +195,7 @@ namespace LormeNix.Common
             var filepath = GenerateTempFilePath(string.Empty);
             if (namedArgs.ContainsKey("filepath"))
             {
-                filepath = (string)namedArgs["filepath"];
+                filepath = namedArgs["filepath"];
             }
 
             try

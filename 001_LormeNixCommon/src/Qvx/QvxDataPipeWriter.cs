@@ -380,7 +380,7 @@ namespace LormeNix.Common.Qvx
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = (byte)0;
+                provider = 0;
             }
             else if ((dataObject is Boolean) && isBitLookup[fieldIndex])
             {
@@ -413,7 +413,7 @@ namespace LormeNix.Common.Qvx
                             }
                             else
                             {
-                                provider = (byte)0;
+                                provider = 0;
                                 ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(8-bit)");
                             }
                         }
@@ -431,7 +431,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (byte)0;
+                    provider = 0;
                 }
             }
 
@@ -458,7 +458,7 @@ namespace LormeNix.Common.Qvx
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = (short)0;
+                provider = 0;
             }
             else
             {
@@ -474,7 +474,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (short)0;
+                    provider = 0;
                 }
             }
 
@@ -518,7 +518,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (Int32)0.0;
+                    provider = 0;
                 }
             }
             if (valueDefined)
@@ -563,7 +563,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (Int64)0.0;
+                    provider = 0;
                 }
             }
             if (valueDefined)
@@ -612,7 +612,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (UInt16)0;
+                    provider = 0;
                 }
             }
 
@@ -656,7 +656,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (UInt32)0;
+                    provider = 0;
                 }
             }
             if (valueDefined)
@@ -701,7 +701,7 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = (UInt64)0;
+                    provider = 0;
                 }
             }
             if (valueDefined)

@@ -25,7 +25,7 @@ namespace LormeNix.Common.Source
             var descriptor = new SourceQueryDescriptor(sourceQuery, tableName, starSyntaxSpecified: starSyntaxSpecified);
             if (!string.IsNullOrWhiteSpace(tableName))
             {
-                var tableInfo = new TableInfo(tableName, tableQualifiers, fields, (TableLoadProperties)null);
+                var tableInfo = new TableInfo(tableName, tableQualifiers, fields, null);
                 descriptor.Tables.Add(tableInfo);
             }
 
