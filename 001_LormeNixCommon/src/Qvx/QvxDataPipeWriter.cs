@@ -307,28 +307,28 @@ namespace LormeNix.Common.Qvx
             /*-- If there is an existing field type from a table retrieval method like ExecuteDirect(), the .NET type should be correct.
                 If not, the var type is object and Convert() is used to attempt to make a real value. */
             bool valueDefined = true;
-            double provider=0;
+            double value=0;
             if (dataObject is double)
             {
-                provider = (double)dataObject;
+                value = (double)dataObject;
             }
             else if (dataObject is Single)
             {
-                provider = Convert.ToDouble((Single)dataObject);
+                value = Convert.ToDouble((Single)dataObject);
             }
             else if (dataObject is Decimal)
             {
-                provider = Convert.ToDouble((Decimal)dataObject);
+                value = Convert.ToDouble((Decimal)dataObject);
             }
             else if (dataObject is DateTime)
             {
                 /*-- Representation of date by number of days elapsed since 12/30/1899 --*/
-                provider = ((DateTime)dataObject).ToOADate();
+                value = ((DateTime)dataObject).ToOADate();
             }
             else if (dataObject is TimeSpan)
             {
                 /*-- Must use Totaldays to convert a TimeSpan to fraction of day --*/
-                provider = ((TimeSpan)dataObject).TotalDays;
+                value = ((TimeSpan)dataObject).TotalDays;
             }
             else
             {
@@ -338,7 +338,7 @@ namespace LormeNix.Common.Qvx
                 {
                     /*-- must remove spaces due to issue in Convert.ToDouble when passed very small value as string in scientific notation,
                     eg. .0000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000013  --*/
-                    bool success = double.TryParse(textValue.Replace(" ", ""), out provider);
+                    bool success = double.TryParse(textValue.Replace(" ", ""), out value);
                     if (!success)
                     {
                         valueDefined = false;
@@ -349,7 +349,7 @@ namespace LormeNix.Common.Qvx
                 {
                     fieldBuffer[nonNullIndicatorIndex] = 1;
                     valueDefined = false;
-                    provider = 0.0;
+                    value = 0.0;
                 }
             }
             // No value bytes are written for a blank real; the indicator has already been set to
@@ -360,7 +360,7 @@ namespace LormeNix.Common.Qvx
             }
             // BitConverter uses the machine's byte order, which is little-endian on the platforms
             // .NET Framework runs on.
-            Byte[] doubleByteArray = BitConverter.GetBytes(provider);
+            Byte[] doubleByteArray = BitConverter.GetBytes(value);
             foreach (Byte b in doubleByteArray)
             {
                 fieldBuffer[fieldBufferIndex++] = b;
@@ -369,22 +369,22 @@ namespace LormeNix.Common.Qvx
 
         private void WriteByte(int fieldIndex, int nonNullIndicatorIndex, object dataObject)
         {
-            byte provider;
+            byte value;
 
             /*-- Value types may not be null since type is not object variable --*/
             bool valueDefined = true;
             if (dataObject is byte)
             {
-                provider = (byte)dataObject;
+                value = (byte)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0;
+                value = 0;
             }
             else if ((dataObject is Boolean) && isBitLookup[fieldIndex])
             {
-                provider = (byte)(((bool)dataObject) == true ? 1 : 0);
+                value = (byte)(((bool)dataObject) == true ? 1 : 0);
             }
             else
             {
@@ -401,7 +401,7 @@ namespace LormeNix.Common.Qvx
                         bool success = bool.TryParse(textValue, out flagValue);
                         if (success)
                         {
-                            provider = Convert.ToByte(flagValue);
+                            value = Convert.ToByte(flagValue);
                         }
                         else
                         {
@@ -409,11 +409,11 @@ namespace LormeNix.Common.Qvx
                             success = int.TryParse(textValue, out intValue);
                             if (success)
                             {
-                                provider = Convert.ToByte(intValue);
+                                value = Convert.ToByte(intValue);
                             }
                             else
                             {
-                                provider = 0;
+                                value = 0;
                                 ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(8-bit)");
                             }
                         }
@@ -421,7 +421,7 @@ namespace LormeNix.Common.Qvx
                     else
                     {
                         // common byte metadata
-                        bool success = byte.TryParse(textValue, out provider);
+                        bool success = byte.TryParse(textValue, out value);
                         if (!success)
                         {
                             ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(8-bit)");
@@ -431,13 +431,13 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
 
             if (valueDefined)
             {
-                fieldBuffer[fieldBufferIndex++] = provider;
+                fieldBuffer[fieldBufferIndex++] = value;
             }
             else
             {
@@ -447,25 +447,25 @@ namespace LormeNix.Common.Qvx
 
         private void WriteInt16(int nonNullIndicatorIndex, object dataObject)
         {
-            short provider;
+            short value;
 
             /*-- Value types may not be null since type is not object variable --*/
             bool valueDefined = true;
             if (dataObject is Int16)
             {
-                provider = (Int16)dataObject;
+                value = (Int16)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0;
+                value = 0;
             }
             else
             {
                 string textValue = dataObject.ToString();
                 if (!string.IsNullOrWhiteSpace(textValue))
                 {
-                    bool success = short.TryParse(textValue, out provider);
+                    bool success = short.TryParse(textValue, out value);
                     if (!success)
                     {
                         ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(2-bytes)");
@@ -474,15 +474,15 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
 
             if (valueDefined)
             {
                 // Integers are written little-endian, least significant byte first.
-                fieldBuffer[fieldBufferIndex++] = (byte)provider;
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 8);
+                fieldBuffer[fieldBufferIndex++] = (byte)value;
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 8);
             }
             else
             {
@@ -491,25 +491,25 @@ namespace LormeNix.Common.Qvx
         }
         private void WriteInt32(int nonNullIndicatorIndex, object dataObject)
         {
-            Int32 provider;
+            Int32 value;
 
             /*-- Value types may not be null since the Type variable is not type object. --*/
             bool valueDefined = true;
             if (dataObject is int)
             {
-                provider = (Int32)dataObject;
+                value = (Int32)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0;
+                value = 0;
             }
             else
             {
                 string textValue = dataObject.ToString();
                 if (!string.IsNullOrWhiteSpace(textValue))
                 {
-                    bool success = Int32.TryParse(textValue, out provider);
+                    bool success = Int32.TryParse(textValue, out value);
                     if (!success)
                     {
                         ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(4-bytes)");
@@ -518,15 +518,15 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
             if (valueDefined)
             {
-                fieldBuffer[fieldBufferIndex++] = (byte)provider;
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 8);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 16);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 24);
+                fieldBuffer[fieldBufferIndex++] = (byte)value;
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 8);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 16);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 24);
             }
             else
             { 
@@ -536,25 +536,25 @@ namespace LormeNix.Common.Qvx
 
         private void WriteInt64(int nonNullIndicatorIndex, object dataObject)
         {
-            Int64 provider;
+            Int64 value;
 
             /*-- Value types may not be null since the Type variable is not type object. --*/
             bool valueDefined = true;
             if (dataObject is Int64)
             {
-                provider = (Int64)dataObject;
+                value = (Int64)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0L;
+                value = 0L;
             }
             else
             {
                 string textValue = dataObject.ToString();
                 if (!string.IsNullOrWhiteSpace(textValue))
                 {
-                    bool success = Int64.TryParse(textValue, out provider);
+                    bool success = Int64.TryParse(textValue, out value);
                     if (!success)
                     {
                         ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(8-bytes)");
@@ -563,19 +563,19 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
             if (valueDefined)
             {
-                fieldBuffer[fieldBufferIndex++] = (byte)provider;
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 8);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 16);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 24);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 32);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 40);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 48);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 56);
+                fieldBuffer[fieldBufferIndex++] = (byte)value;
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 8);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 16);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 24);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 32);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 40);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 48);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 56);
             }
             else
             {
@@ -585,25 +585,25 @@ namespace LormeNix.Common.Qvx
 
         private void WriteUInt16(int nonNullIndicatorIndex, object dataObject)
         {
-            UInt16 provider;
+            UInt16 value;
 
             /*-- Value types may not be null since type is not object variable --*/
             bool valueDefined = true;
             if (dataObject is UInt16)
             {
-                provider = (UInt16)dataObject;
+                value = (UInt16)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0;
+                value = 0;
             }
             else
             {
                 string textValue = dataObject.ToString();
                 if (!string.IsNullOrWhiteSpace(textValue))
                 {
-                    bool success = UInt16.TryParse(textValue, out provider);
+                    bool success = UInt16.TryParse(textValue, out value);
                     if (!success)
                     {
                         ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(2-bytes)");
@@ -612,14 +612,14 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
 
             if (valueDefined)
             {
-                fieldBuffer[fieldBufferIndex++] = (byte)provider;
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 8);
+                fieldBuffer[fieldBufferIndex++] = (byte)value;
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 8);
             }
             else
             {
@@ -629,25 +629,25 @@ namespace LormeNix.Common.Qvx
 
         private void WriteUInt32(int nonNullIndicatorIndex, object dataObject)
         {
-            UInt32 provider;
+            UInt32 value;
 
             /*-- Value types may not be null since type is not object variable --*/
             bool valueDefined = true;
             if (dataObject is UInt32)
             {
-                provider = (UInt32)dataObject;
+                value = (UInt32)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0;
+                value = 0;
             }
             else
             {
                 string textValue = dataObject.ToString();
                 if (!string.IsNullOrWhiteSpace(textValue))
                 {
-                    bool success = UInt32.TryParse(textValue, out provider);
+                    bool success = UInt32.TryParse(textValue, out value);
                     if (!success)
                     {
                         ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(4-bytes)");
@@ -656,15 +656,15 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
             if (valueDefined)
             {
-                fieldBuffer[fieldBufferIndex++] = (byte)provider;
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 8);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 16);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 24);
+                fieldBuffer[fieldBufferIndex++] = (byte)value;
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 8);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 16);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 24);
             }
             else
             {
@@ -674,25 +674,25 @@ namespace LormeNix.Common.Qvx
 
         private void WriteUInt64(int nonNullIndicatorIndex, object dataObject)
         {
-            UInt64 provider;
+            UInt64 value;
 
             /*-- Value types may not be null since type is not object variable --*/
             bool valueDefined = true;
             if (dataObject is UInt64)
             {
-                provider = (UInt64)dataObject;
+                value = (UInt64)dataObject;
             }
             else if (dataObject == null)
             {
                 valueDefined = false;
-                provider = 0;
+                value = 0;
             }
             else
             {
                 string textValue = dataObject.ToString();
                 if (!string.IsNullOrWhiteSpace(textValue))
                 {
-                    bool success = UInt64.TryParse(textValue, out provider);
+                    bool success = UInt64.TryParse(textValue, out value);
                     if (!success)
                     {
                         ThrowDataParseError(textValue, "The value '{0}' could not be converted to type integer(8-bytes)");
@@ -701,19 +701,19 @@ namespace LormeNix.Common.Qvx
                 else
                 {
                     valueDefined = false;
-                    provider = 0;
+                    value = 0;
                 }
             }
             if (valueDefined)
             {
-                fieldBuffer[fieldBufferIndex++] = (byte)provider;
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 8);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 16);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 24);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 32);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 40);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 48);
-                fieldBuffer[fieldBufferIndex++] = (byte)(provider >> 56);
+                fieldBuffer[fieldBufferIndex++] = (byte)value;
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 8);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 16);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 24);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 32);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 40);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 48);
+                fieldBuffer[fieldBufferIndex++] = (byte)(value >> 56);
             }
             else
             {
