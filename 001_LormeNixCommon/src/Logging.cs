@@ -41,12 +41,12 @@ namespace LormeNix.Common
         public FileAppender CreateFileAppender(string appenderName, PatternLayout layout, Level level)
         {
             // File name is ConnectorName-appenderName.log, for example "MyConn-main.log".
-            var appendixName = string.Format("{0}-{1}.log", _config.ConnectorName, appenderName);
+            var logFileName = string.Format("{0}-{1}.log", _config.ConnectorName, appenderName);
 
             var fileAppender = new FileAppender
             {
                 Name = appenderName,
-                File = Path.Combine(_config.LogPath, appendixName),
+                File = Path.Combine(_config.LogPath, logFileName),
                 AppendToFile = true,
                 Layout = layout,
                 Threshold = level

@@ -129,7 +129,7 @@ namespace LormeNix.Common
 
             // In AppClient mode the first two positional arguments are the parent window and the
             // pipe name.
-            var garvovexViewRootPath = args.Length >= 1 ? args[0] : null;
+            var parentWindow = args.Length >= 1 ? args[0] : null;
             var qvxName = args.Length >= 2 ? args[1] : null;
 
             int returnCode = 0;
@@ -146,7 +146,7 @@ namespace LormeNix.Common
                     returnCode = RunHelp();
                     break;
                 default:
-                    returnCode = Run(garvovexViewRootPath, qvxName);
+                    returnCode = Run(parentWindow, qvxName);
                     break;
             }
 
@@ -736,8 +736,8 @@ namespace LormeNix.Common
         {
             // A non-blank first parameter is echoed back as the connection string without showing
             // the dialog. Only a missing or blank one opens the editor.
-            var ico = (request.Parameters != null && request.Parameters.Length >= 1) ? request.Parameters[0] : null;
-            if (String.IsNullOrWhiteSpace(ico))
+            var givenConnectionString = (request.Parameters != null && request.Parameters.Length >= 1) ? request.Parameters[0] : null;
+            if (String.IsNullOrWhiteSpace(givenConnectionString))
             {
                 QvxResult result;
                 string connectionString;
@@ -748,7 +748,7 @@ namespace LormeNix.Common
                 return new QvxReply(result, connectionString, error);
             }
 
-            return new QvxReply(QvxResult.QVX_OK, ico, null);
+            return new QvxReply(QvxResult.QVX_OK, givenConnectionString, null);
         }
 
         private QvxReply HandleEditSelect(QvxRequest request)

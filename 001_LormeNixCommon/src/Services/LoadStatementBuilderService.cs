@@ -71,9 +71,9 @@ namespace LormeNix.Common.Services
         /// </summary>
         public static bool BracketsRequired(string fieldName)
         {
-            const string ReOwnArguments = @"^[a-zA-Z_%][a-zA-Z_0-9%]*$";
-            var structTableRule = new System.Text.RegularExpressions.Regex(ReOwnArguments);
-            return !structTableRule.IsMatch(fieldName);
+            const string UnbracketedFieldNamePattern = @"^[a-zA-Z_%][a-zA-Z_0-9%]*$";
+            var unbracketedFieldNameRegex = new System.Text.RegularExpressions.Regex(UnbracketedFieldNamePattern);
+            return !unbracketedFieldNameRegex.IsMatch(fieldName);
         }
     }
 }

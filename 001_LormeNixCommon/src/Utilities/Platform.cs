@@ -22,12 +22,12 @@ namespace LormeNix.Common.Utilities
             }
             //Search for the certificate which is unique to installations of Sense.
             //It indicates that senseServer has been installed and has a certificate.
-            var store =
+            var certificate =
                 FindCert(System.Security.Cryptography.X509Certificates.StoreName.My,
                         System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser,
                         "GarvovexClient");
             // Only presence matters; the certificate object itself is discarded.
-            _isSenseServerInstalled = store != null;
+            _isSenseServerInstalled = certificate != null;
             return _isSenseServerInstalled.Value;
         }
 

@@ -17,12 +17,12 @@ namespace LormeNix.Common.Utilities
             {
                 return listHierarchicalTableInfo;
             }
-            foreach (var queryBuffer in queryBuilderInfos)
+            foreach (var queryBuilderInfo in queryBuilderInfos)
             {
-                var fields = BuildSelectedFields(queryBuffer);
+                var fields = BuildSelectedFields(queryBuilderInfo);
 
-                var tableInfo = new HierarchicalTableInfo(queryBuffer.TableKey, queryBuffer.TableName, string.Empty,
-                    fields, BuildTableInfos(queryBuffer.NestedTables, customParameters));
+                var tableInfo = new HierarchicalTableInfo(queryBuilderInfo.TableKey, queryBuilderInfo.TableName, string.Empty,
+                    fields, BuildTableInfos(queryBuilderInfo.NestedTables, customParameters));
 
 
                 // Every table, nested ones included, gets its own copy of all custom parameters.
@@ -54,12 +54,12 @@ namespace LormeNix.Common.Utilities
             {
                 return listSelectedFieldsInfo;
             }
-            foreach (var queryBuffer in queryBuilderInfos)
+            foreach (var queryBuilderInfo in queryBuilderInfos)
             {
-                var fields = BuildSelectedFields(queryBuffer);
+                var fields = BuildSelectedFields(queryBuilderInfo);
 
-                listSelectedFieldsInfo.Add(new SelectedFieldsInfo(queryBuffer.TableKey,
-                    fields.Select(f => new SelectedFieldInfo(f.FullName, f.Alias)), BuildTables(queryBuffer.NestedTables)));
+                listSelectedFieldsInfo.Add(new SelectedFieldsInfo(queryBuilderInfo.TableKey,
+                    fields.Select(f => new SelectedFieldInfo(f.FullName, f.Alias)), BuildTables(queryBuilderInfo.NestedTables)));
             }
 
             return listSelectedFieldsInfo;

@@ -20,12 +20,12 @@ namespace LormeNix.Common.JSON.Commands
             this.connectionPropertiesFactory = connectionPropertiesFactory;
         }
 
-        public DataContractResponse Execute( string s,
+        public DataContractResponse Execute( string connectionString,
                                              string userId,
                                              string credentialsConnectionString,
                                              string[] userParameters )
         {
-            var connectionStringDubug = userParameters.Length > 0
+            var requestedConnectionString = userParameters.Length > 0
                 ? userParameters[ 0 ]
                 : string.Empty;
 
@@ -37,8 +37,8 @@ namespace LormeNix.Common.JSON.Commands
 
             // A blank or missing connection string yields an empty map, so the factory builds the
             // properties from defaults only.
-            var connectionPropertiesMap = !string.IsNullOrWhiteSpace( connectionStringDubug )
-                ? ConnectionStringParser.Parse( connectionStringDubug )
+            var connectionPropertiesMap = !string.IsNullOrWhiteSpace( requestedConnectionString )
+                ? ConnectionStringParser.Parse( requestedConnectionString )
                 : new Dictionary<string, string>();
 
             var connectionProperties = connectionPropertiesFactory.CreateFromPropertyMap( connectionPropertiesMap,

@@ -102,8 +102,8 @@ namespace LormeNix.Common.JSON.Commands
                 {
                     // The identifier name is preferred, and the display name is used only when the
                     // identifier is null.
-                    var selectedFields2 = queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName));
-                    selectedFieldsInfo = new SelectedFieldsInfo(queryBuilderInfo.TableName, selectedFields2, null);
+                    var selectedFieldInfos = queryBuilderInfo.Fields.Select(f => new SelectedFieldInfo(f.IdentifierName ?? f.DisplayName, f.AliasName));
+                    selectedFieldsInfo = new SelectedFieldsInfo(queryBuilderInfo.TableName, selectedFieldInfos, null);
                 }
 
                 generateScriptSelectionInfoList.Add(new GenerateScriptSelectionInfo(tableInfo, selectedFieldsInfo));

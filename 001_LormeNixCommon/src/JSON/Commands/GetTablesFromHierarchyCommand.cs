@@ -59,15 +59,15 @@ namespace LormeNix.Common.JSON.Commands
 					instanceProperties = JsonUtils.ParseJson<List<Property>>(instancePropertiesJson);
 				}
 			}
-			SelectPrerequisiteType selectSubject;
-			this.connectorMetadataService.GetRequiredSelectProperties(properties.SetKey, out selectSubject);
+			SelectPrerequisiteType selectPrerequisiteType;
+			this.connectorMetadataService.GetRequiredSelectProperties(properties.SetKey, out selectPrerequisiteType);
 			// Zero means no select prerequisite, so both database and owner are cleared; Owner
 			// clears only database, and Database clears only owner.
-			if (selectSubject == 0 || selectSubject == SelectPrerequisiteType.Owner)
+			if (selectPrerequisiteType == 0 || selectPrerequisiteType == SelectPrerequisiteType.Owner)
 			{
 				customParameters["database"] = null;
 			}
-			if (selectSubject == 0 || selectSubject == SelectPrerequisiteType.Database)
+			if (selectPrerequisiteType == 0 || selectPrerequisiteType == SelectPrerequisiteType.Database)
 			{
 				customParameters["owner"] = null;
 			}

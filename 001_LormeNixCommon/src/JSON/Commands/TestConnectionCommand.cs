@@ -24,18 +24,18 @@ namespace LormeNix.Common.JSON.Commands
         /// userParameters[0], the set key, is required. The properties JSON and credentials JSON at
         /// indexes 1 and 2 are optional and default to null.
         /// </summary>
-        public DataContractResponse Execute( string s,
+        public DataContractResponse Execute( string connectionString,
                                              string userId,
                                              string credentialsConnectionString,
                                              string[] userParameters )
         {
             // Query the properties and create a DSN style connection string
             var connectionPropertiesString = userParameters.Length > 1 ? userParameters[1] : null;
-            var userCredentialsJson = userParameters.Length > 2 ? CommandUtils.CreateCredentialsConnectionString(userParameters[2]) : null;
+            var userConnectionCredentialString = userParameters.Length > 2 ? CommandUtils.CreateCredentialsConnectionString(userParameters[2]) : null;
 
             var connectionProperties = connectionPropertiesFactory.CreateFromJson( connectionPropertiesString,
                                                                                    userId,
-                                                                                   userCredentialsJson );
+                                                                                   userConnectionCredentialString );
             string message;
             string detailMessage; 
             var success = testConnectionService.Test(connectionProperties, out message, out detailMessage);
