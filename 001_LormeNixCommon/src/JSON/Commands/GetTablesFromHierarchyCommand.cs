@@ -61,13 +61,13 @@ namespace LormeNix.Common.JSON.Commands
 			}
 			SelectPrerequisiteType selectPrerequisiteType;
 			this.connectorMetadataService.GetRequiredSelectProperties(properties.SetKey, out selectPrerequisiteType);
-			// Zero means no select prerequisite, so both database and owner are cleared; Owner
+			// None means no select prerequisite, so both database and owner are cleared; Owner
 			// clears only database, and Database clears only owner.
-			if (selectPrerequisiteType == 0 || selectPrerequisiteType == SelectPrerequisiteType.Owner)
+			if (selectPrerequisiteType == SelectPrerequisiteType.None || selectPrerequisiteType == SelectPrerequisiteType.Owner)
 			{
 				customParameters["database"] = null;
 			}
-			if (selectPrerequisiteType == 0 || selectPrerequisiteType == SelectPrerequisiteType.Database)
+			if (selectPrerequisiteType == SelectPrerequisiteType.None || selectPrerequisiteType == SelectPrerequisiteType.Database)
 			{
 				customParameters["owner"] = null;
 			}
