@@ -220,7 +220,7 @@ namespace LormeNix.Common.DataContracts
                 // The password property is found by its metadata tag, not its name. For example,
                 // "secret" sets that property, while "UID=a;PWD=b" sets the properties named UID
                 // and PWD.
-                var passwordProp = GetConnectionPropertyByMetadataTag("SpecialFieldPassword");
+                var passwordProp = GetConnectionPropertyByMetadataTag(MetadataTagNames.SpecialFieldPassword);
                 if (passwordProp != null)
                 {
                     passwordProp.Value = credentialsConnectionString;
@@ -317,7 +317,7 @@ namespace LormeNix.Common.DataContracts
                         {
                             // Excluding credentials drops password inputs and properties tagged as
                             // user id or command-line password.
-                            if (!excludeCredentials || (property.InputType != "password" && !property.HasMetadataTag("SpecialFieldUserId") && !property.HasMetadataTag("SpecialFieldCommandLinePassword")))
+                            if (!excludeCredentials || (property.InputType != "password" && !property.HasMetadataTag(MetadataTagNames.SpecialFieldUserId) && !property.HasMetadataTag(MetadataTagNames.SpecialFieldCommandLinePassword)))
                             {
                                 if (!credentialPropertiesOnly || property.InputType == "password")
                                 {

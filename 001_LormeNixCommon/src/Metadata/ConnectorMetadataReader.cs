@@ -116,16 +116,16 @@ namespace LormeNix.Common.Metadata
                 foreach (XmlNode sourceConfigurationNode in sourceConfigurationNodes)
                 {
                     // A configuration with no id attribute counts as the default one.
-                    string id = "default";
+                    string id = ConnectorMetadata.DefaultSetName;
                     string displayName = XmlReaderUtils.GetAttributeString(sourceConfigurationNode, "displayName", string.Empty);
 
                     if (sourceConfigurationNode.Attributes != null)
                     {
                         XmlNode idNode = sourceConfigurationNode.Attributes.GetNamedItem("id");
-                        id = idNode != null ? idNode.InnerText : "default";
+                        id = idNode != null ? idNode.InnerText : ConnectorMetadata.DefaultSetName;
                     }
 
-                    if (id == "default")
+                    if (id == ConnectorMetadata.DefaultSetName)
                     {
                         if (defaultConfigurationFound)
                         {

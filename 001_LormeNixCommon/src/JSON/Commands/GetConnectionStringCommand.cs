@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using Unity;
 using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
+using LormeNix.Common.Metadata;
 using LormeNix.Common.Services;
 using LormeNix.Common.Utilities;
 
@@ -46,7 +47,7 @@ namespace LormeNix.Common.JSON.Commands
             //NOTE: "userId" is used for the impersonated user
             var connectionString = string.Format( "CUSTOM CONNECT TO \"provider={0};{1}\"",GetExecutableName(),connectionProperties.ToGarvovexConnectionString( true ) );
 
-            var specialFieldUserIdProperty = connectionProperties.GetConnectionPropertyByMetadataTag( "SpecialFieldUserId" );
+            var specialFieldUserIdProperty = connectionProperties.GetConnectionPropertyByMetadataTag( MetadataTagNames.SpecialFieldUserId );
             var userIdValue = specialFieldUserIdProperty != null ? specialFieldUserIdProperty.Value : null;
             // The password credentials are encoded separately from the connect statement and
             // returned in their own field.

@@ -128,7 +128,7 @@ namespace LormeNix.Common.JSON.Commands
             // reflects this connection.
             var getConnectorCapabilitiesResponse = getConnectorCapabilitiesCommand.Execute(connectionString, userId, credentialsConnectionString, userParameters) as GetConnectorCapabilitiesCommand.Response;
 
-            if (getConnectorCapabilitiesResponse.Capabilities.HasCapability("RowCountCapability"))
+            if (getConnectorCapabilitiesResponse.Capabilities.HasCapability(ConnectorCapabilityNames.RowCount))
             {
                 rowCount = GetRowCount(sourceConnection, tableInfo);
             }

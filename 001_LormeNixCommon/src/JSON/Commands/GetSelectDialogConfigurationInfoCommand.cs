@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using LormeNix.Common.DataContracts;
 using LormeNix.Common.Factories;
 using LormeNix.Common.Metadata;
 using LormeNix.Common.Services;
@@ -42,7 +43,7 @@ namespace LormeNix.Common.JSON.Commands
             // The `as` cast yields null when the capabilities command returns some other response
             // type, and the panel then stays hidden rather than throwing. The capability name must
             // match exactly.
-            var showTablePanel = connectorCapabilitiesResponse != null && connectorCapabilitiesResponse.Capabilities.HasCapability("RowFilterRawCapability");
+            var showTablePanel = connectorCapabilitiesResponse != null && connectorCapabilitiesResponse.Capabilities.HasCapability(ConnectorCapabilityNames.RowFilterRaw);
 
             return new Response
                 {
