@@ -32,16 +32,13 @@ namespace LormeNix.Common
                 return path;
             }
 
-            var debugPath = Regex.Replace(path, "{env:(?<EnvVar>\\w*)}", 
+            return Regex.Replace(path, "{env:(?<EnvVar>\\w*)}", 
                 match =>
                 {
                     // An unset variable yields null, which Regex.Replace treats as empty, so the
                     // token simply vanishes from the path.
-                    var value = Environment.GetEnvironmentVariable(match.Groups["EnvVar"].Value);
-                    return value;
+                    return Environment.GetEnvironmentVariable(match.Groups["EnvVar"].Value);
                 });
-
-            return debugPath;
         }
 
         public string LogPath
@@ -142,9 +139,7 @@ namespace LormeNix.Common
             var badPathChars = new[] { '\\', '/', ':', '*', '?', '\"', '<', '>', '!' };
             // Each listed character becomes '$' so the id can sit in a file name; "a:b" gives
             // "a$b".
-            var safeString = badPathChars.Aggregate(value, (current, badChar) => current.Replace(badChar, '$'));
-
-            return safeString;
+            return badPathChars.Aggregate(value, (current, badChar) => current.Replace(badChar, '$'));
         }
     }
 

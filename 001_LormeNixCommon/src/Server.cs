@@ -415,13 +415,10 @@ namespace LormeNix.Common
                 reply = ((QvxPleaseSendReplyException)e).QvxReply;
             else
             {
-                var result = QvxResult.QVX_SYSTEM_ERROR;
-                var message = e.Message;
-
                 reply = new QvxReply {
-                    Result = result,
+                    Result = QvxResult.QVX_SYSTEM_ERROR,
                     OutputValues = null,
-                    ErrorMessage = message
+                    ErrorMessage = e.Message
                 };
 
                 QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Error, e.ToString());
@@ -446,8 +443,7 @@ namespace LormeNix.Common
             {
                 var document = commandPipe.ReadPacket();
 
-                var qvxRequest = new QvxRequest(document);
-                return qvxRequest;
+                return new QvxRequest(document);
             }
             catch (Exception exception)
             {

@@ -29,8 +29,7 @@ namespace LormeNix.Common.Factories
             // ISourceConnection must have a constructor parameter named "connectionProperties", or
             // the value is not passed.
             var resolverOverride = new ParameterOverride("connectionProperties", connectionProperties);
-            var results = container.Resolve<ISourceConnection>(resolverOverride);
-            return results;
+            return container.Resolve<ISourceConnection>(resolverOverride);
         }
 
         #endregion

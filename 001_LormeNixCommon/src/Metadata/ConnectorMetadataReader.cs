@@ -257,8 +257,7 @@ namespace LormeNix.Common.Metadata
                 return;
             }
 
-            var executionOptionsList = GetProperties(executionOptionsNode);
-            connectorMetadata.ExecutionOptionsProperties = executionOptionsList;
+            connectorMetadata.ExecutionOptionsProperties = GetProperties(executionOptionsNode);
         }
 
         static ConnectorMetadata CreateFromCommonProperties(XmlNode xmlNode)
@@ -316,9 +315,7 @@ namespace LormeNix.Common.Metadata
                 return GetProperties(selectMetadataNode);
             }
 
-            IList<Property> requestedSelectProperties = SelectMetadataPropertiesGenerator.CreateProperties(selectPrerequisiteType, null);
-
-            return requestedSelectProperties;
+            return SelectMetadataPropertiesGenerator.CreateProperties(selectPrerequisiteType, null);
         }
 
         /// <summary>

@@ -32,8 +32,7 @@ namespace LormeNix.Common.Services
         {
             // The preview text gets a statement terminator. An empty field selection yields just
             // ";".
-            string results = string.Format("{0};", BuildForPreview(sourceInfoMetadata, tableInfo, selectedFieldsInfo, objectQualifiers));
-            return results;
+            return string.Format("{0};", BuildForPreview(sourceInfoMetadata, tableInfo, selectedFieldsInfo, objectQualifiers));
         }
 
         /// <summary>
@@ -184,10 +183,9 @@ namespace LormeNix.Common.Services
         {
             // The load-script form is a single line with a "SQL " prefix and a terminator, e.g.
             // "SQL SELECT A, B FROM T;".
-            var results = string.Format(
+            return string.Format(
                 "SQL {0};",
                 this.BuildInlineLoadScriptSelect(sourceInfoMetadata, tableInfo, selectedFieldsInfo, objectQualifiers));
-            return results;
         }
 
         public virtual string BuildWithGeneratedLoad(

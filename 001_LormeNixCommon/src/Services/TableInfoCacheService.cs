@@ -136,8 +136,7 @@ namespace LormeNix.Common.Services
                 Directory.CreateDirectory(cachePath);
             }
 
-            var serializedObjectCachePath = Path.Combine(cachePath, $"tableinfo_{CurrentSessionId}.cached");
-            return serializedObjectCachePath;
+            return Path.Combine(cachePath, $"tableinfo_{CurrentSessionId}.cached");
         }
 
         /// <summary>

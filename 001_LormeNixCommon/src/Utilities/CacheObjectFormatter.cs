@@ -71,8 +71,7 @@ namespace LormeNix.Common.Utilities
             {
                 formatter.Serialize(stream, source);
                 stream.Seek(0, SeekOrigin.Begin);
-                var clone = (T)formatter.Deserialize(stream);
-                return clone;
+                return (T)formatter.Deserialize(stream);
             }
         }
 

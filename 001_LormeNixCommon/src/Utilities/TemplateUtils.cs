@@ -19,8 +19,7 @@ namespace LormeNix.Common.Utilities
             // GetManifestResourceStream returns null when no resource has that name, and that null
             // goes straight on to the factory.
             var xmlStream = assembly.GetManifestResourceStream(xmlNamespacePath);
-            var metadata = ConnectorMetadataFactory.Create(xmlStream);
-            return metadata;
+            return ConnectorMetadataFactory.Create(xmlStream);
         }
     }
 }

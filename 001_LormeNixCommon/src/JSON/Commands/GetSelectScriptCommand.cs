@@ -65,8 +65,7 @@ namespace LormeNix.Common.JSON.Commands
             if (tableQualifiers == null)
                 tableQualifiers = new List<string>();
 
-            var di = tableQualifiers.Any() && (requireDBandOwner == SelectPrerequisiteType.Database || requireDBandOwner == SelectPrerequisiteType.DatabaseAndOwner) ? tableQualifiers[0] : string.Empty;
-            dbName = di;
+            dbName = tableQualifiers.Any() && (requireDBandOwner == SelectPrerequisiteType.Database || requireDBandOwner == SelectPrerequisiteType.DatabaseAndOwner) ? tableQualifiers[0] : string.Empty;
             ownerName = tableQualifiers.Count() > 1 && (requireDBandOwner == SelectPrerequisiteType.Owner || requireDBandOwner == SelectPrerequisiteType.DatabaseAndOwner) ? tableQualifiers[1] : string.Empty;
         }
 
