@@ -566,7 +566,7 @@ namespace LormeNix.Common
             {
                 // Connect failure disposes and clears the connection before rethrowing, so a later
                 // request never sees a half-made one, as in Connect.
-                this.Connection = this.Connection = container.Resolve<QvxPipeConnection>();
+                this.Connection = container.Resolve<QvxPipeConnection>();
                 this.Connection.Connect(connectionTestString, request.Options, null);
             }
             catch (Exception)

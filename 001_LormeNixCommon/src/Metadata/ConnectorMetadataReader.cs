@@ -80,7 +80,7 @@ namespace LormeNix.Common.Metadata
                     System.Diagnostics.Trace.WriteLine($"Exception loading configuration file: {externalConfigFile}");
                     System.Diagnostics.Trace.WriteLine( e.Message);
                 }
-            };
+            }
 
             // Execution options always end up as a list, empty when the section is absent, so
             // callers need no null check.

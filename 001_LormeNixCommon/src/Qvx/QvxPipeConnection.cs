@@ -110,8 +110,6 @@ namespace LormeNix.Common.Qvx
             // headers are sent later from SendQvxTableHeaders once the reader knows the fields.
             if (sourceQueryDescriptor.MetadataLoadedWithData) //no need to further query metadata as it will be loaded with data.
                 return null;
-            
-            var isStarQuery = sourceQueryDescriptor.HasStarSyntaxSpecified; //set if query contains a *.
 
             return CreateQvxDataTable(sourceQueryDescriptor.TableName, sourceQueryDescriptor.Fields);
         }

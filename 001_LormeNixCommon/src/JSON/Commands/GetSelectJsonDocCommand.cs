@@ -82,7 +82,7 @@ namespace LormeNix.Common.JSON.Commands
                 SelectDescriptor = new SelectDescriptorAttr(descriptor.SelectContent, descriptor.DroppedFields);
                 // The load descriptor and the raw table share the same table name and data field
                 // list.
-                loadDescriptor = new LoadDescriptorAttr(keyFieldName, hierarchyName, descriptor.TableName, descriptor.DataFields); ;
+                loadDescriptor = new LoadDescriptorAttr(keyFieldName, hierarchyName, descriptor.TableName, descriptor.DataFields);
                 rawTable = new RawTableAttr(descriptor.TableName, descriptor.DataFields);
             }
 
