@@ -130,7 +130,7 @@ namespace LormeNix.Common
             // In AppClient mode the first two positional arguments are the parent window and the
             // pipe name.
             var parentWindow = args.Length >= 1 ? args[0] : null;
-            var qvxName = args.Length >= 2 ? args[1] : null;
+            var pipeName = args.Length >= 2 ? args[1] : null;
 
             int returnCode = 0;
 
@@ -146,7 +146,7 @@ namespace LormeNix.Common
                     returnCode = RunHelp();
                     break;
                 default:
-                    returnCode = Run(parentWindow, qvxName);
+                    returnCode = Run(parentWindow, pipeName);
                     break;
             }
 
@@ -290,10 +290,10 @@ namespace LormeNix.Common
             var delimiter = ",";
 
             // The sequence is enumerated twice, here and in the loop below.
-            var initialPropertyToUse = metadataInfos.FirstOrDefault();
-            if (initialPropertyToUse != null)
+            var firstMetadataInfo = metadataInfos.FirstOrDefault();
+            if (firstMetadataInfo != null)
             {
-                foreach (var customProperty in initialPropertyToUse.CustomProperties)
+                foreach (var customProperty in firstMetadataInfo.CustomProperties)
                 {
                     sb.Append(customProperty.Key);
                     sb.Append(delimiter);
@@ -553,11 +553,11 @@ namespace LormeNix.Common
 
             // Query is in parameter 0
             var statementToExecute = request.Parameters[0];
-            var connectionTestString = request.Parameters[2];
+            var connectionString = request.Parameters[2];
             var targetPath = request.Parameters[3];
 
             GarvovexView.Qvx.QvxLibrary.QvxLog.Log(GarvovexView.Qvx.QvxLibrary.QvxLogFacility.Application, GarvovexView.Qvx.QvxLibrary.QvxLogSeverity.Information, $"HandleStandalone(Statement to execute:{statementToExecute})");
-            GarvovexView.Qvx.QvxLibrary.QvxLog.Log(GarvovexView.Qvx.QvxLibrary.QvxLogFacility.Application, GarvovexView.Qvx.QvxLibrary.QvxLogSeverity.Information, $"HandleStandalone(ConnectionString:{connectionTestString})");
+            GarvovexView.Qvx.QvxLibrary.QvxLog.Log(GarvovexView.Qvx.QvxLibrary.QvxLogFacility.Application, GarvovexView.Qvx.QvxLibrary.QvxLogSeverity.Information, $"HandleStandalone(ConnectionString:{connectionString})");
             GarvovexView.Qvx.QvxLibrary.QvxLog.Log(GarvovexView.Qvx.QvxLibrary.QvxLogFacility.Application, GarvovexView.Qvx.QvxLibrary.QvxLogSeverity.Information, $"HandleStandalone(TargetPath:{targetPath})");
 
             // A connection left open is closed first, since this request replaces it.
@@ -567,7 +567,7 @@ namespace LormeNix.Common
                 // Connect failure disposes and clears the connection before rethrowing, so a later
                 // request never sees a half-made one, as in Connect.
                 this.Connection = container.Resolve<QvxPipeConnection>();
-                this.Connection.Connect(connectionTestString, request.Options, null);
+                this.Connection.Connect(connectionString, request.Options, null);
             }
             catch (Exception)
             {
