@@ -15,7 +15,7 @@ namespace LormeNix.Common.Services
     {
         private readonly ConnectorMetadata connectorMetadata;
 
-        public ConnectorMetadataService([Dependency("ConnectorMetadata")] ConnectorMetadata connectorMetadata)
+        public ConnectorMetadataService([Dependency(RegisteredInstanceNames.ConnectorMetadata)] ConnectorMetadata connectorMetadata)
         {
             this.connectorMetadata = connectorMetadata;
 

@@ -19,8 +19,8 @@ namespace LormeNix.Common.JSON.Commands
 
         public EvaluatePropertyChangeCommand(IConnectionPropertiesFactory connectionPropertiesFactory, 
             IPropertiesEditingAdapter propertiesEditingAdapter,
-            [Dependency("ConnectionEditorController")]IEditorController connectionEditorController,
-            [Dependency("SelectEditorController")]IEditorController selectEditorController)
+            [Dependency(RegisteredTypeNames.ConnectionEditorController)]IEditorController connectionEditorController,
+            [Dependency(RegisteredTypeNames.SelectEditorController)]IEditorController selectEditorController)
         {
             this.connectionPropertiesFactory = connectionPropertiesFactory;
             this.propertiesEditingAdapter = propertiesEditingAdapter;

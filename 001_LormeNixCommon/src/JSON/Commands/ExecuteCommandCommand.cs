@@ -24,8 +24,8 @@ namespace LormeNix.Common.JSON.Commands
         private const string SelectControllerType = "select";
 
         public ExecuteCommandCommand(IConnectionPropertiesFactory connectionPropertiesFactory,
-            [Dependency("ConnectionEditorController")] IEditorController connectionEditorController,
-            [Dependency("SelectEditorController")] IEditorController selectEditorController)
+            [Dependency(RegisteredTypeNames.ConnectionEditorController)] IEditorController connectionEditorController,
+            [Dependency(RegisteredTypeNames.SelectEditorController)] IEditorController selectEditorController)
         {
             this.connectionPropertiesFactory = connectionPropertiesFactory;
             this.connectionEditorController = connectionEditorController;
