@@ -404,21 +404,17 @@ namespace LormeNix.Common.Windows.Select
             bool allMetadataReturned;
             var objects = sourceMetadataService.GetTableHierarchy(connectionProperties, GetTableMetadataParameters.Create(parameters), out allMetadataReturned);
 
-            // A null hierarchy leaves an empty list; the view is told so it drops the old
-            // tables, and the query text is recomputed either way.
+            // A null hierarchy leaves an empty list. Both paths go through the HTables setter, which
+            // tells the view and recomputes the query text.
             if (objects == null)
             {
-                _datasourceObjects = new List<HierarchicalTableVm>();
-                OnPropertyChanged("HTables");
-                UpdateQueryText();
+                HTables = new List<HierarchicalTableVm>();
                 return;
             }
 
             var tablesVms = objects.Select(ti => BuildTableVm(ti));
 
-            _datasourceObjects = new List<HierarchicalTableVm>(tablesVms);
-            OnPropertyChanged("HTables");
-            UpdateQueryText();
+            HTables = new List<HierarchicalTableVm>(tablesVms);
         }
 
         private HierarchicalTableVm BuildTableVm(HierarchicalTableInfo tableInfo)
